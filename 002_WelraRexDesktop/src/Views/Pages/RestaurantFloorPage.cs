@@ -12,6 +12,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using WelraRex.Core.Api;
 using WelraRex.Core.Models;
+using MenuItem = WelraRex.Core.Models.MenuItem;
 using WelraRex.Core.Services;
 using WelraRex.Desktop.Controls;
 

@@ -11,6 +11,7 @@ using WelraRex.Core.Models;
 using WelraRex.Core.Services;
 using WelraRex.Desktop.Controls;
 using Dock = Avalonia.Controls.Dock;
+using MenuItem = WelraRex.Core.Models.MenuItem;
 
 namespace WelraRex.Desktop.Views.Pages;
 
