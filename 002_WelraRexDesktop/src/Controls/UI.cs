@@ -146,7 +146,7 @@ public static class UI
     /// Nút chuẩn. `variant` là class style (primary/ghost/success/danger).
     /// </summary>
     public static Button Button(string text, Action? onClick = null, string variant = "ghost",
-        bool enabled = true)
+        bool enabled = true, bool compact = false)
     {
         // The variant string is added as a style class, so its look comes from styles that match
         // the class name. With no onClick, no Click handler is attached at all.
@@ -157,6 +157,8 @@ public static class UI
             VerticalAlignment = VerticalAlignment.Center,
         };
         b.Classes.Add(variant);
+        // Compact buttons (table rows, small toolbars) get a smaller padding and font.
+        if (compact) { b.Padding = new Thickness(8, 3); b.FontSize = 12; b.MinHeight = 0; }
         if (onClick is not null) b.Click += (_, _) => onClick();
         return b;
     }
@@ -522,9 +524,9 @@ public static class UI
     /// Cột chữ (DataGridTextColumn) gắn với một binding, có thể kèm StringFormat.
     /// </summary>
     public static DataGridTextColumn Column(string header, string binding, double width = 0,
-        bool star = false, string? format = null) => new()
+        bool star = false, string? format = null, bool bold = false) => new()
     {
-        Header = header,
+        Header = header, FontWeight = bold ? FontWeight.SemiBold : FontWeight.Normal,
         Binding = new global::Avalonia.Data.Binding(binding) { StringFormat = format },
         Width = star
             ? new DataGridLength(width <= 0 ? 1 : width, DataGridLengthUnitType.Star)
@@ -554,7 +556,7 @@ public static class UI
 
     /// <summary>Cột tiền có định dạng VND.</summary>
     public static DataGridTemplateColumn MoneyColumn<T>(string header, Func<T, double> value,
-        double width = 120, IBrush? color = null) => TemplateColumn<T>(header,
+        double width = 120, IBrush? accent = null) => TemplateColumn<T>(header,
             x =>
             {
                 // The value is read once per cell. With no colour given, positive amounts use Ink
@@ -564,11 +566,14 @@ public static class UI
                 return new TextBlock
                 {
                     Text = Fmt.Money(v), FontWeight = FontWeight.SemiBold,
-                    Foreground = color ?? (v > 0 ? Ink : InkFaint),
+                    Foreground = accent ?? (v > 0 ? Ink : InkFaint),
                     HorizontalAlignment = HorizontalAlignment.Right,
                     VerticalAlignment = VerticalAlignment.Center, TextAlignment = TextAlignment.Right
                 };
             }, width);
+
+    /// <summary>Runs a setup action on a control inside an initializer and returns it.</summary>
+    public static T Apply<T>(this T item, Action<T> setup) { setup(item); return item; }
 
     public static DataGrid Table<T>(IEnumerable<T> items, params DataGridColumn[] columns)
     {

@@ -224,7 +224,7 @@ public sealed class LoginWindow : Window
     private StackPanel BuildForm()
     {
         // The link starts the forgot-password flow and discards the returned task.
-        var forgot = Button("Quên mật khẩu?", () => _ = ForgotPasswordAsync(), "link", dense: true);
+        var forgot = Button("Quên mật khẩu?", () => _ = ForgotPasswordAsync(), "link", compact: true);
         forgot.HorizontalAlignment = HorizontalAlignment.Right;
 
         var modeRow = Row(20, _modeOwner, _modeStaff);
@@ -382,7 +382,7 @@ public sealed class LoginWindow : Window
             Title = "Chọn cơ sở kinh doanh",
             Width = 540, SizeToContent = SizeToContent.Height, MaxHeight = 680,
             CanResize = false, WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Background = Canvas,
+            Background = UI.Canvas,
             Content = new Border { Padding = new Thickness(22), Child = Col(14,
                 Text("Bạn có quyền trên nhiều cơ sở", 16, FontWeight.Bold),
                 Muted("Chọn cơ sở muốn làm việc. Giao diện sẽ hiển thị theo loại hình của cơ sở đó."),

@@ -9,6 +9,7 @@
  */
 namespace WelraRex.Desktop.Views.Pages;
 
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -83,7 +84,7 @@ public sealed class BidaQuickSalePage : PageBase
         cats.AddRange(_ref.Categories.Select(c => c.Name));
         // The first entry is an "all" sentinel; choosing it, or a null selection, sets _category
         // to "" and clears the filter.
-        var catCombo = Combo(cats, cats[0], width: 200, onChange: v => { _category = v == cats[0] ? "" : v ?? ""; RenderProducts(); });
+        var catCombo = Combo(cats, cats[0], width: 200, onChanged: v => { _category = v == cats[0] ? "" : v ?? ""; RenderProducts(); });
 
         _grid = CardGrid();
         RenderProducts();
@@ -140,7 +141,7 @@ public sealed class BidaQuickSalePage : PageBase
             HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
         var footer = new Border
         {
-            Padding = new Thickness(16, 14), Background = Canvas,
+            Padding = new Thickness(16, 14), Background = UI.Canvas,
             BorderBrush = Line, BorderThickness = new Thickness(0, 1, 0, 0),
             Child = Col(10,
                 Field("Khách hàng", customerCombo),
@@ -191,14 +192,14 @@ public sealed class BidaQuickSalePage : PageBase
             // A product already in the cart is drawn as a selected card.
             var inCart = _cart.FirstOrDefault(c => c.ProductId == item.Id);
             const double cellPadding = 5;
-            var thumb = RemoteImage.Thumb(item.ImageUrl, item.Name, width: 128, height: 76, radius: 9);
+            var thumb = RemoteImage.Thumb(item.ImageUrl, item.Name, width: 128, height: 76, corner: 9);
             var body = Col(cellPadding,
                 thumb,
                 new TextBlock { Text = item.Name, FontSize = 12.5, FontWeight = FontWeight.Bold,
                     TextWrapping = TextWrapping.Wrap, TextTrimming = TextTrimming.CharacterEllipsis,
                     MaxLines = 2, LineHeight = 17, Height = 34 },
                 Text(Fmt.Money(item.SalePrice), 13.5, FontWeight.Bold, Brand),
-                Text("Tồn " + Fmt.Qty(item.StockOnHand), 10.5, null,
+                Text("Tồn " + Fmt.Qty(item.StockOnHand), 10.5, FontWeight.Normal,
                     item.StockOnHand <= 0 ? Danger : InkFaint));
             var card = CardButton(body, () =>
             {
@@ -239,8 +240,8 @@ public sealed class BidaQuickSalePage : PageBase
             var qty = Text("× " + Fmt.Qty(l.Quantity), 12.5, FontWeight.Bold);
             // Quantity never drops below 1; at quantity 1 the minus button leaves it at 1, and
             // only the close button removes a line.
-            var minus = Button("−", () => { l.Quantity = Math.Max(1, l.Quantity - 1); RenderCart(); RenderProducts(); }, "ghost", small: true);
-            var plus = Button("+", () => { l.Quantity += 1; RenderCart(); RenderProducts(); }, "ghost", small: true);
+            var minus = Button("−", () => { l.Quantity = Math.Max(1, l.Quantity - 1); RenderCart(); RenderProducts(); }, "ghost", compact: true);
+            var plus = Button("+", () => { l.Quantity += 1; RenderCart(); RenderProducts(); }, "ghost", compact: true);
             var remove = IconButton("close", () => { _cart.Remove(l); RenderCart(); RenderProducts(); }, "Xoá dòng này", Danger, 15);
             var lineTotal = Text(Fmt.Money(l.LineTotal), 12.5, FontWeight.Bold);
             lineTotal.HorizontalAlignment = HorizontalAlignment.Right;
@@ -284,7 +285,7 @@ public sealed class BidaQuickSalePage : PageBase
             // Reached only after the API call returns, so a failed submission leaves the cart
             // intact for another attempt.
             _cart.Clear();
-        }, "Đã lưu đơn bán lẻ.", refresh: true);
+        }, "Đã lưu đơn bán lẻ.", reload: true);
     }
 
     private async Task PrintRetailBillAsync(BidaRetailSale s)
@@ -318,12 +319,12 @@ public sealed class BidaQuickSalePage : PageBase
             MoneyColumn<BidaRetailSale>("Tổng tiền", s => s.TotalAmount, 140, Brand),
             TemplateColumn<BidaRetailSale>("Hình thức", s => Text(Fmt.MethodLabel(s.PaymentMethod), 12), 140),
             TemplateColumn<BidaRetailSale>("Trạng thái", s => StatusBadge(s.Status), 130),
-            TemplateColumn<BidaRetailSale>("", s => Button("In bill", () => PrintRetailBillAsync(s), "link", small: true), 90));
+            TemplateColumn<BidaRetailSale>("", s => Button("In bill", () => PrintRetailBillAsync(s), "link", compact: true), 90));
         table.MinHeight = 420;
         // Count and revenue cover every loaded sale, whatever its status.
         var stats = Row(20,
             StatTile("Số đơn", Fmt.Number(_sales.Count)),
-            StatTile("Doanh thu bán lẻ", Fmt.Money(_sales.Sum(s => s.TotalAmount)), tone: Brand));
+            StatTile("Doanh thu bán lẻ", Fmt.Money(_sales.Sum(s => s.TotalAmount)), accent: Brand));
         return Col(16, stats, table);
     }
 }

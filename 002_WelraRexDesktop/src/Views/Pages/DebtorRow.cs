@@ -3,7 +3,7 @@
  */
 using Avalonia.Controls;
 using Avalonia.Media;
-using WelraRex.Core.Service;
+using WelraRex.Core.Services;
 
 namespace WelraRex.Desktop.Views.Pages;
 

@@ -52,7 +52,7 @@ public sealed class HrPayrollPage : PageBase
         // "confirmed", so a confirmed period offers no editing actions.
         var actions = UI.Row(8,
             UI.ButtonIf(Session.CanManage && _selected?.Status != "confirmed", "Tính lại lương",
-                () => RunAsync(() => Api.RecalcPayrollAsync(_selected!.Id), "Đã tính lại bảng lương.", refresh: true), "ghost"),
+                () => RunAsync(() => Api.RecalcPayrollAsync(_selected!.Id), "Đã tính lại bảng lương.", reload: true), "ghost"),
             UI.ButtonIf(Session.CanManage && _selected?.Status != "confirmed", "Chốt bảng lương", () => ConfirmPayrollAsync(), "success"));
 
         var top = UI.Card(UI.FormRow(UI.Field("Kỳ lương", period),
@@ -115,6 +115,6 @@ public sealed class HrPayrollPage : PageBase
         if (!await Dialog.ConfirmAsync(Owner, "Chốt bảng lương", $"Chốt bảng lương {_selected}? Sau khi chốt sẽ không sửa được nữa.", "Chốt lương", "success")) return;
         // The null check above lets the selected period be used with the null-forgiving operator
         // here.
-        await RunAsync(() => Api.ConfirmPayrollAsync(_selected!.Id), "Đã chốt bảng lương.", refresh: true);
+        await RunAsync(() => Api.ConfirmPayrollAsync(_selected!.Id), "Đã chốt bảng lương.", reload: true);
     }
 }

@@ -300,7 +300,7 @@ public sealed class MoneyPage : PageBase
 
         return UI.Card(UI.Col(12,
             UI.Row(10, UI.Heading("Khách hàng đang nợ"), UI.Spacer(),
-                UI.Text("Tổng: " + Fmt.Money(rows.Sum(c => c.ReceivableBalance)), 13, UI.Bold, UI.Warning)),
+                UI.Text("Tổng: " + Fmt.Money(rows.Sum(c => c.ReceivableBalance)), 13, Avalonia.Media.FontWeight.Bold, UI.Warning)),
             grid), 16);
     }
 
@@ -373,7 +373,7 @@ public sealed class MoneyPage : PageBase
 
         return UI.Card(UI.Col(12,
             UI.Row(10, UI.Heading("Nhà cung cấp đang chờ thanh toán"), UI.Spacer(),
-                UI.Text("Tổng: " + Fmt.Money(rows.Sum(s => s.PayableBalance)), 13, UI.Bold, UI.Danger)),
+                UI.Text("Tổng: " + Fmt.Money(rows.Sum(s => s.PayableBalance)), 13, Avalonia.Media.FontWeight.Bold, UI.Danger)),
             grid), 16);
     }
 
@@ -526,7 +526,7 @@ public sealed class MoneyPage : PageBase
             var grid = UI.Table(rows.OrderByDescending(r => r.When).Take(120).ToList(), new DataGridColumn[]
             {
                 UI.TemplateColumn<PaymentHistoryRow>("Thời gian", r => UI.Text(Fmt.DateTime(r.When), 12), width: 150),
-                UI.TemplateColumn<PaymentHistoryRow>("Đối tác", r => UI.Text(r.Partner, 12.5, UI.Semibold), 2, true),
+                UI.TemplateColumn<PaymentHistoryRow>("Đối tác", r => UI.Text(r.Partner, 12.5, Avalonia.Media.FontWeight.SemiBold), 2, true),
                 UI.Column("Tài khoản", "AccountName", width: 150),
                 UI.MoneyColumn<PaymentHistoryRow>("Số tiền", r => r.Amount, width: 140, accent: color),
                 UI.TemplateColumn<PaymentHistoryRow>("Hình thức", r => UI.Text(Fmt.MethodLabel(r.Method), 12), width: 130),

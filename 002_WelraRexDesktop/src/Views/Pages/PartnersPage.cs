@@ -89,7 +89,7 @@ public class PartnersPage : PageBase
     }
 
     private Button TabButton(string label, int index)
-        => Button(label, () => { _tab = index; RebuildAll(); }, _tab == index ? "primary" : "ghost", sm: true);
+        => Button(label, () => { _tab = index; RebuildAll(); }, _tab == index ? "primary" : "ghost", compact: true);
 
     /// <summary>
     /// The returned task is discarded, so the click handler returns before the refresh completes.
@@ -106,7 +106,7 @@ public class PartnersPage : PageBase
             var custs = Ref.Customers;
             return Row(20,
                 StatTile("Số khách hàng", Fmt.Number(custs.Count)),
-                StatTile("Tổng phải thu", Fmt.Money(custs.Sum(c => c.ReceivableBalance)), tone: Warning),
+                StatTile("Tổng phải thu", Fmt.Money(custs.Sum(c => c.ReceivableBalance)), accent: Warning),
                 StatTile("Khách đang nợ", Fmt.Number(custs.Count(c => c.ReceivableBalance > 0))));
         }
         else
@@ -114,7 +114,7 @@ public class PartnersPage : PageBase
             var sups = Ref.Suppliers;
             return Row(20,
                 StatTile("Số nhà cung cấp", Fmt.Number(sups.Count)),
-                StatTile("Tổng phải trả", Fmt.Money(sups.Sum(s => s.PayableBalance)), tone: Danger),
+                StatTile("Tổng phải trả", Fmt.Money(sups.Sum(s => s.PayableBalance)), accent: Danger),
                 StatTile("NCC đang nợ", Fmt.Number(sups.Count(s => s.PayableBalance > 0))));
         }
     }
@@ -134,14 +134,14 @@ public class PartnersPage : PageBase
                 ? Empty("Chưa có khách hàng phù hợp", "Thêm khách hàng để theo dõi công nợ và lịch sử mua.", "user")
                 : Table(rows,
                     TemplateColumn<CustomerItem>("Mã", c => Text(string.IsNullOrWhiteSpace(c.Code) ? "—" : c.Code, 12.5,
-                        foreground: string.IsNullOrWhiteSpace(c.Code) ? InkFaint : Ink), 110),
-                    Column("Tên khách hàng", "Name", 2, bold: true),
+                        color: string.IsNullOrWhiteSpace(c.Code) ? InkFaint : Ink), 110),
+                    Column("Tên khách hàng", "Name", 2, true, bold: true),
                     Column("Điện thoại", "Phone", 130),
                     Column("Địa chỉ", "Address", 1, true),
                     MoneyColumn<CustomerItem>("Hạn mức nợ", c => c.CreditLimit, 130),
-                    MoneyColumn<CustomerItem>("Đang nợ", c => c.ReceivableBalance, 130, tone: Warning),
+                    MoneyColumn<CustomerItem>("Đang nợ", c => c.ReceivableBalance, 130, accent: Warning),
                     TemplateColumn<CustomerItem>("", c => Row(4,
-                        Button("Sửa", () => EditAsync(c, false), "link", sm: true),
+                        Button("Sửa", () => EditAsync(c, false), "link", compact: true),
                         ButtonIf(Session.CanManage, "Xoá", () => DeleteAsync(c.Id, c.Name, false), "link")), 110));
         }
         else
@@ -154,13 +154,13 @@ public class PartnersPage : PageBase
                 ? Empty("Chưa có nhà cung cấp phù hợp", "Thêm nhà cung cấp để lập phiếu nhập và theo dõi công nợ.", "store")
                 : Table(rows,
                     TemplateColumn<SupplierItem>("Mã", s => Text(string.IsNullOrWhiteSpace(s.Code) ? "—" : s.Code, 12.5,
-                        foreground: string.IsNullOrWhiteSpace(s.Code) ? InkFaint : Ink), 110),
-                    Column("Tên nhà cung cấp", "Name", 2, bold: true),
+                        color: string.IsNullOrWhiteSpace(s.Code) ? InkFaint : Ink), 110),
+                    Column("Tên nhà cung cấp", "Name", 2, true, bold: true),
                     Column("Điện thoại", "Phone", 130),
                     Column("Địa chỉ", "Address", 1, true),
-                    MoneyColumn<SupplierItem>("Đang nợ họ", s => s.PayableBalance, 140, tone: Danger),
+                    MoneyColumn<SupplierItem>("Đang nợ họ", s => s.PayableBalance, 140, accent: Danger),
                     TemplateColumn<SupplierItem>("", s => Row(4,
-                        Button("Sửa", () => EditAsync(s, true), "link", sm: true),
+                        Button("Sửa", () => EditAsync(s, true), "link", compact: true),
                         ButtonIf(Session.CanManage, "Xoá", () => DeleteAsync(s.Id, s.Name, true), "link")), 110));
         }
         // MinHeight is set only when Host holds a DataGrid; the empty-state view is left at its
@@ -230,7 +230,7 @@ public class PartnersPage : PageBase
 
         var title = (isNew ? "Thêm " : "Sửa ") + (supplier ? "nhà cung cấp" : "khách hàng");
         // A false result from the dialog ends the method without reloading or notifying.
-        if (!await Dialog.FormAsync(Owner, title, form, "Lưu", submit: Submit)) return;
+        if (!await Dialog.FormAsync(Owner, title, form, "Lưu", validate: Submit)) return;
         await RefreshAsync();
         var kind = supplier ? "nhà cung cấp" : "khách hàng";
         Notify(isNew ? $"Đã thêm {kind} mới." : $"Đã lưu thông tin {kind}.");

@@ -110,6 +110,6 @@ public sealed class PharmacyBatchesPage : PageBase
             });
         // The forced refresh reloads all batches, because the write-off changes both the row's
         // stock and the value totals.
-        if (ok) { await RefreshAsync(force: true); Notify("Đã ghi nhận huỷ lô."); }
+        if (ok) { await RefreshAsync(true); Notify("Đã ghi nhận huỷ lô."); }
     }
 }

@@ -165,7 +165,7 @@ namespace WelraRex.Desktop.Views.Pages
         /// The reload after RunAsync fetches the queue again, so the user sees the new state of the
         /// requests just sent.
         /// </summary>
-        private async Task SyncNowAsync() => await RunAsync(() => Api.PSyncNowAsync(), "Đã gửi yêu cầu đồng bộ.", refreshAfter: true);
+        private async Task SyncNowAsync() => await RunAsync(() => Api.PSyncNowAsync(), "Đã gửi yêu cầu đồng bộ.", reload: true);
     }
 
     // ─────────────────────────────────────────────────────── Thiết lập nhà thuốc
@@ -226,7 +226,7 @@ namespace WelraRex.Desktop.Views.Pages
                     gpp_code = (gpp.Text ?? "").Trim(),
                     loyalty_enabled = loyalty.IsChecked == true,
                     connect_national_db = connect.IsChecked == true,
-                }), "Đã lưu thiết lập nhà thuốc.", refreshAfter: true);
+                }), "Đã lưu thiết lập nhà thuốc.", reload: true);
             });
             saveBtn.IsEnabled = canManage;
 

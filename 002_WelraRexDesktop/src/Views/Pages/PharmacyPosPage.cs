@@ -246,7 +246,7 @@ public sealed class PharmacyPosPage : PageBase
                     Text($"Tồn {Fmt.Qty(drug.StockOnHand)} · {drug.BatchCount} lô", 10.5,
                         color: drug.StockOnHand <= 0 ? Danger : InkFaint));
             // Tiles for drugs already in the cart are highlighted; a click adds one more.
-            _grid.Children.Add(CardButton(tile, () => AddToCart(drug), 172, highlight: inCart, gap: 11));
+            _grid.Children.Add(CardButton(tile, () => AddToCart(drug), 172, selected: inCart, padding: 11));
         }
     }
 
@@ -317,7 +317,7 @@ public sealed class PharmacyPosPage : PageBase
                     new ScrollViewer { Content = _cartPanel, MinHeight = 150, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
                         HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled }
                         .Apply(c => Grid.SetRow(c, 1)),
-                    new Border { Padding = new Avalonia.Thickness(16, 14), Background = Canvas, BorderBrush = Line, BorderThickness = new Avalonia.Thickness(0,1,0,0),
+                    new Border { Padding = new Avalonia.Thickness(16, 14), Background = UI.Canvas, BorderBrush = Line, BorderThickness = new Avalonia.Thickness(0,1,0,0),
                         Child = Col(10,
                             FormRow(Field("Kho xuất", whCombo), Field("Tài khoản thu", accCombo)),
                             Field("Hình thức", methodCombo),

@@ -68,9 +68,9 @@ public sealed class PharmacySalesPage : PageBase
         // with no invoices every tile shows zero.
         var stats = Row(20,
             StatTile("Số hoá đơn", Fmt.Number(_sales.Count)),
-            StatTile("Doanh thu", Fmt.Money(_sales.Sum(s => s.Total)), tone: Brand),
-            StatTile("Đã thu", Fmt.Money(_sales.Sum(s => s.Paid)), tone: Success),
-            StatTile("Còn nợ", Fmt.Money(_sales.Sum(s => s.Debt)), tone: Warning));
+            StatTile("Doanh thu", Fmt.Money(_sales.Sum(s => s.Total)), accent: Brand),
+            StatTile("Đã thu", Fmt.Money(_sales.Sum(s => s.Paid)), accent: Success),
+            StatTile("Còn nợ", Fmt.Money(_sales.Sum(s => s.Debt)), accent: Warning));
 
         var filterCard = Card(Row(10, Field("Từ ngày", fromBox), Field("Đến ngày", toBox), Field(" ", filter)));
         // The filter card and tiles stay visible in the empty state so the user can widen the
@@ -78,7 +78,7 @@ public sealed class PharmacySalesPage : PageBase
         if (_sales.Count == 0)
             return Scroll(Col(16, filterCard, stats, Empty("Không có hoá đơn trong khoảng này", icon: "files")));
 
-        var grid = Table(_sales, new[]
+        var grid = Table(_sales, new DataGridColumn[]
         {
             Column("Số HĐ", nameof(PharmacySaleRow.InvoiceNo), 150),
             TemplateColumn<PharmacySaleRow>("Thời gian", s => Text(Fmt.DateTime(s.IssuedAt), 12), 150),
@@ -89,8 +89,8 @@ public sealed class PharmacySalesPage : PageBase
             MoneyColumn<PharmacySaleRow>("Còn nợ", s => s.Debt, 120, Warning),
             TemplateColumn<PharmacySaleRow>("Trạng thái", s => StatusBadge(s.Status), 130),
             TemplateColumn<PharmacySaleRow>("", s => Row(4,
-                Button("In lại", () => _ = ReceiptAsync(s), style: "link"),
-                ButtonIf(Session.CanManage && s.Status != "returned", "Trả hàng", () => _ = ReturnAsync(s), style: "link")), 160),
+                Button("In lại", () => _ = ReceiptAsync(s), variant: "link"),
+                ButtonIf(Session.CanManage && s.Status != "returned", "Trả hàng", () => _ = ReturnAsync(s), variant: "link")), 160),
         });
         grid.MinHeight = 440;
 
@@ -122,7 +122,7 @@ public sealed class PharmacySalesPage : PageBase
         var result = await Dialog.FormAsync(Owner, "Hoàn trả hoá đơn " + s.InvoiceNo, Col(12,
             Wrap("Thuốc sẽ được nhập trở lại kho theo đúng lô đã xuất và tiền được hoàn cho khách.", 13),
             SalesHistoryPage.Row("Tổng tiền", Fmt.Money(s.Total)),
-            Field("Lý do *", reason)), "Hoàn trả", onSubmit: async () =>
+            Field("Lý do *", reason)), "Hoàn trả", validate: async () =>
         {
             // The submit callback returns a message when the reason is blank or the API raises an
             // ApiException, and returns null after a successful return call.

@@ -55,14 +55,14 @@ public sealed class PharmacyStockTakePage : PageBase
         var view = _batches.Where(b => Fmt.Match(b.ProductName, _search) || Fmt.Match(b.BatchNo, _search)).ToList();
         Host.Content = view.Count == 0
             ? Empty("Chưa có lô hàng nào", "Nhập thuốc theo lô để bắt đầu kiểm kê.", "clipboard-list")
-            : Table(view, new[]
+            : Table(view, new DataGridColumn[]
             {
                 Column("Thuốc", nameof(DrugBatch.ProductName), 2, true),
                 Column("Số lô", nameof(DrugBatch.BatchNo), 140),
                 TemplateColumn<DrugBatch>("Hạn dùng", b => ExpiryText(b), 140),
                 TemplateColumn<DrugBatch>("Tồn hệ thống", b => Text(Fmt.Qty(b.QtyBase), 12.5, FontWeight.SemiBold), 130),
                 MoneyColumn<DrugBatch>("Giá vốn", b => b.UnitCost, 130),
-                TemplateColumn<DrugBatch>("", b => ButtonIf(Session.CanManage, "Điều chỉnh", () => _ = AdjustAsync(b), style: "link"), 130),
+                TemplateColumn<DrugBatch>("", b => ButtonIf(Session.CanManage, "Điều chỉnh", () => _ = AdjustAsync(b), variant: "link"), 130),
             });
         // Only the grid gets a minimum height; the empty-state control keeps its natural size.
         if (Host.Content is DataGrid g) g.MinHeight = 460;
@@ -105,7 +105,7 @@ public sealed class PharmacyStockTakePage : PageBase
             Divider(),
             Field("Tồn đếm thực tế *", actual),
             diffText,
-            Field("Lý do *", note)), "Điều chỉnh", onSubmit: async () =>
+            Field("Lý do *", note)), "Điều chỉnh", validate: async () =>
         {
             // A reason is required; the value sent is the counted quantity itself, not the
             // difference.

@@ -255,7 +255,7 @@ namespace WelraRex.Desktop.Views.Pages
                 }))
                 return;
             // A forced refresh fetches again, so the new receipt and the changed totals appear.
-            await RefreshAsync(force: true);
+            await RefreshAsync(true);
             Notify("Đã lưu phiếu nhập và cập nhật tồn kho.");
         }
     }

@@ -126,7 +126,7 @@ public sealed class ReportsPage : PageBase
                 new ChartSeries("Giá vốn", Categorical[3], _series.Select(p => p.Cogs).ToList()),
                 new ChartSeries("Lợi nhuận", Categorical[1], _series.Select(p => p.Profit).ToList())
             }) { Height = 280 };
-            var legend = Legend(("Doanh thu", Categorical[0]), ("Giá vốn", Categorical[3]), ("Lợi nhuận", Categorical[1]));
+            var legend = Legend([("Doanh thu", Categorical[0]), ("Giá vốn", Categorical[3]), ("Lợi nhuận", Categorical[1])]);
 
             col.Children.Add(Card(Col(12,
                 Heading("Doanh thu · giá vốn · lợi nhuận theo kỳ"),

@@ -106,8 +106,8 @@ public sealed class RestaurantFloorPage : PageBase
         var serving = _tables.Where(t => SessionOf(t) is not null).ToList();
         var strip = UI.Row(20,
             UI.StatTile("Tổng số bàn", Fmt.Number(_tables.Count)),
-            UI.StatTile("Đang phục vụ", Fmt.Number(serving.Count), color: UI.Brand),
-            UI.StatTile("Bàn trống", Fmt.Number(_tables.Count - serving.Count), color: UI.Success),
+            UI.StatTile("Đang phục vụ", Fmt.Number(serving.Count), accent: UI.Brand),
+            UI.StatTile("Bàn trống", Fmt.Number(_tables.Count - serving.Count), accent: UI.Success),
             UI.StatTile("Tổng khách", Fmt.Number(serving.Sum(t => SessionOf(t)?.GuestCount ?? 0)), "Đang ngồi tại quán"));
 
         // With no tables at all, the page shows only the stats strip and an empty state, without
@@ -525,7 +525,7 @@ public sealed class RestaurantFloorPage : PageBase
                     else picked.Add((item, 1, ""));
                     // The menu is rebuilt as well, so the selected highlight follows the list.
                     ReloadList(); ReloadMenu();
-                }, width: 142, selected: inQty, innerPadding: 9));
+                }, width: 142, selected: inQty, padding: 9));
             }
             if (menuPanel.Children.Count == 0) menuPanel.Children.Add(UI.Muted("Không có món phù hợp."));
         }

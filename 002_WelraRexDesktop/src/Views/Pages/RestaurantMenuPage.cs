@@ -95,8 +95,8 @@ public sealed class RestaurantMenuPage : PageBase
         Host.Content = shown.Count == 0
             ? UI.Empty("Chưa có món phù hợp", "Thêm món để phục vụ khách.", "book")
             : UI.Table(shown,
-                UI.TemplateColumn<MenuItem>("", i => RemoteImage.Thumb(i.ImageUrl, i.Name), 52, false),
-                UI.Column("Tên món", "Name", star: 2, bold: true),
+                UI.TemplateColumn<MenuItem>("", i => RemoteImage.Thumb(i.ImageUrl, i.Name, 34, 34, 8), 52, false),
+                UI.Column("Tên món", "Name", 2, true, bold: true),
                 UI.Column("Danh mục", "CategoryName", 160),
                 UI.MoneyColumn<MenuItem>("Giá bán", i => i.Price, 140, UI.Brand),
                 UI.Column("Đơn vị", "Unit", 100),

@@ -91,9 +91,9 @@ public sealed class SalesHistoryPage : PageBase
         // revenue 150 and collected 120.
         var totals = UI.Row(20,
             StatTile("Số hoá đơn", Fmt.Number(_sales.Count)),
-            StatTile("Doanh thu", Fmt.Money(_sales.Sum(x => x.Total)), tone: Brand),
-            StatTile("Đã thu", Fmt.Money(_sales.Sum(x => x.Paid)), tone: Success),
-            StatTile("Còn nợ", Fmt.Money(_sales.Sum(x => x.Debt)), tone: Warning));
+            StatTile("Doanh thu", Fmt.Money(_sales.Sum(x => x.Total)), accent: Brand),
+            StatTile("Đã thu", Fmt.Money(_sales.Sum(x => x.Paid)), accent: Success),
+            StatTile("Còn nợ", Fmt.Money(_sales.Sum(x => x.Debt)), accent: Warning));
 
         // With no rows, the page returns early without a table but still shows the filters and
         // zero totals.

@@ -167,7 +167,7 @@ public sealed class SalesPosPage : PageBase
         // The cart lookup drives both the selected look of the tile and the quantity badge.
         var inCart = _cart.FirstOrDefault(c => c.ProductId == p.Id);
 
-        var thumb = RemoteImage.Thumb(p.ImageUrl, p.Name, 136, 88, radius: 9);
+        var thumb = RemoteImage.Thumb(p.ImageUrl, p.Name, 136, 88, corner: 9);
 
         // Zero or negative stock shows the danger colour even when IsLowStock is false; the
         // low-stock flag alone shows the warning colour.
@@ -177,7 +177,7 @@ public sealed class SalesPosPage : PageBase
             new TextBlock { Text = p.Name, FontSize = 12.5, FontWeight = Avalonia.Media.FontWeight.Bold, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, MaxLines = 2, TextWrapping = Avalonia.Media.TextWrapping.Wrap, LineHeight = 17, Height = 34 },
             UI.Text(Fmt.Money(p.SalePrice), 13.5, Avalonia.Media.FontWeight.Bold, UI.Brand),
             UI.Text($"Tồn: {Fmt.Qty(p.StockOnHand)} {p.UnitName}".Trim(), 10.5, color: stockColor)
-        ), () => AddToCart(p), minHeight: 158, selected: inCart != null);
+        ), () => AddToCart(p), selected: inCart != null).Apply(t => t.MinHeight = 158);
 
         // A product that is not in the cart needs no badge, so the plain tile is returned.
         if (inCart == null) return tile;

@@ -73,9 +73,9 @@ public sealed class StaffAccountsPage : PageBase
             Column("Họ tên", nameof(StaffMember.FullName), 2, true),
             Column("Email / tài khoản", nameof(StaffMember.Email), 2, true),
             Column("Điện thoại", nameof(StaffMember.Phone), 140),
-            TemplateColumn("Vai trò", m => Badge(MenuRegistry.RoleDisplayName(m.Role), BrandSoft, Brand), 150),
-            TemplateColumn("Số menu thấy được", m => Text($"{MenuRegistry.MenusFor(Session.BusinessType, m.Role).Count} mục", 12, FontWeight.Normal), 140),
-            TemplateColumn("", m => Row(4,
+            TemplateColumn<StaffMember>("Vai trò", m => Badge(MenuRegistry.RoleDisplayName(m.Role), BrandSoft, Brand), 150),
+            TemplateColumn<StaffMember>("Số menu thấy được", m => Text($"{MenuRegistry.MenusFor(Session.BusinessType, m.Role).Count} mục", 12, FontWeight.Normal), 140),
+            TemplateColumn<StaffMember>("", m => Row(4,
                 ButtonIf(Session.CanManage, "Đổi vai trò", () => ChangeRoleAsync(m), "link"),
                 ButtonIf(Session.CanManage, "Đặt lại MK", () => ResetPasswordAsync(m), "link"),
                 ButtonIf(Session.CanManage, "Gỡ", () => RemoveAsync(m), "link")), 240));

@@ -52,7 +52,7 @@ public sealed class StockCheckPage : PageBase
             Column("Kho", "WarehouseName", 2),
             TemplateColumn<StockCheck>("Trạng thái", c => StatusBadge(c.Status == "draft" ? "draft" : "confirmed"), 140, false),
             Column("Ghi chú", "Notes", 2),
-            TemplateColumn<StockCheck>("", c => Button("Mở phiếu", () => _ = OpenAsync(c.Id), icon: "link", soft: true), 110, false));
+            TemplateColumn<StockCheck>("", c => Button("Mở phiếu", () => _ = OpenAsync(c.Id), "link", compact: true), 110, false));
         grid.MinHeight = 460;
         return Scroll(Col(16, grid));
     }

@@ -65,7 +65,7 @@ public sealed class WarehouseReturnsPage : PageBase
             UI.MoneyColumn<PurchaseReturn>("Giá trị trả", r => r.Total, 150, UI.Warning),
             UI.TemplateColumn<PurchaseReturn>("Trạng thái", r => UI.StatusBadge(r.Status), 130),
             UI.TemplateColumn<PurchaseReturn>("", r => UI.Row(4,
-                UI.Button("Chi tiết", () => ViewAsync(r.Id), "link", ghost: true),
+                UI.Button("Chi tiết", () => ViewAsync(r.Id), "link", compact: true),
                 UI.ButtonIf(Session.CanManage && r.Status != "cancelled", "Huỷ", () => CancelAsync(r), "link")), 140),
         });
         table.MinHeight = 440;

@@ -1,0 +1,8 @@
+namespace WelraRex.Server;
+
+public static class HrEndpoints
+{
+    public static void Map(RouteGroupBuilder api)
+    {
+    }
+}
