@@ -61,6 +61,8 @@ public sealed class App : Application
         // TextBox border and focus ring (UI.Input sets no local BorderBrush).
         Add(x => x.OfType<TextBox>(),
             (TextBox.BorderBrushProperty, UI.Line), (TextBox.CornerRadiusProperty, new CornerRadius(8)));
+        Add(x => x.OfType<AutoCompleteBox>(),
+            (AutoCompleteBox.BorderBrushProperty, UI.Line), (AutoCompleteBox.CornerRadiusProperty, new CornerRadius(8)));
         Add(x => x.OfType<TextBox>().Class(":pointerover").Template().OfType<Border>().Name("PART_BorderElement"),
             (Border.BorderBrushProperty, UI.InkFaint));
         Add(x => x.OfType<TextBox>().Class(":focus").Template().OfType<Border>().Name("PART_BorderElement"),

@@ -97,23 +97,22 @@ public static class CatalogueEndpoints
             var d = c.Data;
             var p = new ProductItem { Id = Api.NewId(), Status = "active", IsIngredient = b.Bool("is_ingredient") };
             FillProduct(d, p, b);
+            var qty = b.Num("opening_stock");
+            var wid = qty != 0 ? d.Warehouse(b.Str("opening_warehouse_id")).Id : "";
             p.AverageCost = p.PurchasePrice;
             d.Products.Add(p);
-            var qty = b.Num("opening_stock");
-            if (qty != 0) d.MoveStock(p.Id, d.Warehouse(b.Str("opening_warehouse_id")).Id, qty);
+            if (qty != 0) d.MoveStock(p.Id, wid, qty);
             return Api.Ok(new { id = p.Id });
         });
         api.MapPut("/products/{id}", (Ctx c, string id, JsonElement b) =>
         {
             var d = c.Data;
             var p = d.Product(id);
+            var set = b.Has("opening_stock");
+            var wid = set ? d.Warehouse(b.Str("opening_warehouse_id")).Id : "";
             FillProduct(d, p, b);
             // A present opening_stock sets the stock held in that warehouse; a missing one leaves it.
-            if (b.Has("opening_stock"))
-            {
-                var wid = d.Warehouse(b.Str("opening_warehouse_id")).Id;
-                d.MoveStock(p.Id, wid, b.Num("opening_stock") - d.StockIn(p.Id, wid));
-            }
+            if (set) d.MoveStock(p.Id, wid, b.Num("opening_stock") - d.StockIn(p.Id, wid));
             return Api.Ok();
         });
         api.MapDelete("/products/{id}", (Ctx c, string id) =>

@@ -305,11 +305,16 @@ public static class TradeEndpoints
     private static ReturnDoc ReturnOf(Ctx c, string id)
         => c.Data.PurchaseReturns.FirstOrDefault(r => r.R.Id == id) ?? throw Api.NotFound("Không tìm thấy phiếu trả hàng.");
 
-    private static (StockCheck Check, string WarehouseId) Draft(Ctx c, string id)
+    private static (StockCheck Check, string WarehouseId) CheckOf(Ctx c, string id)
     {
         var x = c.Data.StockChecks.FirstOrDefault(s => s.Check.Id == id);
-        if (x.Check is null) throw Api.NotFound("Không tìm thấy phiếu kiểm kho.");
-        if (x.Check.Status != "draft") throw Api.Conflict("Phiếu kiểm kho đã được xác nhận.");
-        return x;
+        return x.Check is null ? throw Api.NotFound("Không tìm thấy phiếu kiểm kho.") : x;
+    }
+
+    /// <summary>A count that may still change: entering quantities and confirming happen only while draft.</summary>
+    private static (StockCheck Check, string WarehouseId) Draft(Ctx c, string id)
+    {
+        var x = CheckOf(c, id);
+        return x.Check.Status != "draft" ? throw Api.Conflict("Phiếu kiểm kho đã được xác nhận.") : x;
     }
 }
