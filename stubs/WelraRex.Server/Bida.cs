@@ -319,7 +319,7 @@ public static class BidaEndpoints
         {
             var r = c.Data.BidaRetails.FirstOrDefault(x => x.Sale.Id == id) ?? throw Api.NotFound("Không tìm thấy đơn bán lẻ.");
             var rows = new StringBuilder();
-            foreach (var (name, qty, price) in r.Lines) Row(rows, $"{name} × {Fmt.Qty(qty)}", price * qty);
+            foreach (var (name, qty, price) in r.Lines) Row(rows, $"{Enc(name)} × {Fmt.Qty(qty)}", price * qty);
             Row(rows, "<b>TỔNG TIỀN</b>", r.Sale.TotalAmount);
             return Html(Page(c, "HOÁ ĐƠN BÁN LẺ " + r.Sale.InvoiceNo,
                 $"{Dt(r.Sale.CreatedAt)} · {Enc(r.Sale.CustomerName)} · {Fmt.MethodLabel(r.Sale.PaymentMethod)}", rows));

@@ -68,8 +68,9 @@ public static class MoneyEndpoints
         }));
         api.MapPost("/expenses", (Ctx c, JsonElement b) =>
         {
-            var e = new ExpenseRow { Id = Api.NewId(), ExpenseNo = c.Data.NextNumber("PC"), CreatedAt = DateTimeOffset.Now };
+            var e = new ExpenseRow { Id = Api.NewId(), CreatedAt = DateTimeOffset.Now };
             EditExpense(c.Data, e, b);
+            e.ExpenseNo = c.Data.NextNumber("PC");
             c.Data.Expenses.Add(e);
             c.Data.Activity("expense", e.Title, e.Total, e.Status);
             return Api.Ok(new { id = e.Id });
