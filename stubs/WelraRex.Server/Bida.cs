@@ -263,8 +263,11 @@ public static class BidaEndpoints
             p.Method = method;
             p.Paid = paid;
             p.ClosedAt = now;
-            d.Sold(c, "table", s.SessionNumber, total, p.Lines.Sum(l => l.UnitCost * l.Order.Quantity), 0, cust?.Id,
-                $"Bàn {s.TableName} — {s.SessionNumber}", debt > 0 ? "partial" : "paid");
+            // Time and items are two revenue lines (the reports split them), one activity.
+            var items = Math.Min(s.ExtraAmount, total);
+            d.Revenues.Add(new Revenue(now, "table", s.SessionNumber, total - items, 0, 0, cust?.Id, c.User.Id));
+            d.Revenues.Add(new Revenue(now, "bida_order", s.SessionNumber, items, p.Lines.Sum(l => l.UnitCost * l.Order.Quantity), 0, cust?.Id, c.User.Id));
+            d.Activity("sale", $"Bàn {s.TableName} — {s.SessionNumber}", total, debt > 0 ? "partial" : "paid");
             Log(c, s.TableName, "pay_session", total, $"{s.SessionNumber} · {Fmt.Duration(minutes)} · {Fmt.MethodLabel(method)}"
                 + (discount > 0 ? " · giảm giá " + Fmt.Money(discount) : "") + (debt > 0 ? $" · ghi nợ {Fmt.Money(debt)} cho {cust!.Name}" : "")
                 + (b.StrOrNull("note") is { } n ? " · " + n : ""));

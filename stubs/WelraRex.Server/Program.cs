@@ -55,6 +55,3 @@ RestaurantEndpoints.Map(api);
 PharmacyEndpoints.Map(api);
 
 app.Run();
-
-/// <summary>Lets tests start the server in-process (WebApplicationFactory is not needed).</summary>
-public partial class Program;
