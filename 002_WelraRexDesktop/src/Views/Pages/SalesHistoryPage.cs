@@ -105,7 +105,7 @@ public sealed class SalesHistoryPage : PageBase
         var table = Table(_sales,
             Column("Số HĐ", nameof(SaleRow.InvoiceNo), 130, false),
             TemplateColumn<SaleRow>("Thời gian", x => Text(Fmt.DateTime(x.IssuedAt)), 140, false),
-            Column("Khách hàng", nameof(SaleRow.CustomerName), 1),
+            Column("Khách hàng", nameof(SaleRow.CustomerName), 1, true),
             MoneyColumn<SaleRow>("Tổng tiền", x => x.Total, 130, Brand),
             MoneyColumn<SaleRow>("Đã thu", x => x.Paid, 120),
             MoneyColumn<SaleRow>("Còn nợ", x => x.Debt, 120, Warning),
