@@ -96,6 +96,9 @@ public sealed partial class BizData
     {
         b.QtyBase += delta;
         MoveStock(b.ProductId, b.WarehouseId, delta);
+        // The product's average cost follows its stocked batches, so the reports value the stock.
+        var stocked = PharmaBatches.Where(x => x.ProductId == b.ProductId && x.QtyBase > 0).ToList();
+        if (stocked.Count > 0) Product(b.ProductId).AverageCost = stocked.Sum(x => x.QtyBase * x.UnitCost) / stocked.Sum(x => x.QtyBase);
         PharmaLogs.Add(new PharmaLog(DateTimeOffset.Now, b.ProductId, b.BatchNo, delta, kind, doc, note));
     }
 }

@@ -75,12 +75,14 @@ public sealed class PharmacyTests(ServerFixture fx)
     {
         var s = await fx.OwnerAsync("pharmacy");
         var d = await DrugAsync(s);
+        var stockValue = (await s.Service.LifetimeStatsAsync()).InventoryValue;
         await ImportAsync(s, d, ("A1", 3, "Vỉ", 9000, InDays(200)), ("B1", 20, "Viên", 1000, InDays(400)));
         await ImportAsync(s, d, ("A1", 1, "Vỉ", 9000, InDays(200)));
         var batches = await s.Service.PBatchesAsync(d.Id);
         var a1 = batches.Single(b => b.BatchNo == "A1");
         Assert.Equal((40.0, 40.0, 900.0, 200), (a1.QtyBase, a1.ReceivedQtyBase, a1.UnitCost, a1.DaysToExpiry));
         Assert.Equal(20, batches.Single(b => b.BatchNo == "B1").QtyBase);
+        Assert.Equal(stockValue + 40 * 900 + 20 * 1000, (await s.Service.LifetimeStatsAsync()).InventoryValue, 3);
 
         var cash = (await s.Service.PReferenceAsync()).Accounts.Single(a => a.IsDefault).CurrentBalance;
         await s.Service.PImportStockAsync(new

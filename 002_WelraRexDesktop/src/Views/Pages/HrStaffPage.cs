@@ -78,7 +78,7 @@ public sealed class HrStaffPage : PageBase
         Host.Content = q.Count == 0
             ? UI.Empty("Chưa có nhân viên nào", "Thêm nhân viên để phân ca và tính lương.", "users")
             : UI.Table(q,
-                UI.Column("Họ tên", "FullName", 2),
+                UI.Column("Họ tên", "FullName", 2, true),
                 UI.Column("Điện thoại", "Phone", 140),
                 UI.Column("Vị trí", "Position", 150),
                 UI.TemplateColumn<Employee>("Hình thức lương", e =>

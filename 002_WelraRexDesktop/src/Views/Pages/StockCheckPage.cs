@@ -49,9 +49,9 @@ public sealed class StockCheckPage : PageBase
         var grid = Table(_checks,
             Column("Số phiếu", "CheckNumber", 160, false),
             TemplateColumn<StockCheck>("Ngày kiểm", c => Text(Fmt.Date(c.CheckedDate), 12), 120, false),
-            Column("Kho", "WarehouseName", 2),
+            Column("Kho", "WarehouseName", 2, true),
             TemplateColumn<StockCheck>("Trạng thái", c => StatusBadge(c.Status == "draft" ? "draft" : "confirmed"), 140, false),
-            Column("Ghi chú", "Notes", 2),
+            Column("Ghi chú", "Notes", 2, true),
             TemplateColumn<StockCheck>("", c => Button("Mở phiếu", () => _ = OpenAsync(c.Id), "link", compact: true), 110, false));
         grid.MinHeight = 460;
         return Scroll(Col(16, grid));
