@@ -30,6 +30,8 @@ public sealed class BidaPlay
     public string TableId { get; set; } = "";
     public string? CustomerId { get; set; }
     public string OpenedBy { get; init; } = "";
+    /// <summary>When play began; S.StartedAt restarts on each transfer and gets this back when the session ends.</summary>
+    public DateTimeOffset FirstStart { get; init; }
     /// <summary>Minutes played on earlier tables, already charged into S.CarryAmount.</summary>
     public int CarryMinutes { get; set; }
     public List<BidaLine> Lines { get; } = new();
@@ -89,7 +91,7 @@ public static class BidaEndpoints
         {
             c.RequireManager();
             var t = Table(c.Data, id);
-            if (Active(c.Data, id) is not null) throw Api.Conflict($"Bàn {t.Name} đang có khách chơi, không xoá được.");
+            if (Active(c.Data, id) is not null) throw Api.Conflict($"“{t.Name}” đang có khách chơi, không xoá được.");
             // Finished sessions keep the table's name as text, so history stays.
             c.Data.BidaTables.Remove(t);
             c.Data.BidaSlots.RemoveAll(s => s.TableId == id);
@@ -131,8 +133,8 @@ public static class BidaEndpoints
         {
             var d = c.Data;
             var t = Table(d, b.Str("table_id"));
-            if (t.Status == "maintenance") throw Api.Conflict($"Bàn {t.Name} đang bảo trì.");
-            if (Active(d, t.Id) is not null) throw Api.Conflict($"Bàn {t.Name} đang có khách chơi.");
+            if (t.Status == "maintenance") throw Api.Conflict($"“{t.Name}” đang bảo trì.");
+            if (Active(d, t.Id) is not null) throw Api.Conflict($"“{t.Name}” đang có khách chơi.");
             var cust = d.Customer(b.StrOrNull("customer_id"));
             var now = DateTimeOffset.Now;
             var start = now;
@@ -147,7 +149,7 @@ public static class BidaEndpoints
             }
             var p = new BidaPlay
             {
-                TableId = t.Id, CustomerId = cust?.Id, OpenedBy = c.User.Id,
+                TableId = t.Id, CustomerId = cust?.Id, OpenedBy = c.User.Id, FirstStart = start,
                 S = new BidaSession
                 {
                     Id = Api.NewId(), SessionNumber = d.NextNumber("PC"), TableName = t.Name, Status = "active",
@@ -208,8 +210,8 @@ public static class BidaEndpoints
             var p = ActivePlay(d, id);
             var target = Table(d, b.Str("target_table_id"));
             if (target.Id == p.TableId) throw Api.Invalid("Bàn đích trùng với bàn đang chơi.");
-            if (target.Status == "maintenance") throw Api.Conflict($"Bàn {target.Name} đang bảo trì.");
-            if (Active(d, target.Id) is not null) throw Api.Conflict($"Bàn {target.Name} đang có khách chơi.");
+            if (target.Status == "maintenance") throw Api.Conflict($"“{target.Name}” đang bảo trì.");
+            if (Active(d, target.Id) is not null) throw Api.Conflict($"“{target.Name}” đang có khách chơi.");
             // The time played so far is charged at the old table's rates into carry_amount, and the
             // clock restarts on the new table from the last whole minute charged.
             var old = Table(d, p.TableId);
@@ -249,9 +251,10 @@ public static class BidaEndpoints
             // What is paid above the total is change, not revenue.
             var received = total - debt;
             var method = b.Str("payment_method", "cash");
-            if (received > 0) d.MoveMoney(AccountFor(d, method), received, "sale", $"Thu tiền bàn {p.S.TableName} — {p.S.SessionNumber}", method);
+            if (received > 0) d.MoveMoney(AccountFor(d, method), received, "sale", $"Thu tiền {p.S.TableName} — {p.S.SessionNumber}", method);
             var s = p.S;
             s.Status = "completed";
+            s.StartedAt = p.FirstStart;
             s.TimeAmount = time;
             s.DurationMinutes = minutes;
             s.DiscountAmount = Math.Min(discount, gross);
@@ -267,7 +270,7 @@ public static class BidaEndpoints
             var items = Math.Min(s.ExtraAmount, total);
             d.Revenues.Add(new Revenue(now, "table", s.SessionNumber, total - items, 0, 0, cust?.Id, c.User.Id));
             d.Revenues.Add(new Revenue(now, "bida_order", s.SessionNumber, items, p.Lines.Sum(l => l.UnitCost * l.Order.Quantity), 0, cust?.Id, c.User.Id));
-            d.Activity("sale", $"Bàn {s.TableName} — {s.SessionNumber}", total, debt > 0 ? "partial" : "paid");
+            d.Activity("sale", $"{s.TableName} — {s.SessionNumber}", total, debt > 0 ? "partial" : "paid");
             Log(c, s.TableName, "pay_session", total, $"{s.SessionNumber} · {Fmt.Duration(minutes)} · {Fmt.MethodLabel(method)}"
                 + (discount > 0 ? " · giảm giá " + Fmt.Money(discount) : "") + (debt > 0 ? $" · ghi nợ {Fmt.Money(debt)} cho {cust!.Name}" : "")
                 + (b.StrOrNull("note") is { } n ? " · " + n : ""));
@@ -283,6 +286,7 @@ public static class BidaEndpoints
             // Items go back to stock; the lines stay on the cancelled session for the record.
             foreach (var l in p.Lines) d.MoveStock(l.ProductId, l.WarehouseId, l.Order.Quantity);
             p.S.Status = "cancelled";
+            p.S.StartedAt = p.FirstStart;
             p.S.DurationMinutes = minutes;
             p.S.ClosedByName = c.User.FullName;
             p.ClosedAt = now;
@@ -313,7 +317,7 @@ public static class BidaEndpoints
             d.BidaRetails.Add(new BidaRetail(sale, lines.Select(l => (l.P.Name, l.Q, l.Price)).ToList()));
             d.MoveMoney(acc.Id, total, "sale", "Bán lẻ " + sale.InvoiceNo);
             d.Sold(c, "retail", sale.InvoiceNo, total, lines.Sum(l => l.P.AverageCost * l.Q), 0, cust?.Id, "Bán lẻ " + sale.InvoiceNo, "paid");
-            Log(c, "", "quick_sale", total, $"{sale.InvoiceNo} · {lines.Count} mặt hàng");
+            Log(c, "", "Bán lẻ", total, $"{sale.InvoiceNo} · {lines.Count} mặt hàng");
             return Api.Ok(new { id = sale.Id });
         });
         api.MapGet("/bida/retail-sales", (Ctx c) => Api.Ok(new BidaRetailSalesWrap
@@ -475,7 +479,7 @@ public static class BidaEndpoints
         }
         var state = s.Status switch { "cancelled" => " · ĐÃ HUỶ", "active" => " · ĐANG CHƠI", _ => "" };
         return Page(c, "PHIẾU TÍNH TIỀN " + s.SessionNumber,
-            $"Bàn {Enc(s.TableName)}{state}<br>Bắt đầu: {Dt(s.StartedAt)}"
+            $"{Enc(s.TableName)}{state}<br>Bắt đầu: {Dt(s.StartedAt)}"
             + (p.ClosedAt is { } end ? "<br>Kết thúc: " + Dt(end) : "")
             + $"<br>Khách: {Enc(s.CustomerName ?? "Khách lẻ")}<br>Thu ngân: {Enc(s.ClosedByName ?? s.OpenedByName)}", rows);
     }

@@ -177,7 +177,7 @@ public static class RestaurantEndpoints
         {
             var t = Table(c, b.Str("table_id"));
             if (b.Int("guest_count") <= 0) throw Api.Invalid("Số khách phải lớn hơn 0.");
-            if (OpenOn(c, t.Id) is not null) throw Api.Conflict($"Bàn {t.Name} đang có khách.");
+            if (OpenOn(c, t.Id) is not null) throw Api.Conflict($"“{t.Name}” đang có khách.");
             var s = new DiningSession
             {
                 Id = Api.NewId(), TableId = t.Id, Status = "active", GuestCount = b.Int("guest_count"),
@@ -221,7 +221,7 @@ public static class RestaurantEndpoints
             var s = Session(c, id);
             if (!IsOpen(s)) throw Api.Conflict("Phiên này đã kết thúc.");
             var t = Table(c, b.Str("target_table_id"));
-            if (OpenOn(c, t.Id) is not null) throw Api.Conflict($"Bàn {t.Name} đang có khách, chọn bàn trống khác.");
+            if (OpenOn(c, t.Id) is not null) throw Api.Conflict($"“{t.Name}” đang có khách, chọn bàn trống khác.");
             s.TableId = t.Id;
             // An unpaid bill follows the guests to the new table.
             foreach (var bill in c.Data.RBills.Where(x => x.SessionId == s.Id && x.Bill.PaymentStatus != "paid")) bill.Bill.TableName = t.Name;
@@ -304,7 +304,7 @@ public static class RestaurantEndpoints
             rb.Method = method;
             rb.Received = received;
             c.Data.RSessions.First(s => s.Id == rb.SessionId).Status = "closed";
-            var title = $"Hoá đơn {bill.BillNumber} — bàn {bill.TableName}";
+            var title = $"Hoá đơn {bill.BillNumber} — {bill.TableName}";
             c.Data.MoveMoney(AccountFor(c, method), bill.Total, "sale", "Thu tiền " + title, method);
             c.Data.Sold(c, "restaurant", bill.BillNumber, bill.Total, 0, bill.VatAmount, null, title, "paid");
             return Api.Ok();

@@ -142,7 +142,8 @@ public static class TradeEndpoints
             var s = SaleOf(c, id);
             if (s.Status == "returned") throw Api.Conflict("Hoá đơn này đã được hoàn trả.");
             if (!CanReturn(c, s)) throw Api.Conflict("Hoá đơn đã quá thời hạn hoàn trả theo thiết lập của cơ sở.");
-            foreach (var (pid, qty) in s.Lines) d.MoveStock(pid, s.WarehouseId, qty);
+            // A product deleted since the sale has no stock left to put back.
+            foreach (var (pid, qty) in s.Lines.Where(l => d.Products.Any(p => p.Id == l.ProductId))) d.MoveStock(pid, s.WarehouseId, qty);
             if (s.D.Paid > 0) d.MoveMoney(s.AccountId, -s.D.Paid, "sale_return", "Hoàn tiền hoá đơn " + s.D.InvoiceNo, s.D.Method);
             if (d.Customers.FirstOrDefault(x => x.Id == s.CustomerId) is { } cu) cu.ReceivableBalance -= s.D.Debt;
             s.Status = "returned";
@@ -240,7 +241,7 @@ public static class TradeEndpoints
             c.RequireManager();
             var doc = ReturnOf(c, id);
             if (doc.R.Status == "cancelled") throw Api.Conflict("Phiếu trả này đã được huỷ.");
-            foreach (var (pid, qty) in doc.Lines) c.Data.MoveStock(pid, doc.WarehouseId, qty);
+            foreach (var (pid, qty) in doc.Lines.Where(l => c.Data.Products.Any(p => p.Id == l.ProductId))) c.Data.MoveStock(pid, doc.WarehouseId, qty);
             if (c.Data.Suppliers.FirstOrDefault(s => s.Id == doc.SupplierId) is { } sup) sup.PayableBalance += doc.R.Total;
             doc.R.Status = "cancelled";
             return Api.Ok();

@@ -107,8 +107,9 @@ public sealed class MainWindow : Window
         Content = root;
 
         // Both handlers go through the UI dispatcher, so control updates run on the UI thread
-        // whichever thread raises the session event.
-        _session.SessionExpired += () => Avalonia.Threading.Dispatcher.UIThread.Post(async () => await HandleSessionExpiredAsync());
+        // whichever thread raises the session event. The session outlives this window, so a window
+        // already closed by a sign-out leaves the expiry to the one now open.
+        _session.SessionExpired += () => Avalonia.Threading.Dispatcher.UIThread.Post(async () => { if (IsVisible) await HandleSessionExpiredAsync(); });
         _session.BusinessChanged += () => Avalonia.Threading.Dispatcher.UIThread.Post(RebuildNavigation);
         KeyDown += OnShortcut;
     }

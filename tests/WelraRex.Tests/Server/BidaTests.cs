@@ -141,6 +141,8 @@ public sealed class BidaTests(ServerFixture fx)
         Assert.InRange(paid.TimeAmount - paid.CarryAmount, 0, 2000);
         Assert.Equal(paid.TimeAmount, paid.TotalAmount);
         Assert.Equal(0, paid.DebtAmount);
+        // History shows when play began, not when the session reached the last table.
+        Assert.True(paid.StartedAt < moved.StartedAt.AddMinutes(-15));
     }
 
     [Fact]
