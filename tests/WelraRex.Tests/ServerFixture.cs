@@ -6,6 +6,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using WelraRex.Core.Models;
 using WelraRex.Core.Services;
 
 namespace WelraRex.Tests;
@@ -43,6 +44,16 @@ public sealed class ServerFixture
             try { http.GetAsync(BaseUrl + "/api/v1/app-version").GetAwaiter().GetResult(); return; }
             catch (HttpRequestException) when (i < 100) { Thread.Sleep(100); }
         }
+    }
+
+    /// <summary>A short unique tag for names, as the server state is shared by every test.</summary>
+    public static string Tag() => Guid.NewGuid().ToString("N")[..8];
+
+    /// <summary>A new product with its opening stock in the default warehouse, as the reference lists it.</summary>
+    public static async Task<ProductItem> ProductAsync(SessionService s, string name, double price, double cost, double stock, string unit = "")
+    {
+        await s.Service.CreateProductAsync(new { name, type = "goods", unit_name = unit, default_sale_price = price, default_purchase_price = cost, opening_stock = stock });
+        return (await s.Service.ReferenceAsync()).Products.Single(p => p.Name == name);
     }
 
     /// <summary>A session signed in as the seed owner, working in the seed business of that kind.</summary>

@@ -19,12 +19,8 @@ public sealed class BidaTests(ServerFixture fx)
     /// <summary>"HH:mm" in Vietnam time, the given minutes ago, as the open dialog sends a back-dated start.</summary>
     private static string Ago(int minutes) => DateTimeOffset.UtcNow.ToOffset(Vn).AddMinutes(-minutes).ToString("HH:mm");
 
-    private static async Task<ProductItem> ProductAsync(SessionService s, double price, double stock)
-    {
-        var name = "Nước " + Guid.NewGuid().ToString("N")[..6];
-        await s.Service.CreateProductAsync(new { name, type = "goods", default_sale_price = price, default_purchase_price = price / 2, opening_stock = stock });
-        return (await s.Service.ReferenceAsync()).Products.Single(p => p.Name == name);
-    }
+    private static Task<ProductItem> ProductAsync(SessionService s, double price, double stock)
+        => ServerFixture.ProductAsync(s, "Nước " + ServerFixture.Tag(), price, price / 2, stock);
 
     private static async Task<BidaFloorItem> TableAsync(SessionService s, double rate)
     {

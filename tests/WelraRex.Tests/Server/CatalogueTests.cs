@@ -12,7 +12,7 @@ namespace WelraRex.Tests.Server;
 [Collection("server")]
 public sealed class CatalogueTests(ServerFixture fx)
 {
-    private static string Tag() => Guid.NewGuid().ToString("N")[..8];
+    private static string Tag() => ServerFixture.Tag();
 
     private static object Product(string name, double opening, string warehouseId = "", string category = "", bool ingredient = false) => new
     {

@@ -15,7 +15,7 @@ public sealed class MoneyReportTests(ServerFixture fx)
 {
     private static readonly string Today = DateTime.Today.ToString("yyyy-MM-dd");
 
-    private static string Tag() => Guid.NewGuid().ToString("N")[..8];
+    private static string Tag() => ServerFixture.Tag();
     private static double N(JsonElement e, string name) => e.GetProperty(name).GetDouble();
 
     /// <summary>A new customer (with an opening debt) and a new bank account, as the reference shows them.</summary>
@@ -127,7 +127,8 @@ public sealed class MoneyReportTests(ServerFixture fx)
     [Fact]
     public async Task Dashboard_and_reports_add_up_a_sale_an_expense_and_a_collection()
     {
-        var api = (await fx.OwnerAsync("general")).Service;
+        var s = await fx.OwnerAsync("general");
+        var api = s.Service;
         var tag = Tag();
         await api.CreateCustomerAsync(new { name = "Khách " + tag, opening_balance = 0 });
         var cu = (await api.ReferenceAsync()).Customers.Single(c => c.Name == "Khách " + tag).Id;
@@ -138,8 +139,7 @@ public sealed class MoneyReportTests(ServerFixture fx)
         var series0 = (await api.RevenueSeriesAsync("day", Today)).Sum(p => p.Profit);
 
         // Two units bought at 60.000 sold at 100.000, 50.000 left owing; 20.000 of it collected; a 30.000 + 3.000 VAT expense.
-        await api.CreateProductAsync(new { name = "Hàng " + tag, default_sale_price = 100000, default_purchase_price = 60000, opening_stock = 10 });
-        var p = (await api.ReferenceAsync()).Products.Single(x => x.Name == "Hàng " + tag).Id;
+        var p = (await ServerFixture.ProductAsync(s, "Hàng " + tag, 100000, 60000, 10)).Id;
         await api.CreateSaleAsync(new
         {
             customer_id = cu, account_id = "", warehouse_id = "", method = "cash", paid_amount = 150000,

@@ -13,19 +13,11 @@ namespace WelraRex.Tests.Server;
 [Collection("server")]
 public sealed class TradeTests(ServerFixture fx)
 {
-    private static string Tag() => Guid.NewGuid().ToString("N")[..8];
+    private static string Tag() => ServerFixture.Tag();
 
     /// <summary>A product at sale price 100 and cost 60 with stock in the default warehouse.</summary>
-    private static async Task<ProductItem> NewProduct(SessionService s, string name, double stock)
-    {
-        await s.Service.CreateProductAsync(new
-        {
-            name, sku = "", image_url = "", type = "goods", category_name = "", unit_name = "hộp", tax_rate = 0,
-            default_sale_price = 100, default_purchase_price = 60, min_stock = 0, opening_stock = stock,
-            opening_warehouse_id = "", is_ingredient = false,
-        });
-        return (await s.Service.ReferenceAsync()).Products.Single(p => p.Name == name);
-    }
+    private static Task<ProductItem> NewProduct(SessionService s, string name, double stock)
+        => ServerFixture.ProductAsync(s, name, 100, 60, stock, "hộp");
 
     private static async Task<CustomerItem> NewCustomer(SessionService s, string name, double limit)
     {
