@@ -546,7 +546,8 @@ public sealed class PharmacyPosPage : PageBase
                       doctor_name = (doctor.Text ?? "").Trim(), clinic_name = (clinic.Text ?? "").Trim() };
 
                 // The manual and promotion discounts are combined into one order-level discount,
-                // each line's own discount and tax are sent as 0, and gifts are not sent as lines.
+                // and each line's own discount and tax are sent as 0. Gifts are sent as zero-priced
+                // lines in the drug's base unit, so that they leave stock as in the retail POS.
                 // paid_amount may be below the payable amount, which leaves the difference as
                 // customer debt.
                 var payload = new
@@ -557,7 +558,9 @@ public sealed class PharmacyPosPage : PageBase
                     discount_amount = discountValue + promo.TotalDiscount, method = Fmt.MethodCode(methodCombo.SelectedItem as string),
                     note = "", lines = _cart.Select(l => new { product_id = l.Drug.Id, unit_name = l.UnitName,
                         quantity = l.Quantity, unit_price = l.UnitPrice, discount_amount = 0.0, tax_rate = 0.0,
-                        dosage = l.Dosage, usage_note = "" }).ToList(),
+                        dosage = l.Dosage, usage_note = "" }).Concat(promo.Gifts.Where(g => !string.IsNullOrEmpty(g.ProductId) && g.Quantity > 0)
+                        .Select(g => new { product_id = g.ProductId, unit_name = _drugs.FirstOrDefault(d => d.Id == g.ProductId)?.Units.FirstOrDefault(u => u.IsBase)?.UnitName ?? "",
+                            quantity = g.Quantity, unit_price = 0.0, discount_amount = 0.0, tax_rate = 0.0, dosage = "", usage_note = "" })).ToList(),
                     prescription,
                     redeem_points = 0.0
                 };

@@ -85,10 +85,11 @@ public sealed class SalesPosPage : PageBase
     protected override async Task FetchAsync(CancellationToken ct)
     {
         _ref = await Api.ReferenceAsync(ct);
-        // An earlier selection survives a refresh; otherwise the warehouse flagged as default is
-        // used, then the first one, then null, which checkout refuses.
-        _warehouse ??= _ref.Warehouses.FirstOrDefault(w => w.IsDefault) ?? _ref.Warehouses.FirstOrDefault();
-        _account ??= _ref.Accounts.FirstOrDefault(a => a.IsDefault) ?? _ref.Accounts.FirstOrDefault();
+        // An earlier selection survives a refresh, found again by id in the reloaded list; otherwise
+        // the warehouse flagged as default is used, then the first one, then null, which checkout
+        // refuses.
+        _warehouse = _ref.Warehouses.FirstOrDefault(w => w.Id == _warehouse?.Id) ?? _ref.Warehouses.FirstOrDefault(w => w.IsDefault) ?? _ref.Warehouses.FirstOrDefault();
+        _account = _ref.Accounts.FirstOrDefault(a => a.Id == _account?.Id) ?? _ref.Accounts.FirstOrDefault(a => a.IsDefault) ?? _ref.Accounts.FirstOrDefault();
         // Promotions are optional: any failure falls back to an empty list, and the promotion
         // dialog then reports that none are declared.
         try { _promotions = await Api.PromotionsAsync(ct); } catch { _promotions = new(); }
@@ -243,8 +244,8 @@ public sealed class SalesPosPage : PageBase
         accountCombo.HorizontalAlignment = HorizontalAlignment.Stretch; accountCombo.Width = double.NaN;
 
         // The display labels are turned into codes by Fmt.MethodCode; checkout shows the QR block
-        // only for "bank_transfer".
-        var methodCombo = UI.Combo(new[] { "Tiền mặt", "Chuyển khoản", "Thẻ" }, "Tiền mặt", double.NaN,
+        // only for "bank_transfer". The box shows the method that the next sale will use.
+        var methodCombo = UI.Combo(new[] { "Tiền mặt", "Chuyển khoản", "Thẻ" }, Fmt.MethodLabel(_method), double.NaN,
             v => _method = Fmt.MethodCode(v));
         methodCombo.HorizontalAlignment = HorizontalAlignment.Stretch; methodCombo.Width = double.NaN;
         // The box starts at 0; the RenderTotals call made through RenderCart fills it with the
@@ -252,8 +253,9 @@ public sealed class SalesPosPage : PageBase
         _paidBox = UI.MoneyBox(0, double.NaN);
         _paidBox.HorizontalAlignment = HorizontalAlignment.Stretch;
         // Editing marks the amount as user-entered and re-parses it, so later RenderTotals calls
-        // keep it until a cart edit clears the flag.
-        _paidBox.TextChanged += (_, _) => { _paidTouched = true; _paid = UI.ParseMoney(_paidBox.Text); RenderTotals(); };
+        // keep it until a cart edit clears the flag. RenderTotals' own write of the total (the
+        // event comes later, posted by the TextBox) is not an edit.
+        _paidBox.TextChanged += (_, _) => { if (!_paidTouched && _paidBox.Text == (_paid > 0 ? Fmt.Number(_paid) : "")) return; _paidTouched = true; _paid = UI.ParseMoney(_paidBox.Text); RenderTotals(); };
 
         _totalText = UI.Text("0 đ", 26, Avalonia.Media.FontWeight.Black, UI.Brand);
         _debtText = UI.Muted("");
@@ -466,10 +468,14 @@ public sealed class SalesPosPage : PageBase
     }
 
     /// <summary>
-    /// The sum of line totals minus the promotion discount, floored at 0. For example, lines worth
-    /// 150,000 with a 200,000 discount give a total of 0.
+    /// The sum of the lines with each line's promotion share taken off before its tax, as the sale
+    /// sends it, floored at 0. For example, a line of 59,000 before its 10% tax with an 8,800
+    /// share gives (59,000 − 8,800) × 1.1 = 55,220.
     /// </summary>
-    private double CartTotal => Math.Max(0, _cart.Sum(l => l.LineTotal) - Promo().TotalDiscount);
+    private double CartTotal
+    {
+        get { var p = Promo(); return Math.Max(0, _cart.Sum(l => (l.LineSubtotal - p.DiscountByProduct.GetValueOrDefault(l.ProductId)) * (1 + l.TaxRate / 100))); }
+    }
 
     private void RenderTotals()
     {
@@ -641,12 +647,12 @@ public sealed class SalesPosPage : PageBase
         {
             Name = g.Name + " (khuyến mãi)", Quantity = g.Quantity, UnitPrice = 0, LineTotal = 0
         }));
-        // Subtotal and tax are summed from the line properties, the discount comes from the
-        // promotion result, and the total is the value passed in. Debt is floored at 0 in the same
-        // way as on screen.
+        // The subtotal is summed from the line properties, the discount comes from the promotion
+        // result, the tax is on each line after its promotion share, as in CartTotal, and the total
+        // is the value passed in. Debt is floored at 0 in the same way as on screen.
         bill.Subtotal = _cart.Sum(l => l.LineSubtotal);
         bill.Discount = promo.TotalDiscount;
-        bill.Tax = _cart.Sum(l => l.LineTax);
+        bill.Tax = _cart.Sum(l => (l.LineSubtotal - promo.DiscountByProduct.GetValueOrDefault(l.ProductId)) * l.TaxRate / 100);
         bill.Total = total;
         bill.Paid = _paid;
         bill.Debt = Math.Max(0, total - _paid);
