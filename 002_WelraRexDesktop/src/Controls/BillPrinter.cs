@@ -112,7 +112,7 @@ public static class BillPrinter
             if (TryStart("xdg-open", path)) return null;
             // Launchers are tried in this order, and the first whose process starts wins; its exit
             // code is never checked.
-            if (TryStart("gio", $"open \"{path}\"")) return null;
+            if (TryStart("gio", "open", path)) return null;
             if (TryStart("firefox", path)) return null;
             if (TryStart("google-chrome", path)) return null;
             if (TryStart("chromium", path)) return null;
@@ -124,14 +124,14 @@ public static class BillPrinter
         }
     }
 
-    private static bool TryStart(string command, string args)
+    private static bool TryStart(string command, params string[] args)
     {
         try
         {
-            // The argument is wrapped in quotes unless it already starts with one. Output is
+            // Each argument is passed to the program as one argument, spaces and all. Output is
             // redirected so that the child does not write to this app's console. A command that
             // cannot be found throws and is caught below as false.
-            var psi = new ProcessStartInfo { FileName = command, Arguments = args.StartsWith('"') ? args : $"\"{args}\"", UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+            var psi = new ProcessStartInfo(command, args) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
             // Disposing only releases the process handle; the launched program keeps running.
             using var p = Process.Start(psi);
             return p is not null;

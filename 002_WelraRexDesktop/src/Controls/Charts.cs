@@ -225,6 +225,15 @@ public sealed class DonutChart : Control
             // turn.
             double sweep = _slices[i].Value / total * Math.PI * 2;
             double end = start + sweep;
+            if (sweep >= Math.PI * 2)
+            {
+                // A slice of the whole turn is a full ring: its arc would start and end at one
+                // point and draw nothing.
+                ctx.DrawGeometry(Charts.ColorAt(i), null, new CombinedGeometry(GeometryCombineMode.Exclude,
+                    new EllipseGeometry(new Rect(cx - outer, cy - outer, outer * 2, outer * 2)),
+                    new EllipseGeometry(new Rect(cx - inner, cy - inner, inner * 2, inner * 2))));
+                break;
+            }
 
             var geo = new StreamGeometry();
             using (var gc = geo.Open())

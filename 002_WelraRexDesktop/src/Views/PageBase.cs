@@ -237,14 +237,15 @@ public abstract class PageBase : UserControl
     /// Ghim mã QR VietQR đúng số tiền vào bill rồi mở. Dùng cho hoá đơn máy chủ trả về chưa có QR,
     /// còn hoá đơn dựng trên máy thì dùng ShowLocalBillAsync.
     /// </summary>
-    protected async Task ShowBackendBillAsync(string title, string html, string invoiceNo, double total, DateTimeOffset issuedAt)
+    protected async Task ShowBackendBillAsync(string title, string html, string invoiceNo, double total, DateTimeOffset issuedAt, bool printNow = false)
     {
         // Builds a QR payload and caption from invoice number, total and issue time. It injects
         // them into the HTML from the server, makes the page auto-print, then opens the bill
-        // dialog with the invoice number.
+        // dialog with the invoice number, or with printNow opens the page for printing at once.
         var (payload, caption) = Session.BuildBillQr(invoiceNo, total, issuedAt);
         html = BillHtml.InjectQr(html, payload, caption);
         html = BillHtml.EnsureAutoPrint(html);
+        if (printNow) { if (BillPrinter.Print(html, invoiceNo) is { } error) await Dialog.ErrorAsync(Owner, error); return; }
         await Dialog.ShowBillAsync(Owner, title, html, invoiceNo);
     }
 

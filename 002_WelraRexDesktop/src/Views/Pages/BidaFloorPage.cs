@@ -683,12 +683,14 @@ public sealed class BidaFloorPage : PageBase
             return;
         }
         await RefreshAsync(true);
-        // The receipt offer comes only after a successful payment and a refresh.
-        if (await Dialog.ConfirmAsync(Owner, "Đã thanh toán", "Bạn có muốn xem phiếu tính tiền để in không?", "Xem phiếu", "primary"))
+        // The receipt offer comes only after a successful payment and a refresh; with "Tự mở trang
+        // in" set, the receipt opens for printing at once, without the question.
+        var printNow = Session.Settings.AutoPrintAfterPayment;
+        if (printNow || await Dialog.ConfirmAsync(Owner, "Đã thanh toán", "Bạn có muốn xem phiếu tính tiền để in không?", "Xem phiếu", "primary"))
         {
-            // The bill uses s as reloaded before payment for the session number, total and start
-            // time; any error opening it is shown rather than thrown.
-            try { var receipt = await Api.BidaReceiptAsync(s.Id); await ShowBackendBillAsync("Phiếu tính tiền — " + s.TableName, receipt, s.SessionNumber, s.TotalAmount, s.StartedAt); }
+            // The session is reloaded after payment, so the bill's total is the amount billed; any
+            // error opening it is shown rather than thrown.
+            try { var receipt = await Api.BidaReceiptAsync(s.Id); s = (await Api.BidaSessionAsync(s.Id))?.Session ?? s; await ShowBackendBillAsync("Phiếu tính tiền — " + s.TableName, receipt, s.SessionNumber, s.TotalAmount, s.StartedAt, printNow); }
             catch (Exception ex) { await Dialog.ErrorAsync(Owner, "Không tải được phiếu: " + ex.Message); }
         }
     }

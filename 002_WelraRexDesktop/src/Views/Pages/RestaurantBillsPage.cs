@@ -107,18 +107,20 @@ public sealed class RestaurantBillsPage : PageBase
             "Xác nhận thu tiền", 520, Submit)) { return; }
         // The reload makes this row show as paid before the receipt prompt appears.
         await RefreshAsync(true);
-        if (await Dialog.ConfirmAsync(Owner, "Đã thu tiền", "Xem phiếu tính tiền để in?", "Xem phiếu", "primary"))
-            await ReceiptAsync(b);
+        // With "Tự mở trang in" set, the receipt opens for printing at once, without the question.
+        var printNow = Session.Settings.AutoPrintAfterPayment;
+        if (printNow || await Dialog.ConfirmAsync(Owner, "Đã thu tiền", "Xem phiếu tính tiền để in?", "Xem phiếu", "primary"))
+            await ReceiptAsync(b, printNow);
     }
 
-    private async Task ReceiptAsync(RestaurantBill b)
+    private async Task ReceiptAsync(RestaurantBill b, bool printNow = false)
     {
         try
         {
             // Any exception from fetching or showing the receipt is shown in an error dialog
             // rather than propagated.
             var raw = await Api.RReceiptAsync(b.Id);
-            await ShowBackendBillAsync("Phiếu tính tiền " + b.BillNumber, raw, b.BillNumber, b.Total, b.CreatedAt);
+            await ShowBackendBillAsync("Phiếu tính tiền " + b.BillNumber, raw, b.BillNumber, b.Total, b.CreatedAt, printNow);
         }
         catch (Exception e) { await Dialog.ErrorAsync(Owner, e.Message); }
     }
