@@ -268,7 +268,7 @@ public static class BidaEndpoints
             p.ClosedAt = now;
             // Time and items are two revenue lines (the reports split them), one activity.
             var items = Math.Min(s.ExtraAmount, total);
-            d.Revenues.Add(new Revenue(now, "table", s.SessionNumber, total - items, 0, 0, cust?.Id, c.User.Id));
+            d.Revenues.Add(new Revenue(now, "bida_table", s.SessionNumber, total - items, 0, 0, cust?.Id, c.User.Id));
             d.Revenues.Add(new Revenue(now, "bida_order", s.SessionNumber, items, p.Lines.Sum(l => l.UnitCost * l.Order.Quantity), 0, cust?.Id, c.User.Id));
             d.Activity("sale", $"{s.TableName} — {s.SessionNumber}", total, debt > 0 ? "partial" : "paid");
             Log(c, s.TableName, "pay_session", total, $"{s.SessionNumber} · {Fmt.Duration(minutes)} · {Fmt.MethodLabel(method)}"

@@ -1,8 +1,8 @@
 /*
  * The billiards vertical through ApiService against the server replacement: a session from open to
- * paid receipt, table and price-slot setup, quick retail sale, history and the activity log, and
- * the rules that can go wrong (time charge across slot boundaries and midnight, transfer, debt,
- * an occupied table).
+ * paid receipt, table and price-slot setup, quick retail sale, history and the activity log, the
+ * revenue breakdown they feed, and the rules that can go wrong (time charge across slot boundaries
+ * and midnight, transfer, debt, an occupied table).
  */
 using WelraRex.Core.Api;
 using WelraRex.Core.Models;
@@ -114,6 +114,32 @@ public sealed class BidaTests(ServerFixture fx)
         Assert.Equal(60000 + 150000, BidaEndpoints.TimeCharge(slots, 60000, At(3, 21, 30), At(4, 0, 30)));
         // The same moments given in UTC are read in Vietnam time.
         Assert.Equal(90000, BidaEndpoints.TimeCharge(slots, 60000, At(1, 17, 30).ToUniversalTime(), At(1, 18, 30).ToUniversalTime()));
+    }
+
+    [Fact]
+    public async Task Time_items_and_a_quick_sale_each_show_under_their_own_revenue_figure()
+    {
+        var s = await fx.OwnerAsync("bida");
+        async Task<double[]> MixAsync()
+        {
+            var m = await s.Service.RevenueBreakdownAsync("day", DateTime.Today.ToString("yyyy-MM-dd"));
+            return new[] { "bida_table_amount", "bida_order_amount", "retail_amount", "other_sales_amount" }.Select(k => m.GetProperty(k).GetDouble()).ToArray();
+        }
+        var cola = await ProductAsync(s, 15000, 10);
+        var table = await TableAsync(s, 60000);
+        await s.Service.BidaOpenSessionAsync(table.Id, null, Ago(30));
+        var id = (await FloorAsync(s, table.Id)).ActiveSession!.Id;
+        await s.Service.BidaAddOrderAsync(id, cola.Id, cola.Name, 2, 15000);
+        var before = await MixAsync();
+
+        await s.Service.BidaPaySessionAsync(id, 0, 100000, false, "cash", null, "");
+        await s.Service.BidaConfirmCashRetailAsync(new
+        {
+            items = new[] { new { product_id = cola.Id, quantity = 1.0, unit_price = 15000.0, discount_amount = 0.0, tax_rate = 0.0 } },
+            total_amount = 15000.0, discount_amount = 0.0, account_id = "", customer_id = "",
+        });
+        var time = (await s.Service.BidaSessionsAsync("completed")).Single(x => x.Id == id).TimeAmount;
+        Assert.Equal(new[] { time, 30000, 15000, 0 }, (await MixAsync()).Zip(before, (a, b) => a - b));
     }
 
     [Fact]
