@@ -4,9 +4,10 @@
  * play sessions (open, items out of the default warehouse, transfer, pay in cash / transfer / debt,
  * cancel, HTML receipt), quick retail sales at the counter, customer debts, the staff activity log
  * and the business guide. Times of day (slots, a back-dated start) are Vietnam time (UTC+7).
- * The time charge adds every whole minute played at the rate in force at that minute: the slot
- * whose window and weekday hold it (a window past midnight belongs to the day it starts), else
- * the table's fixed rate; a table at 0 đ/giờ is an order table and charges no time.
+ * The time charge is every whole minute played at one rate, as the app's setup tip and guide say:
+ * the table's slot whose window and weekday hold the moment the session was opened (a window past
+ * midnight belongs to the day it starts), else the table's fixed rate; a table at 0 đ/giờ is an
+ * order table and charges no time.
  */
 using System.Net;
 using System.Text;
@@ -212,12 +213,12 @@ public static class BidaEndpoints
             if (target.Id == p.TableId) throw Api.Invalid("Bàn đích trùng với bàn đang chơi.");
             if (target.Status == "maintenance") throw Api.Conflict($"“{target.Name}” đang bảo trì.");
             if (Active(d, target.Id) is not null) throw Api.Conflict($"“{target.Name}” đang có khách chơi.");
-            // The time played so far is charged at the old table's rates into carry_amount, and the
+            // The time played so far is charged at the old table's rate into carry_amount, and the
             // clock restarts on the new table from the last whole minute charged.
             var old = Table(d, p.TableId);
             var now = DateTimeOffset.Now;
             var mins = Minutes(p.S.StartedAt, now);
-            var charge = TimeCharge(Slots(d, old.Id), old.HourlyRate, p.S.StartedAt, now);
+            var charge = TimeCharge(SessionRate(d, old, p), p.S.StartedAt, now);
             p.S.CarryAmount += charge;
             p.CarryMinutes += mins;
             p.S.StartedAt = p.S.StartedAt.AddMinutes(mins);
@@ -363,19 +364,18 @@ public static class BidaEndpoints
     /// <summary>Whole minutes played between two moments.</summary>
     public static int Minutes(DateTimeOffset from, DateTimeOffset to) => Math.Max(0, (int)(to - from).TotalMinutes);
 
-    /// <summary>Time charge from..to: each whole minute at the rate in force when it starts, rounded to the đồng.</summary>
-    public static double TimeCharge(IReadOnlyList<BidaSlot> slots, double hourly, DateTimeOffset from, DateTimeOffset to)
-    {
-        var sum = 0.0;
-        for (var i = 0; i < Minutes(from, to); i++) sum += RateAt(slots, hourly, from.AddMinutes(i)) / 60;
-        return Math.Round(sum, MidpointRounding.AwayFromZero);
-    }
+    /// <summary>Time charge from..to: each whole minute at the given hourly rate, rounded to the đồng.</summary>
+    public static double TimeCharge(double rate, DateTimeOffset from, DateTimeOffset to)
+        => Math.Round(Minutes(from, to) * rate / 60, MidpointRounding.AwayFromZero);
+
+    /// <summary>The rate of a session on a table: the table's rate in force when the session was opened.</summary>
+    private static double SessionRate(BizData d, BidaTable t, BidaPlay p) => RateAt(Slots(d, t.Id), t.HourlyRate, p.FirstStart);
 
     /// <summary>All time played (carried from earlier tables plus this one) and its charge until now.</summary>
     private static (double Amount, int Minutes) TimeSoFar(BizData d, BidaPlay p, DateTimeOffset now)
     {
         var t = Table(d, p.TableId);
-        return (p.S.CarryAmount + TimeCharge(Slots(d, t.Id), t.HourlyRate, p.S.StartedAt, now), p.CarryMinutes + Minutes(p.S.StartedAt, now));
+        return (p.S.CarryAmount + TimeCharge(SessionRate(d, t, p), p.S.StartedAt, now), p.CarryMinutes + Minutes(p.S.StartedAt, now));
     }
 
     private static BidaFloorItem FloorItem(BizData d, BidaTable t)
@@ -384,14 +384,12 @@ public static class BidaEndpoints
         var now = DateTimeOffset.Now;
         var p = Active(d, t.Id);
         var current = RateAt(slots, t.HourlyRate, now);
-        var mins = p is null ? 0 : Minutes(p.S.StartedAt, now);
         return new BidaFloorItem
         {
             Id = t.Id, Name = t.Name, SortOrder = t.SortOrder, TableTypeLabel = TypeLabel(t.TableType), IsOrderTable = t.HourlyRate <= 0,
             IsOccupied = p is not null, IsMaintenance = t.Status == "maintenance", HourlyRate = t.HourlyRate, CurrentRate = current,
-            // While in play: the average rate of the time played here, so the client's minutes × rate
-            // estimate equals the charge across slot changes.
-            EffectiveRate = mins > 0 ? TimeCharge(slots, t.HourlyRate, p!.S.StartedAt, now) * 60 / mins : current,
+            // While in play: the rate the session is charged at, so the client's minutes × rate estimate equals the charge.
+            EffectiveRate = p is null ? current : SessionRate(d, t, p),
             HasSlotRate = slots.Count > 0, ActiveSession = p?.S,
         };
     }
@@ -488,9 +486,9 @@ public static class BidaEndpoints
         <h2>Nguyên tắc tính toán của phần mềm</h2>
         <ul>
         <li>Doanh thu bida = tiền giờ + tiền đồ ăn, thức uống bán kèm − giảm giá.</li>
-        <li>Tiền giờ = số phút chơi × giá giờ / 60. Mỗi phút tính theo giá đang áp lúc đó: khung giá theo giờ khớp giờ và ngày trong tuần, không khớp khung nào thì dùng giá cố định của bàn. Phiên chơi kéo qua ranh giới khung giá hoặc qua nửa đêm được tính từng đoạn theo đúng giá của đoạn đó; khung qua đêm (ví dụ 22:00 → 02:00) thuộc ngày bắt đầu khung.</li>
+        <li>Tiền giờ = số phút chơi × giá giờ / 60. Giá giờ của cả phiên là giá của khung giá theo giờ khớp thời điểm mở bàn (giờ và ngày trong tuần); không khớp khung nào thì dùng giá cố định của bàn; khung qua đêm (ví dụ 22:00 → 02:00) thuộc ngày bắt đầu khung.</li>
         <li>Bàn đặt giá 0 đ/giờ là bàn order: không tính tiền giờ, chỉ tính đồ ăn, thức uống.</li>
-        <li>Chuyển bàn: tiền giờ đã chơi ở bàn cũ được chốt theo giá bàn cũ (dòng “Từ bàn trước chuyển sang”), bàn mới tính giờ tiếp từ lúc chuyển; các món đã gọi đi theo phiên.</li>
+        <li>Chuyển bàn: tiền giờ đã chơi ở bàn cũ được chốt theo giá bàn cũ (dòng “Từ bàn trước chuyển sang”), bàn mới tính giờ tiếp từ lúc chuyển theo giá của bàn mới khớp thời điểm mở bàn; các món đã gọi đi theo phiên.</li>
         <li>Giá vốn: chỉ hàng hoá bán kèm mới có giá vốn (giá vốn bình quân khi nhập); tồn kho trừ khi gọi món và trả lại khi xoá món hoặc huỷ phiên. Tiền giờ không có giá vốn.</li>
         <li>Lợi nhuận = doanh thu − giá vốn hàng bán − chi phí vận hành. Tiền nhập hàng không bị trừ trực tiếp vì đó là tồn kho.</li>
         <li>Công nợ: khi khách trả thiếu và bạn tick “ghi nợ” (phải chọn khách có hồ sơ), phần thiếu được cộng vào công nợ khách và thu lại ở mục Thu chi / Công nợ. Khách trả dư là tiền thối, không tính vào doanh thu.</li>

@@ -1,13 +1,12 @@
 /*
  * The billiards vertical through ApiService against the server replacement: a session from open to
  * paid receipt, table and price-slot setup, quick retail sale, history and the activity log, the
- * revenue breakdown they feed, and the rules that can go wrong (time charge across slot boundaries
- * and midnight, transfer, debt, an occupied table).
+ * revenue breakdown they feed, and the rules that can go wrong (the rate of the opening moment,
+ * transfer, debt, an occupied table).
  */
 using WelraRex.Core.Api;
 using WelraRex.Core.Models;
 using WelraRex.Core.Services;
-using WelraRex.Server;
 
 namespace WelraRex.Tests.Server;
 
@@ -98,22 +97,21 @@ public sealed class BidaTests(ServerFixture fx)
     }
 
     [Fact]
-    public void Time_charge_splits_at_slot_boundaries_and_midnight()
+    public async Task The_slot_holding_the_opening_moment_prices_the_whole_session()
     {
-        var slots = new List<BidaSlot>
-        {
-            new("a", "t", "Giờ vàng", 18 * 60, 22 * 60, 120000, 127),
-            new("b", "t", "Đêm cuối tuần", 22 * 60, 2 * 60, 90000, 96),
-        };
-        DateTimeOffset At(int day, int h, int m) => new(2025, 1, day, h, m, 0, Vn); // 1/1/2025 is a Wednesday
-        // Wednesday 17:30–18:30: half an hour at 60 000, half at 120 000.
-        Assert.Equal(90000, BidaEndpoints.TimeCharge(slots, 60000, At(1, 17, 30), At(1, 18, 30)));
-        // Saturday 21:30 → Sunday 00:30: 30 min gold, then the weekend night slot across midnight.
-        Assert.Equal(60000 + 225000, BidaEndpoints.TimeCharge(slots, 60000, At(4, 21, 30), At(5, 0, 30)));
-        // Friday night is not in the weekend mask, also after midnight: the fixed rate from 22:00.
-        Assert.Equal(60000 + 150000, BidaEndpoints.TimeCharge(slots, 60000, At(3, 21, 30), At(4, 0, 30)));
-        // The same moments given in UTC are read in Vietnam time.
-        Assert.Equal(90000, BidaEndpoints.TimeCharge(slots, 60000, At(1, 17, 30).ToUniversalTime(), At(1, 18, 30).ToUniversalTime()));
+        var s = await fx.OwnerAsync("bida");
+        var table = await TableAsync(s, 60000);
+        var start = DateTimeOffset.UtcNow.ToOffset(Vn).AddMinutes(-30);
+        var min = start.Hour * 60 + start.Minute;
+        // A slot from the opening minute that ended 20 minutes ago: its rate for the session, the fixed rate now.
+        await s.Service.BidaCreatePriceSlotAsync(table.Id, "Giờ vàng", min, (min + 10) % 1440, 120000, 127);
+        await s.Service.BidaOpenSessionAsync(table.Id, null, start.ToString("HH:mm"));
+        var floor = await FloorAsync(s, table.Id);
+        Assert.Equal((120000d, 60000d), (floor.EffectiveRate, floor.CurrentRate));
+
+        await s.Service.BidaPaySessionAsync(floor.ActiveSession!.Id, 0, 100000, false, "cash", null, "");
+        var paid = (await s.Service.BidaSessionsAsync("completed")).Single(x => x.Id == floor.ActiveSession.Id);
+        Assert.Equal(paid.DurationMinutes!.Value * 2000d, paid.TimeAmount);
     }
 
     [Fact]
