@@ -40,7 +40,9 @@ public static class ReportEndpoints
                         ReceivableDebt = d.Customers.Sum(x => x.ReceivableBalance),
                         PayableDebt = d.Suppliers.Sum(x => x.PayableBalance),
                         OutputTax = f.OutputTax, InputTax = f.InputTax, SalesOrders = f.Orders,
-                        Products = selling.Count, LowStockProducts = selling.Count(p => p.IsLowStock),
+                        // A restaurant sells its menu: the dishes on sale.
+                        Products = c.Business.BusinessType == "restaurant" ? d.RMenuItems.Count(m => m.IsAvailable) : selling.Count,
+                        LowStockProducts = selling.Count(p => p.IsLowStock),
                     },
                     RecentActivities = d.Activities.AsEnumerable().Reverse().Take(20).ToList(),
                 },

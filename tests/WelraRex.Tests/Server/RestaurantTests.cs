@@ -1,7 +1,7 @@
 /*
  * The restaurant vertical through ApiService against the server replacement: floor (open a table,
- * order rounds, move), kitchen display, menu (sold out keeps the image) and bills (totals, payment,
- * receipt), with the rules that can go wrong.
+ * order rounds, move), kitchen display, menu (sold out keeps the image, leaves the dashboard's
+ * count) and bills (totals, payment, receipt), with the rules that can go wrong.
  */
 using WelraRex.Core.Api;
 using WelraRex.Core.Models;
@@ -91,12 +91,14 @@ public sealed class RestaurantTests(ServerFixture fx)
     {
         var api = (await fx.OwnerAsync("restaurant")).Service;
         var (table, dish) = await SetUpAsync(api, image: "/uploads/pho.jpg");
+        var onSale = (await api.DashboardAsync("day")).Metrics.Products;
         // The page's "Báo hết" body: every field but image_url.
         await api.RUpdateMenuItemAsync(dish.Id, new { category_id = dish.CategoryId, name = dish.Name, description = "", price = dish.Price,
             unit = dish.Unit, prep_time_minutes = dish.PrepTime, vat_rate = dish.VatRate, is_available = false });
         var m = (await api.RMenuItemsAsync(dish.CategoryId)).Single();
         Assert.Equal((false, "/uploads/pho.jpg", "tô"), (m.IsAvailable, m.ImageUrl, m.Unit));
         Assert.Equal(1, (await api.RMenuCategoriesAsync()).Single(c => c.Id == dish.CategoryId).ItemCount);
+        Assert.Equal(onSale - 1, (await api.DashboardAsync("day")).Metrics.Products);
 
         var s = await OpenAsync(api, table);
         var e = await Assert.ThrowsAsync<ApiException>(() => api.RCreateOrderAsync(s.Id, Round(dish, 1)));
