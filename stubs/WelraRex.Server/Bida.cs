@@ -9,8 +9,6 @@
  * midnight belongs to the day it starts), else the table's fixed rate; a table at 0 đ/giờ is an
  * order table and charges no time.
  */
-using System.Net;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using WelraRex.Core.Models;
@@ -295,7 +293,7 @@ public static class BidaEndpoints
                 $"{p.S.SessionNumber} · bỏ {Fmt.Duration(minutes)} chơi và {p.S.OrderCount} món");
             return Api.Ok();
         });
-        api.MapGet("/bida/sessions/{id}/receipt", (Ctx c, string id) => Html(SessionReceipt(c, Play(c.Data, id))));
+        api.MapGet("/bida/sessions/{id}/receipt", (Ctx c, string id) => SessionReceipt(c, Play(c.Data, id)));
 
         // ---------------- quick retail sale, debts, activity, guide
         api.MapPost("/bida/quick-sale/confirm-cash", (Ctx c, JsonElement b) =>
@@ -326,11 +324,13 @@ public static class BidaEndpoints
         api.MapGet("/bida/retail-sales/{id}/receipt", (Ctx c, string id) =>
         {
             var r = c.Data.BidaRetails.FirstOrDefault(x => x.Sale.Id == id) ?? throw Api.NotFound("Không tìm thấy đơn bán lẻ.");
-            var rows = new StringBuilder();
-            foreach (var (name, qty, price) in r.Lines) Row(rows, $"{Enc(name)} × {Fmt.Qty(qty)}", price * qty);
-            Row(rows, "<b>TỔNG TIỀN</b>", r.Sale.TotalAmount);
-            return Html(Page(c, "HOÁ ĐƠN BÁN LẺ " + r.Sale.InvoiceNo,
-                $"{Dt(r.Sale.CreatedAt)} · {Enc(r.Sale.CustomerName)} · {Fmt.MethodLabel(r.Sale.PaymentMethod)}", rows));
+            var sub = r.Lines.Sum(l => l.Qty * l.Price);
+            return Receipt(c, new BillData
+            {
+                Title = "HOÁ ĐƠN BÁN LẺ", InvoiceNo = r.Sale.InvoiceNo, IssuedAt = r.Sale.CreatedAt, CustomerName = r.Sale.CustomerName,
+                Lines = r.Lines.Select(l => new BillLine { Name = l.Name, Quantity = l.Qty, UnitPrice = l.Price, LineTotal = l.Qty * l.Price }).ToList(),
+                Subtotal = sub, Discount = sub - r.Sale.TotalAmount, Total = r.Sale.TotalAmount, Paid = r.Sale.TotalAmount, Method = r.Sale.PaymentMethod ?? "cash",
+            });
         });
         api.MapGet("/bida/customer-debts", (Ctx c) => Api.Ok(new BidaDebtsWrap
         {
@@ -440,46 +440,34 @@ public static class BidaEndpoints
             CreatedAt = DateTimeOffset.Now, StaffName = c.User.FullName, TableName = table, Action = action, Amount = amount, Detail = detail,
         }, c.User.Id));
 
-    /// <summary>A moment as the shop reads it on a receipt (Vietnam time).</summary>
-    private static string Dt(DateTimeOffset d) => d.ToOffset(Vn).ToString("dd/MM/yyyy HH:mm");
-
     private static string Hm(int min) => $"{min / 60:D2}:{min % 60:D2}";
 
-    // ---------------- receipts (raw HTML, not the envelope)
-    private static IResult Html(string html) => Results.Content(html, "text/html; charset=utf-8");
+    // ---------------- receipts (raw HTML built by Core's BillHtml, not the envelope)
+    private static IResult Receipt(Ctx c, BillData bill)
+    {
+        (bill.ShopName, bill.ShopAddress, bill.ShopPhone, bill.ShopTaxCode) = (c.Business.Name, c.Business.Address, c.Business.Phone, c.Business.TaxCode);
+        return Results.Content(BillHtml.Build(bill), "text/html; charset=utf-8");
+    }
 
-    private static string Enc(string? s) => WebUtility.HtmlEncode(s ?? "");
-
-    private static void Row(StringBuilder sb, string label, double amount)
-        => sb.Append($"<tr><td>{label}</td><td style=\"text-align:right\">{Fmt.Money(amount)}</td></tr>");
-
-    private static string Page(Ctx c, string title, string sub, StringBuilder rows)
-        => $"<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>{Enc(title)}</title></head>"
-           + "<body style=\"font-family:sans-serif;max-width:380px;margin:auto\">"
-           + $"<h3 style=\"text-align:center\">{Enc(c.Business.Name)}</h3><div style=\"text-align:center\">{Enc(c.Business.Address)}</div>"
-           + $"<h4 style=\"text-align:center\">{Enc(title)}</h4><div>{sub}</div><hr><table style=\"width:100%\">{rows}</table><hr>"
-           + "<div style=\"text-align:center\">Cảm ơn quý khách!</div></body></html>";
-
-    private static string SessionReceipt(Ctx c, BidaPlay p)
+    /// <summary>A session's receipt: the time charge as its first line (table, start and end in its note), then the items.</summary>
+    private static IResult SessionReceipt(Ctx c, BidaPlay p)
     {
         var s = p.S;
         var (time, minutes) = s.Status == "active" ? TimeSoFar(c.Data, p, DateTimeOffset.Now) : (s.TimeAmount, s.DurationMinutes ?? 0);
-        var rows = new StringBuilder();
-        Row(rows, $"Tiền giờ ({Fmt.Duration(minutes)}{(s.CarryAmount > 0 ? ", gồm " + Fmt.Money(s.CarryAmount) + " bàn trước" : "")})", time);
-        foreach (var l in p.Lines) Row(rows, $"{Enc(l.Order.ProductName)} × {Fmt.Qty(l.Order.Quantity)}", l.Order.TotalAmount);
-        if (s.DiscountAmount > 0) Row(rows, "Giảm giá", -s.DiscountAmount);
-        Row(rows, s.Status == "active" ? "<b>TẠM TÍNH</b>" : "<b>TỔNG THANH TOÁN</b>", s.Status == "active" ? time + s.ExtraAmount : s.TotalAmount);
-        if (s.Status == "completed")
+        var lines = p.Lines.Select(l => new BillLine { Name = l.Order.ProductName, Quantity = l.Order.Quantity, UnitPrice = l.Order.UnitPrice, LineTotal = l.Order.TotalAmount }).ToList();
+        lines.Insert(0, new BillLine
         {
-            Row(rows, "Khách trả (" + Fmt.MethodLabel(p.Method) + ")", p.Paid);
-            if (s.DebtAmount > 0) Row(rows, "Ghi nợ", s.DebtAmount);
-            else if (p.Paid > s.TotalAmount) Row(rows, "Tiền thối", p.Paid - s.TotalAmount);
-        }
-        var state = s.Status switch { "cancelled" => " · ĐÃ HUỶ", "active" => " · ĐANG CHƠI", _ => "" };
-        return Page(c, "PHIẾU TÍNH TIỀN " + s.SessionNumber,
-            $"{Enc(s.TableName)}{state}<br>Bắt đầu: {Dt(s.StartedAt)}"
-            + (p.ClosedAt is { } end ? "<br>Kết thúc: " + Dt(end) : "")
-            + $"<br>Khách: {Enc(s.CustomerName ?? "Khách lẻ")}<br>Thu ngân: {Enc(s.ClosedByName ?? s.OpenedByName)}", rows);
+            Name = $"Tiền giờ ({Fmt.Duration(minutes)})", Quantity = 1, UnitPrice = time, LineTotal = time,
+            Note = $"{s.TableName} · {Fmt.DateTime(s.StartedAt)}" + (p.ClosedAt is { } end ? " → " + Fmt.DateTime(end) : "")
+                + (s.CarryAmount > 0 ? " · gồm " + Fmt.Money(s.CarryAmount) + " bàn trước" : ""),
+        });
+        return Receipt(c, new BillData
+        {
+            Title = s.Status switch { "cancelled" => "PHIẾU TÍNH TIỀN · ĐÃ HUỶ", "active" => "PHIẾU TẠM TÍNH", _ => "PHIẾU TÍNH TIỀN" },
+            InvoiceNo = s.SessionNumber, IssuedAt = p.ClosedAt ?? DateTimeOffset.Now, CustomerName = s.CustomerName ?? "Khách lẻ",
+            CashierName = s.ClosedByName ?? s.OpenedByName, Lines = lines, Subtotal = time + s.ExtraAmount, Discount = s.DiscountAmount,
+            Total = s.Status == "active" ? time + s.ExtraAmount : s.TotalAmount, Paid = p.Paid, Debt = s.DebtAmount, Method = p.Method,
+        });
     }
 
     private const string Guide = """

@@ -5,8 +5,6 @@
  * the kitchen queue (pending → preparing → ready → served, one step at a time), bills with VAT,
  * service charge and discount, their payment (money in, a sale, the table freed) and the HTML receipt.
  */
-using System.Net;
-using System.Text;
 using System.Text.Json;
 using WelraRex.Core.Models;
 using WelraRex.Core.Services;
@@ -395,33 +393,19 @@ public static class RestaurantEndpoints
         => method == "cash" ? null
             : c.Data.Accounts.FirstOrDefault(a => a.Type == "bank" && !c.Data.RetiredAccounts.Contains(a.Id))?.Id;
 
-    /// <summary>The receipt as HTML, ending in &lt;/body&gt; so the client can add its QR block.</summary>
+    /// <summary>The receipt as Core's BillHtml builds it, the service charge a line of its own.</summary>
     private static string Receipt(Ctx c, RBill rb)
     {
-        static string H(string s) => WebUtility.HtmlEncode(s);
-        static string M(double v) => v.ToString("#,##0", System.Globalization.CultureInfo.InvariantCulture).Replace(',', '.') + " đ";
         var b = rb.Bill;
-        var html = new StringBuilder();
-        html.Append("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>").Append(H(b.BillNumber)).Append("</title>")
-            .Append("<style>body{font-family:sans-serif;font-size:13px;max-width:300px;margin:auto}td{padding:2px 0}.r{text-align:right}h2,p.c{text-align:center;margin:4px 0}</style></head><body>")
-            .Append("<h2>").Append(H(c.Business.Name)).Append("</h2>")
-            .Append("<p class=\"c\">").Append(H(c.Business.Address ?? "")).Append("</p>")
-            .Append("<p class=\"c\"><b>PHIẾU TÍNH TIỀN ").Append(H(b.BillNumber)).Append("</b></p>")
-            .Append("<p>Bàn: ").Append(H(b.TableName)).Append("<br>Thời gian: ").Append(b.CreatedAt.ToString("dd/MM/yyyy HH:mm")).Append("</p><table width=\"100%\">");
-        foreach (var l in c.Data.ROrderLines.Where(l => l.SessionId == rb.SessionId).OrderBy(l => l.Round))
-            html.Append("<tr><td>").Append(H(l.ItemName)).Append(" × ").Append(l.Quantity).Append("</td><td class=\"r\">").Append(M(l.LineTotal)).Append("</td></tr>");
-        void Row(string label, double v) => html.Append("<tr><td>").Append(label).Append("</td><td class=\"r\">").Append(M(v)).Append("</td></tr>");
-        Row("Tiền món", b.Subtotal);
-        if (b.VatAmount > 0) Row("VAT", b.VatAmount);
-        if (b.ServiceCharge > 0) Row("Phí phục vụ", b.ServiceCharge);
-        if (b.Discount > 0) Row("Giảm giá", -b.Discount);
-        html.Append("<tr><td><b>TỔNG CỘNG</b></td><td class=\"r\"><b>").Append(M(b.Total)).Append("</b></td></tr>");
-        if (b.PaymentStatus == "paid")
+        var lines = c.Data.ROrderLines.Where(l => l.SessionId == rb.SessionId).OrderBy(l => l.Round)
+            .Select(l => new BillLine { Name = l.ItemName, Quantity = l.Quantity, UnitPrice = l.UnitPrice, LineTotal = l.LineTotal, Note = l.Note }).ToList();
+        if (b.ServiceCharge > 0) lines.Add(new BillLine { Name = "Phí phục vụ", Quantity = 1, UnitPrice = b.ServiceCharge, LineTotal = b.ServiceCharge });
+        return BillHtml.Build(new BillData
         {
-            Row("Khách đưa (" + Fmt.MethodLabel(rb.Method) + ")", rb.Received);
-            Row("Tiền thối lại", rb.Received - b.Total);
-        }
-        html.Append("</table><p class=\"c\">").Append(b.PaymentStatus == "paid" ? "Đã thanh toán. Cảm ơn quý khách!" : "Chưa thanh toán").Append("</p></body></html>");
-        return html.ToString();
+            Title = "PHIẾU TÍNH TIỀN", ShopName = c.Business.Name, ShopAddress = c.Business.Address, ShopPhone = c.Business.Phone,
+            ShopTaxCode = c.Business.TaxCode, InvoiceNo = b.BillNumber, IssuedAt = b.CreatedAt, Lines = lines,
+            Subtotal = b.Subtotal + b.ServiceCharge, Discount = b.Discount, Tax = b.VatAmount, Total = b.Total, Paid = rb.Received,
+            Method = rb.Method, Note = b.TableName + (b.PaymentStatus == "paid" ? "" : " · chưa thanh toán"),
+        });
     }
 }

@@ -132,7 +132,7 @@ public sealed class RestaurantTests(ServerFixture fx)
 
         var html = await api.RReceiptAsync(bill.Id);
         Assert.Contains(bill.BillNumber, html);
-        Assert.Contains("216.000 đ", html);
+        Assert.Contains("216.000đ", html);
         Assert.EndsWith("</body></html>", html);
     }
 }
