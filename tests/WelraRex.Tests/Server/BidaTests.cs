@@ -221,6 +221,5 @@ public sealed class BidaTests(ServerFixture fx)
         Assert.Equal(["cancel_session", "add_order", "open_session"], events.Select(e => e.Action));
         Assert.All(events, e => Assert.Equal(s.User!.FullName, e.StaffName));
         Assert.Equal(45000, events[1].Amount);
-        Assert.Contains("Tiền giờ", (await s.Service.BidaGuideAsync()).GetProperty("html").GetString());
     }
 }

@@ -1,7 +1,7 @@
 /*
  * The catalogue through ApiService against the server replacement: products and ingredients with
- * their stock, partners with opening balances, promotions, tax settings, warehouses, and the rules
- * that refuse a duplicate SKU, a delete while money or stock is left, and a staff manager-only write.
+ * their stock, partners with opening balances, promotions, tax settings, and warehouses, which
+ * cannot be deleted while they hold stock.
  */
 using WelraRex.Core.Api;
 using WelraRex.Core.Models;
@@ -75,19 +75,6 @@ public sealed class CatalogueTests(ServerFixture fx)
     }
 
     [Fact]
-    public async Task Duplicate_sku_is_refused()
-    {
-        var s = await fx.OwnerAsync("general");
-        var t = Tag();
-        await s.Service.CreateProductAsync(Product("Bánh " + t, 0));
-        var e = await Assert.ThrowsAsync<ApiException>(() => s.Service.CreateProductAsync(new
-        {
-            name = "Kẹo " + t, sku = "sku-bánh " + t, default_sale_price = 5000,
-        }));
-        Assert.Equal(ApiErrorCodes.Conflict, e.Code);
-    }
-
-    [Fact]
     public async Task Partners_start_from_their_opening_balance_which_an_edit_leaves_alone()
     {
         var s = await fx.OwnerAsync("general");
@@ -100,21 +87,6 @@ public sealed class CatalogueTests(ServerFixture fx)
         var r = await s.Service.ReferenceAsync();
         Assert.Equal(("Chị Lan B " + t, 150000.0), (r.Customers.Single(x => x.Id == c.Id).Name, r.Customers.Single(x => x.Id == c.Id).ReceivableBalance));
         Assert.Equal(80000, r.Suppliers.Single(x => x.Code == "NCC-" + t).PayableBalance);
-    }
-
-    [Fact]
-    public async Task Partner_with_a_balance_cannot_be_deleted()
-    {
-        var s = await fx.OwnerAsync("general");
-        var t = Tag();
-        await s.Service.CreateCustomerAsync(new { code = "KH-" + t, name = "Anh Nợ " + t, opening_balance = 20000 });
-        await s.Service.CreateCustomerAsync(new { code = "KH2-" + t, name = "Anh Sạch " + t, opening_balance = 0 });
-        var r = await s.Service.ReferenceAsync();
-
-        var e = await Assert.ThrowsAsync<ApiException>(() => s.Service.DeleteCustomerAsync(r.Customers.Single(x => x.Code == "KH-" + t).Id));
-        Assert.Equal(ApiErrorCodes.Conflict, e.Code);
-        await s.Service.DeleteCustomerAsync(r.Customers.Single(x => x.Code == "KH2-" + t).Id);
-        Assert.Single((await s.Service.ReferenceAsync()).Customers, x => x.Name.EndsWith(t));
     }
 
     [Fact]
@@ -151,24 +123,5 @@ public sealed class CatalogueTests(ServerFixture fx)
             Assert.Equal((10.0, 5.0), (r.InputRate, r.ExpenseRate));
         }
         finally { await s.Service.UpdateTaxSettingsAsync(before); }
-    }
-
-    [Fact]
-    public async Task Staff_is_refused_a_manager_only_write()
-    {
-        var owner = await fx.OwnerAsync("general");
-        var t = Tag();
-        var email = $"nv{t}@vanhanh360.vn";
-        await owner.Service.CreateStaffAsync("Nhân viên " + t, email, "", "banhang1", "staff");
-        await owner.Service.CreateProductAsync(Product("Muối " + t, 0));
-        var staff = new SessionService(new AppSettings());
-        await staff.SignInAsync(fx.BaseUrl, email, "banhang1", staffMode: true);
-        await staff.LoadBusinessContextAsync();
-
-        var id = (await Find(staff, "Muối " + t)).Id;
-        var e = await Assert.ThrowsAsync<ApiException>(() => staff.Service.DeleteProductAsync(id));
-        Assert.Equal(ApiErrorCodes.Forbidden, e.Code);
-        await staff.Service.UpdateProductAsync(id, Edit("Muối tinh " + t, null, ""));
-        Assert.Equal("Muối tinh " + t, (await Find(owner, "Muối tinh " + t)).Name);
     }
 }

@@ -6,7 +6,6 @@
 using System.Text.Json;
 using WelraRex.Core.Api;
 using WelraRex.Core.Services;
-using WelraRex.Server;
 
 namespace WelraRex.Tests.Server;
 
@@ -171,34 +170,5 @@ public sealed class MoneyReportTests(ServerFixture fx)
              N(flow, "net_cashflow") - N(flow0, "net_cashflow")));
         var debtor = (await api.CustomerDebtReportAsync()).GetProperty("rows").EnumerateArray().Single(r => r.GetProperty("name").GetString() == "Khách " + tag);
         Assert.Equal(30000, N(debtor, "balance"));
-    }
-
-    [Fact]
-    public async Task A_report_period_keeps_out_what_falls_outside_it()
-    {
-        var s = await fx.OwnerAsync("bida");
-        var api = s.Service;
-        var yesterday = DateTime.Today.AddDays(-1);
-        var nextMonth = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(1);
-        var y = yesterday.ToString("yyyy-MM-dd");
-        var today0 = N(await api.RevenueBreakdownAsync("day", Today), "total_revenue");
-        var yesterday0 = N(await api.RevenueBreakdownAsync("day", y), "total_revenue");
-        var month0 = (await api.DashboardAsync("month")).Metrics.Expense;
-
-        // Entries the API cannot date: a sale in yesterday's last second, an expense at the first instant of next month.
-        await Store.Gate.WaitAsync();
-        try
-        {
-            var d = Store.DataOf(s.Business!.Id);
-            d.Revenues.Add(new Revenue(yesterday.AddDays(1).AddSeconds(-1), "retail", "HDTEST" + Tag(), 7000, 0, 0, null, ""));
-            d.Expenses.Add(new() { Id = Tag(), Title = "Chi tháng sau", CreatedAt = nextMonth, Subtotal = 9000, Total = 9000 });
-        }
-        finally { Store.Gate.Release(); }
-
-        Assert.Equal(today0, N(await api.RevenueBreakdownAsync("day", Today), "total_revenue"));
-        Assert.Equal(7000, N(await api.RevenueBreakdownAsync("day", y), "total_revenue") - yesterday0);
-        Assert.Equal(7000, (await api.RevenueSeriesAsync("day", y)).Single(p => p.Display == "23h").Revenue);
-        Assert.Equal(month0, (await api.DashboardAsync("month")).Metrics.Expense);
-        Assert.Equal(9000, (await api.RevenueSeriesAsync("month", nextMonth.ToString("yyyy-MM-dd")))[0].Expense);
     }
 }

@@ -6,7 +6,6 @@
 using WelraRex.Core.Api;
 using WelraRex.Core.Models;
 using WelraRex.Core.Services;
-using WelraRex.Server;
 
 namespace WelraRex.Tests.Server;
 
@@ -108,8 +107,7 @@ public sealed class RestaurantTests(ServerFixture fx)
     [Fact]
     public async Task Bill_with_vat_service_and_discount_is_paid_and_frees_the_table()
     {
-        var session = await fx.OwnerAsync("restaurant");
-        var api = session.Service;
+        var api = (await fx.OwnerAsync("restaurant")).Service;
         var (table, dish) = await SetUpAsync(api, price: 100_000);
         var s = await OpenAsync(api, table);
         await api.RCreateOrderAsync(s.Id, Round(dish, 2));
@@ -122,13 +120,15 @@ public sealed class RestaurantTests(ServerFixture fx)
             (bill.Subtotal, bill.VatAmount, bill.ServiceCharge, bill.Discount, bill.Total, bill.PaymentStatus));
 
         await Assert.ThrowsAsync<ApiException>(() => api.RPayBillAsync(bill.Id, "cash", 200_000));
+        var dash = (await api.DashboardAsync("day")).Metrics;
+        var cash = (await api.ReferenceAsync()).Accounts.Single(a => a.IsDefault).CurrentBalance;
         await api.RPayBillAsync(bill.Id, "cash", 250_000);
         Assert.Equal("paid", (await api.RBillAsync(bill.Id))!.Bill.PaymentStatus);
         Assert.DoesNotContain(await api.RSessionsAsync(), x => x.Id == s.Id);
         Assert.Equal("empty", (await api.RTablesAsync()).Single(t => t.Id == table.Id).Status);
-        var data = Store.DataOf(session.Business!.Id);
-        Assert.Contains(data.Revenues, r => r.DocNo == bill.BillNumber && r.Total == 216_000 && r.Tax == 16_000);
-        Assert.Contains(data.Moves, m => m.Amount == 216_000 && m.Note.Contains(bill.BillNumber));
+        var m = (await api.DashboardAsync("day")).Metrics;
+        Assert.Equal((200_000d, 16_000d), (m.Revenue - dash.Revenue, m.OutputTax - dash.OutputTax));
+        Assert.Equal(cash + 216_000, (await api.ReferenceAsync()).Accounts.Single(a => a.IsDefault).CurrentBalance);
 
         var html = await api.RReceiptAsync(bill.Id);
         Assert.Contains(bill.BillNumber, html);

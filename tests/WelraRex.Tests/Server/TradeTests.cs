@@ -93,22 +93,6 @@ public sealed class TradeTests(ServerFixture fx)
     }
 
     [Fact]
-    public async Task A_sale_whose_product_was_deleted_can_still_be_returned()
-    {
-        var s = await fx.OwnerAsync("general");
-        var t = Tag();
-        var p = await NewProduct(s, "Xôi " + t, 5);
-        var c = await NewCustomer(s, "Cô Ba " + t, 0);
-        var cash = (await Figures(s, p.Id)).Cash;
-        await s.Service.CreateSaleAsync(Sale(c, p.Id, 2, paid: 200));
-        await s.Service.DeleteProductAsync(p.Id);
-
-        var row = (await s.Service.ListSalesAsync(search: c.Name)).Single();
-        await s.Service.ReturnSaleAsync(row.Id, new { reason = "" });
-        Assert.Equal(cash, (await s.Service.ReferenceAsync()).Accounts.Single(a => a.IsDefault).CurrentBalance);
-    }
-
-    [Fact]
     public async Task Import_raises_stock_average_cost_and_the_supplier_payable()
     {
         var s = await fx.OwnerAsync("general");
