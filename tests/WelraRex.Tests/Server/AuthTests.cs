@@ -1,6 +1,7 @@
 /*
- * Sign-in, business context, staff accounts, token refresh and updates, through SessionService,
- * ApiService and UpdateService against the server replacement.
+ * Sign-in, forgot password, the saved session restored at start, sign-out, business context, staff
+ * accounts, token refresh and updates, through SessionService, ApiService and UpdateService against
+ * the server replacement.
  */
 using WelraRex.Core.Api;
 using WelraRex.Core.Services;
@@ -30,6 +31,32 @@ public sealed class AuthTests(ServerFixture fx)
         var s = new SessionService(new AppSettings());
         var e = await Assert.ThrowsAsync<ApiException>(() => s.SignInAsync(fx.BaseUrl, ServerFixture.OwnerEmail, "sai-mat-khau", false));
         Assert.Equal(ApiErrorCodes.Unauthorized, e.Code);
+    }
+
+    [Fact]
+    public async Task Forgot_password_is_sent_from_the_login_window_without_signing_in()
+    {
+        var s = new SessionService(new AppSettings { ServerUrl = fx.BaseUrl });
+        Assert.NotNull(await s.Service.ForgotPasswordAsync(ServerFixture.OwnerEmail));
+    }
+
+    [Fact]
+    public async Task Saved_session_is_restored_at_start()
+    {
+        var s = await fx.OwnerAsync("bida");
+        var restored = new SessionService(AppSettings.Load());
+        Assert.True(await restored.TryRestoreAsync());
+        Assert.Equal((s.Business!.Id, "owner"), (restored.Business!.Id, restored.Role));
+    }
+
+    [Fact]
+    public async Task Sign_out_clears_the_saved_tokens_and_the_server_drops_the_refresh_token()
+    {
+        var s = await fx.OwnerAsync("general");
+        var refresh = s.Api.RefreshToken;
+        await s.SignOutAsync();
+        Assert.Equal(("", ""), (AppSettings.Load().AccessToken, AppSettings.Load().RefreshToken));
+        Assert.False(await new SessionService(new AppSettings { ServerUrl = fx.BaseUrl, RefreshToken = refresh }).TryRestoreAsync());
     }
 
     [Fact]

@@ -1,7 +1,7 @@
 /*
  * The catalogue through ApiService against the server replacement: products and ingredients with
- * their stock, partners with opening balances, promotions, tax settings, and warehouses, which
- * cannot be deleted while they hold stock.
+ * their stock and image, partners with opening balances, promotions, tax settings, and warehouses,
+ * which cannot be deleted while they hold stock.
  */
 using WelraRex.Core.Api;
 using WelraRex.Core.Models;
@@ -48,6 +48,21 @@ public sealed class CatalogueTests(ServerFixture fx)
         Assert.Contains(r.Categories, c => c.Name == "Nước " + t);
         Assert.Contains(r.Ingredients, x => x.Name == "Đường " + t);
         Assert.DoesNotContain(r.Products, x => x.Name == "Đường " + t);
+    }
+
+    [Fact]
+    public async Task Uploaded_image_is_served_at_the_url_a_product_keeps()
+    {
+        var s = await fx.OwnerAsync("general");
+        var t = Tag();
+        var file = Path.Combine(Path.GetTempPath(), t + ".png");
+        await File.WriteAllBytesAsync(file, new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 });
+        var url = await s.Service.UploadImageAsync(file);
+        await s.Service.CreateProductAsync(new { name = "Ảnh " + t, image_url = url, default_sale_price = 1000 });
+
+        Assert.Equal(url, (await Find(s, "Ảnh " + t)).ImageUrl);
+        using var http = new HttpClient();
+        Assert.Equal(await File.ReadAllBytesAsync(file), await http.GetByteArrayAsync(s.Api.BaseUrl + url));
     }
 
     [Fact]

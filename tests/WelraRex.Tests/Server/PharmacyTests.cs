@@ -1,7 +1,8 @@
 /*
  * The pharmacy endpoints of the server replacement, through the app's own ApiService in the seed
- * pharmacy business: drugs with units, batches bought and sold nearest expiry first, returns into
- * the same batches, the expiry window, stock-take, the controlled register and the national sync.
+ * pharmacy business: drugs with units, batches bought and sold nearest expiry first, the shift
+ * report, returns into the same batches, the expiry window, stock-take, the controlled register and
+ * the national sync.
  */
 using WelraRex.Core.Api;
 using WelraRex.Core.Models;
@@ -112,6 +113,21 @@ public sealed class PharmacyTests(ServerFixture fx)
         var html = await s.Service.PReceiptAsync(sale.Id);
         Assert.Contains(sale.InvoiceNo, html);
         Assert.Contains("</body>", html);
+    }
+
+    [Fact]
+    public async Task Shift_report_adds_a_cash_sale_to_the_day()
+    {
+        var s = await fx.OwnerAsync("pharmacy");
+        var d = await DrugAsync(s, opening: 10);
+        async Task<double[]> ReportAsync()
+        {
+            var r = await s.Service.PShiftReportAsync(Today);
+            return new[] { "invoice_count", "revenue", "collected_cash", "closing_cash" }.Select(k => r.TryGetProperty(k, out var v) ? v.GetDouble() : 0).ToArray();
+        }
+        var before = await ReportAsync();
+        await SellAsync(s, d, 2, "Viên", 1000);
+        Assert.Equal(new[] { 1d, 2000, 2000, 2000 }, (await ReportAsync()).Zip(before, (a, b) => a - b));
     }
 
     [Fact]

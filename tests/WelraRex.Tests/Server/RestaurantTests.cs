@@ -1,6 +1,6 @@
 /*
  * The restaurant vertical through ApiService against the server replacement: floor (open a table,
- * order rounds, move), kitchen display, menu (sold out keeps the image, leaves the dashboard's
+ * order rounds, move), areas, kitchen display, menu (sold out keeps the image, leaves the dashboard's
  * count) and bills (totals, payment, receipt), with the rules that can go wrong.
  */
 using WelraRex.Core.Api;
@@ -63,6 +63,23 @@ public sealed class RestaurantTests(ServerFixture fx)
         var tables = await api.RTablesAsync();
         Assert.Equal(("empty", "occupied"), (tables.Single(t => t.Id == table.Id).Status, tables.Single(t => t.Id == other.Id).Status));
         Assert.Equal(2, (await api.RSessionOrdersAsync(s.Id)).Count);
+    }
+
+    [Fact]
+    public async Task Area_names_its_tables_and_its_delete_leaves_them_without_one()
+    {
+        var api = (await fx.OwnerAsync("restaurant")).Service;
+        var name = U("Sân vườn");
+        await api.RCreateAreaAsync(name, "Ngoài trời", 1);
+        var area = (await api.RAreasAsync()).Single(a => a.Name == name);
+        await api.RUpdateAreaAsync(area.Id, name + " B", "", 2);
+        var tableName = U("Bàn");
+        await api.RCreateTableAsync(tableName, area.Id, 4);
+        Assert.Equal(name + " B", (await api.RTablesAsync()).Single(t => t.Name == tableName).AreaName);
+
+        await api.RDeleteAreaAsync(area.Id);
+        Assert.DoesNotContain(await api.RAreasAsync(), a => a.Id == area.Id);
+        Assert.Null((await api.RTablesAsync()).Single(t => t.Name == tableName).AreaId);
     }
 
     [Fact]
