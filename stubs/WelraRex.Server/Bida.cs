@@ -4,12 +4,11 @@
  * play sessions (open, items out of the default warehouse, transfer, pay in cash / transfer / debt,
  * cancel, HTML receipt), quick retail sales at the counter, customer debts, the staff activity log
  * and the business guide. Times of day (slots, a back-dated start) are Vietnam time (UTC+7).
- * The time charge adds every whole minute played at the rate in force at that minute: the slot
- * whose window and weekday hold it (a window past midnight belongs to the day it starts), else
- * the table's fixed rate; a table at 0 đ/giờ is an order table and charges no time.
+ * The time charge is every whole minute played at one rate, as the app's setup tip and guide say:
+ * the table's slot whose window and weekday hold the moment the session was opened (a window past
+ * midnight belongs to the day it starts), else the table's fixed rate; a table at 0 đ/giờ is an
+ * order table and charges no time.
  */
-using System.Net;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using WelraRex.Core.Models;
@@ -212,12 +211,12 @@ public static class BidaEndpoints
             if (target.Id == p.TableId) throw Api.Invalid("Bàn đích trùng với bàn đang chơi.");
             if (target.Status == "maintenance") throw Api.Conflict($"“{target.Name}” đang bảo trì.");
             if (Active(d, target.Id) is not null) throw Api.Conflict($"“{target.Name}” đang có khách chơi.");
-            // The time played so far is charged at the old table's rates into carry_amount, and the
+            // The time played so far is charged at the old table's rate into carry_amount, and the
             // clock restarts on the new table from the last whole minute charged.
             var old = Table(d, p.TableId);
             var now = DateTimeOffset.Now;
             var mins = Minutes(p.S.StartedAt, now);
-            var charge = TimeCharge(Slots(d, old.Id), old.HourlyRate, p.S.StartedAt, now);
+            var charge = TimeCharge(SessionRate(d, old, p), p.S.StartedAt, now);
             p.S.CarryAmount += charge;
             p.CarryMinutes += mins;
             p.S.StartedAt = p.S.StartedAt.AddMinutes(mins);
@@ -268,7 +267,7 @@ public static class BidaEndpoints
             p.ClosedAt = now;
             // Time and items are two revenue lines (the reports split them), one activity.
             var items = Math.Min(s.ExtraAmount, total);
-            d.Revenues.Add(new Revenue(now, "table", s.SessionNumber, total - items, 0, 0, cust?.Id, c.User.Id));
+            d.Revenues.Add(new Revenue(now, "bida_table", s.SessionNumber, total - items, 0, 0, cust?.Id, c.User.Id));
             d.Revenues.Add(new Revenue(now, "bida_order", s.SessionNumber, items, p.Lines.Sum(l => l.UnitCost * l.Order.Quantity), 0, cust?.Id, c.User.Id));
             d.Activity("sale", $"{s.TableName} — {s.SessionNumber}", total, debt > 0 ? "partial" : "paid");
             Log(c, s.TableName, "pay_session", total, $"{s.SessionNumber} · {Fmt.Duration(minutes)} · {Fmt.MethodLabel(method)}"
@@ -294,7 +293,7 @@ public static class BidaEndpoints
                 $"{p.S.SessionNumber} · bỏ {Fmt.Duration(minutes)} chơi và {p.S.OrderCount} món");
             return Api.Ok();
         });
-        api.MapGet("/bida/sessions/{id}/receipt", (Ctx c, string id) => Html(SessionReceipt(c, Play(c.Data, id))));
+        api.MapGet("/bida/sessions/{id}/receipt", (Ctx c, string id) => SessionReceipt(c, Play(c.Data, id)));
 
         // ---------------- quick retail sale, debts, activity, guide
         api.MapPost("/bida/quick-sale/confirm-cash", (Ctx c, JsonElement b) =>
@@ -325,11 +324,13 @@ public static class BidaEndpoints
         api.MapGet("/bida/retail-sales/{id}/receipt", (Ctx c, string id) =>
         {
             var r = c.Data.BidaRetails.FirstOrDefault(x => x.Sale.Id == id) ?? throw Api.NotFound("Không tìm thấy đơn bán lẻ.");
-            var rows = new StringBuilder();
-            foreach (var (name, qty, price) in r.Lines) Row(rows, $"{Enc(name)} × {Fmt.Qty(qty)}", price * qty);
-            Row(rows, "<b>TỔNG TIỀN</b>", r.Sale.TotalAmount);
-            return Html(Page(c, "HOÁ ĐƠN BÁN LẺ " + r.Sale.InvoiceNo,
-                $"{Dt(r.Sale.CreatedAt)} · {Enc(r.Sale.CustomerName)} · {Fmt.MethodLabel(r.Sale.PaymentMethod)}", rows));
+            var sub = r.Lines.Sum(l => l.Qty * l.Price);
+            return Receipt(c, new BillData
+            {
+                Title = "HOÁ ĐƠN BÁN LẺ", InvoiceNo = r.Sale.InvoiceNo, IssuedAt = r.Sale.CreatedAt, CustomerName = r.Sale.CustomerName,
+                Lines = r.Lines.Select(l => new BillLine { Name = l.Name, Quantity = l.Qty, UnitPrice = l.Price, LineTotal = l.Qty * l.Price }).ToList(),
+                Subtotal = sub, Discount = sub - r.Sale.TotalAmount, Total = r.Sale.TotalAmount, Paid = r.Sale.TotalAmount, Method = r.Sale.PaymentMethod ?? "cash",
+            });
         });
         api.MapGet("/bida/customer-debts", (Ctx c) => Api.Ok(new BidaDebtsWrap
         {
@@ -363,19 +364,18 @@ public static class BidaEndpoints
     /// <summary>Whole minutes played between two moments.</summary>
     public static int Minutes(DateTimeOffset from, DateTimeOffset to) => Math.Max(0, (int)(to - from).TotalMinutes);
 
-    /// <summary>Time charge from..to: each whole minute at the rate in force when it starts, rounded to the đồng.</summary>
-    public static double TimeCharge(IReadOnlyList<BidaSlot> slots, double hourly, DateTimeOffset from, DateTimeOffset to)
-    {
-        var sum = 0.0;
-        for (var i = 0; i < Minutes(from, to); i++) sum += RateAt(slots, hourly, from.AddMinutes(i)) / 60;
-        return Math.Round(sum, MidpointRounding.AwayFromZero);
-    }
+    /// <summary>Time charge from..to: each whole minute at the given hourly rate, rounded to the đồng.</summary>
+    public static double TimeCharge(double rate, DateTimeOffset from, DateTimeOffset to)
+        => Math.Round(Minutes(from, to) * rate / 60, MidpointRounding.AwayFromZero);
+
+    /// <summary>The rate of a session on a table: the table's rate in force when the session was opened.</summary>
+    private static double SessionRate(BizData d, BidaTable t, BidaPlay p) => RateAt(Slots(d, t.Id), t.HourlyRate, p.FirstStart);
 
     /// <summary>All time played (carried from earlier tables plus this one) and its charge until now.</summary>
     private static (double Amount, int Minutes) TimeSoFar(BizData d, BidaPlay p, DateTimeOffset now)
     {
         var t = Table(d, p.TableId);
-        return (p.S.CarryAmount + TimeCharge(Slots(d, t.Id), t.HourlyRate, p.S.StartedAt, now), p.CarryMinutes + Minutes(p.S.StartedAt, now));
+        return (p.S.CarryAmount + TimeCharge(SessionRate(d, t, p), p.S.StartedAt, now), p.CarryMinutes + Minutes(p.S.StartedAt, now));
     }
 
     private static BidaFloorItem FloorItem(BizData d, BidaTable t)
@@ -384,14 +384,12 @@ public static class BidaEndpoints
         var now = DateTimeOffset.Now;
         var p = Active(d, t.Id);
         var current = RateAt(slots, t.HourlyRate, now);
-        var mins = p is null ? 0 : Minutes(p.S.StartedAt, now);
         return new BidaFloorItem
         {
             Id = t.Id, Name = t.Name, SortOrder = t.SortOrder, TableTypeLabel = TypeLabel(t.TableType), IsOrderTable = t.HourlyRate <= 0,
             IsOccupied = p is not null, IsMaintenance = t.Status == "maintenance", HourlyRate = t.HourlyRate, CurrentRate = current,
-            // While in play: the average rate of the time played here, so the client's minutes × rate
-            // estimate equals the charge across slot changes.
-            EffectiveRate = mins > 0 ? TimeCharge(slots, t.HourlyRate, p!.S.StartedAt, now) * 60 / mins : current,
+            // While in play: the rate the session is charged at, so the client's minutes × rate estimate equals the charge.
+            EffectiveRate = p is null ? current : SessionRate(d, t, p),
             HasSlotRate = slots.Count > 0, ActiveSession = p?.S,
         };
     }
@@ -442,55 +440,43 @@ public static class BidaEndpoints
             CreatedAt = DateTimeOffset.Now, StaffName = c.User.FullName, TableName = table, Action = action, Amount = amount, Detail = detail,
         }, c.User.Id));
 
-    /// <summary>A moment as the shop reads it on a receipt (Vietnam time).</summary>
-    private static string Dt(DateTimeOffset d) => d.ToOffset(Vn).ToString("dd/MM/yyyy HH:mm");
-
     private static string Hm(int min) => $"{min / 60:D2}:{min % 60:D2}";
 
-    // ---------------- receipts (raw HTML, not the envelope)
-    private static IResult Html(string html) => Results.Content(html, "text/html; charset=utf-8");
+    // ---------------- receipts (raw HTML built by Core's BillHtml, not the envelope)
+    private static IResult Receipt(Ctx c, BillData bill)
+    {
+        (bill.ShopName, bill.ShopAddress, bill.ShopPhone, bill.ShopTaxCode) = (c.Business.Name, c.Business.Address, c.Business.Phone, c.Business.TaxCode);
+        return Results.Content(BillHtml.Build(bill), "text/html; charset=utf-8");
+    }
 
-    private static string Enc(string? s) => WebUtility.HtmlEncode(s ?? "");
-
-    private static void Row(StringBuilder sb, string label, double amount)
-        => sb.Append($"<tr><td>{label}</td><td style=\"text-align:right\">{Fmt.Money(amount)}</td></tr>");
-
-    private static string Page(Ctx c, string title, string sub, StringBuilder rows)
-        => $"<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>{Enc(title)}</title></head>"
-           + "<body style=\"font-family:sans-serif;max-width:380px;margin:auto\">"
-           + $"<h3 style=\"text-align:center\">{Enc(c.Business.Name)}</h3><div style=\"text-align:center\">{Enc(c.Business.Address)}</div>"
-           + $"<h4 style=\"text-align:center\">{Enc(title)}</h4><div>{sub}</div><hr><table style=\"width:100%\">{rows}</table><hr>"
-           + "<div style=\"text-align:center\">Cảm ơn quý khách!</div></body></html>";
-
-    private static string SessionReceipt(Ctx c, BidaPlay p)
+    /// <summary>A session's receipt: the time charge as its first line (table, start and end in its note), then the items.</summary>
+    private static IResult SessionReceipt(Ctx c, BidaPlay p)
     {
         var s = p.S;
         var (time, minutes) = s.Status == "active" ? TimeSoFar(c.Data, p, DateTimeOffset.Now) : (s.TimeAmount, s.DurationMinutes ?? 0);
-        var rows = new StringBuilder();
-        Row(rows, $"Tiền giờ ({Fmt.Duration(minutes)}{(s.CarryAmount > 0 ? ", gồm " + Fmt.Money(s.CarryAmount) + " bàn trước" : "")})", time);
-        foreach (var l in p.Lines) Row(rows, $"{Enc(l.Order.ProductName)} × {Fmt.Qty(l.Order.Quantity)}", l.Order.TotalAmount);
-        if (s.DiscountAmount > 0) Row(rows, "Giảm giá", -s.DiscountAmount);
-        Row(rows, s.Status == "active" ? "<b>TẠM TÍNH</b>" : "<b>TỔNG THANH TOÁN</b>", s.Status == "active" ? time + s.ExtraAmount : s.TotalAmount);
-        if (s.Status == "completed")
+        var lines = p.Lines.Select(l => new BillLine { Name = l.Order.ProductName, Quantity = l.Order.Quantity, UnitPrice = l.Order.UnitPrice, LineTotal = l.Order.TotalAmount }).ToList();
+        lines.Insert(0, new BillLine
         {
-            Row(rows, "Khách trả (" + Fmt.MethodLabel(p.Method) + ")", p.Paid);
-            if (s.DebtAmount > 0) Row(rows, "Ghi nợ", s.DebtAmount);
-            else if (p.Paid > s.TotalAmount) Row(rows, "Tiền thối", p.Paid - s.TotalAmount);
-        }
-        var state = s.Status switch { "cancelled" => " · ĐÃ HUỶ", "active" => " · ĐANG CHƠI", _ => "" };
-        return Page(c, "PHIẾU TÍNH TIỀN " + s.SessionNumber,
-            $"{Enc(s.TableName)}{state}<br>Bắt đầu: {Dt(s.StartedAt)}"
-            + (p.ClosedAt is { } end ? "<br>Kết thúc: " + Dt(end) : "")
-            + $"<br>Khách: {Enc(s.CustomerName ?? "Khách lẻ")}<br>Thu ngân: {Enc(s.ClosedByName ?? s.OpenedByName)}", rows);
+            Name = $"Tiền giờ ({Fmt.Duration(minutes)})", Quantity = 1, UnitPrice = time, LineTotal = time,
+            Note = $"{s.TableName} · {Fmt.DateTime(s.StartedAt)}" + (p.ClosedAt is { } end ? " → " + Fmt.DateTime(end) : "")
+                + (s.CarryAmount > 0 ? " · gồm " + Fmt.Money(s.CarryAmount) + " bàn trước" : ""),
+        });
+        return Receipt(c, new BillData
+        {
+            Title = s.Status switch { "cancelled" => "PHIẾU TÍNH TIỀN · ĐÃ HUỶ", "active" => "PHIẾU TẠM TÍNH", _ => "PHIẾU TÍNH TIỀN" },
+            InvoiceNo = s.SessionNumber, IssuedAt = p.ClosedAt ?? DateTimeOffset.Now, CustomerName = s.CustomerName ?? "Khách lẻ",
+            CashierName = s.ClosedByName ?? s.OpenedByName, Lines = lines, Subtotal = time + s.ExtraAmount, Discount = s.DiscountAmount,
+            Total = s.Status == "active" ? time + s.ExtraAmount : s.TotalAmount, Paid = p.Paid, Debt = s.DebtAmount, Method = p.Method,
+        });
     }
 
     private const string Guide = """
         <h2>Nguyên tắc tính toán của phần mềm</h2>
         <ul>
         <li>Doanh thu bida = tiền giờ + tiền đồ ăn, thức uống bán kèm − giảm giá.</li>
-        <li>Tiền giờ = số phút chơi × giá giờ / 60. Mỗi phút tính theo giá đang áp lúc đó: khung giá theo giờ khớp giờ và ngày trong tuần, không khớp khung nào thì dùng giá cố định của bàn. Phiên chơi kéo qua ranh giới khung giá hoặc qua nửa đêm được tính từng đoạn theo đúng giá của đoạn đó; khung qua đêm (ví dụ 22:00 → 02:00) thuộc ngày bắt đầu khung.</li>
+        <li>Tiền giờ = số phút chơi × giá giờ / 60. Giá giờ của cả phiên là giá của khung giá theo giờ khớp thời điểm mở bàn (giờ và ngày trong tuần); không khớp khung nào thì dùng giá cố định của bàn; khung qua đêm (ví dụ 22:00 → 02:00) thuộc ngày bắt đầu khung.</li>
         <li>Bàn đặt giá 0 đ/giờ là bàn order: không tính tiền giờ, chỉ tính đồ ăn, thức uống.</li>
-        <li>Chuyển bàn: tiền giờ đã chơi ở bàn cũ được chốt theo giá bàn cũ (dòng “Từ bàn trước chuyển sang”), bàn mới tính giờ tiếp từ lúc chuyển; các món đã gọi đi theo phiên.</li>
+        <li>Chuyển bàn: tiền giờ đã chơi ở bàn cũ được chốt theo giá bàn cũ (dòng “Từ bàn trước chuyển sang”), bàn mới tính giờ tiếp từ lúc chuyển theo giá của bàn mới khớp thời điểm mở bàn; các món đã gọi đi theo phiên.</li>
         <li>Giá vốn: chỉ hàng hoá bán kèm mới có giá vốn (giá vốn bình quân khi nhập); tồn kho trừ khi gọi món và trả lại khi xoá món hoặc huỷ phiên. Tiền giờ không có giá vốn.</li>
         <li>Lợi nhuận = doanh thu − giá vốn hàng bán − chi phí vận hành. Tiền nhập hàng không bị trừ trực tiếp vì đó là tồn kho.</li>
         <li>Công nợ: khi khách trả thiếu và bạn tick “ghi nợ” (phải chọn khách có hồ sơ), phần thiếu được cộng vào công nợ khách và thu lại ở mục Thu chi / Công nợ. Khách trả dư là tiền thối, không tính vào doanh thu.</li>

@@ -1,13 +1,12 @@
 /*
  * The billiards vertical through ApiService against the server replacement: a session from open to
- * paid receipt, table and price-slot setup, quick retail sale, history and the activity log, and
- * the rules that can go wrong (time charge across slot boundaries and midnight, transfer, debt,
- * an occupied table).
+ * paid receipt, table and price-slot setup, quick retail sale, history and the activity log, the
+ * revenue breakdown they feed, and the rules that can go wrong (the rate of the opening moment,
+ * transfer, debt, an occupied table).
  */
 using WelraRex.Core.Api;
 using WelraRex.Core.Models;
 using WelraRex.Core.Services;
-using WelraRex.Server;
 
 namespace WelraRex.Tests.Server;
 
@@ -98,22 +97,47 @@ public sealed class BidaTests(ServerFixture fx)
     }
 
     [Fact]
-    public void Time_charge_splits_at_slot_boundaries_and_midnight()
+    public async Task The_slot_holding_the_opening_moment_prices_the_whole_session()
     {
-        var slots = new List<BidaSlot>
+        var s = await fx.OwnerAsync("bida");
+        var table = await TableAsync(s, 60000);
+        var start = DateTimeOffset.UtcNow.ToOffset(Vn).AddMinutes(-30);
+        var min = start.Hour * 60 + start.Minute;
+        // A slot from the opening minute that ended 20 minutes ago: its rate for the session, the fixed rate now.
+        await s.Service.BidaCreatePriceSlotAsync(table.Id, "Giờ vàng", min, (min + 10) % 1440, 120000, 127);
+        await s.Service.BidaOpenSessionAsync(table.Id, null, start.ToString("HH:mm"));
+        var floor = await FloorAsync(s, table.Id);
+        Assert.Equal((120000d, 60000d), (floor.EffectiveRate, floor.CurrentRate));
+
+        await s.Service.BidaPaySessionAsync(floor.ActiveSession!.Id, 0, 100000, false, "cash", null, "");
+        var paid = (await s.Service.BidaSessionsAsync("completed")).Single(x => x.Id == floor.ActiveSession.Id);
+        Assert.Equal(paid.DurationMinutes!.Value * 2000d, paid.TimeAmount);
+    }
+
+    [Fact]
+    public async Task Time_items_and_a_quick_sale_each_show_under_their_own_revenue_figure()
+    {
+        var s = await fx.OwnerAsync("bida");
+        async Task<double[]> MixAsync()
         {
-            new("a", "t", "Giờ vàng", 18 * 60, 22 * 60, 120000, 127),
-            new("b", "t", "Đêm cuối tuần", 22 * 60, 2 * 60, 90000, 96),
-        };
-        DateTimeOffset At(int day, int h, int m) => new(2025, 1, day, h, m, 0, Vn); // 1/1/2025 is a Wednesday
-        // Wednesday 17:30–18:30: half an hour at 60 000, half at 120 000.
-        Assert.Equal(90000, BidaEndpoints.TimeCharge(slots, 60000, At(1, 17, 30), At(1, 18, 30)));
-        // Saturday 21:30 → Sunday 00:30: 30 min gold, then the weekend night slot across midnight.
-        Assert.Equal(60000 + 225000, BidaEndpoints.TimeCharge(slots, 60000, At(4, 21, 30), At(5, 0, 30)));
-        // Friday night is not in the weekend mask, also after midnight: the fixed rate from 22:00.
-        Assert.Equal(60000 + 150000, BidaEndpoints.TimeCharge(slots, 60000, At(3, 21, 30), At(4, 0, 30)));
-        // The same moments given in UTC are read in Vietnam time.
-        Assert.Equal(90000, BidaEndpoints.TimeCharge(slots, 60000, At(1, 17, 30).ToUniversalTime(), At(1, 18, 30).ToUniversalTime()));
+            var m = await s.Service.RevenueBreakdownAsync("day", DateTime.Today.ToString("yyyy-MM-dd"));
+            return new[] { "bida_table_amount", "bida_order_amount", "retail_amount", "other_sales_amount" }.Select(k => m.GetProperty(k).GetDouble()).ToArray();
+        }
+        var cola = await ProductAsync(s, 15000, 10);
+        var table = await TableAsync(s, 60000);
+        await s.Service.BidaOpenSessionAsync(table.Id, null, Ago(30));
+        var id = (await FloorAsync(s, table.Id)).ActiveSession!.Id;
+        await s.Service.BidaAddOrderAsync(id, cola.Id, cola.Name, 2, 15000);
+        var before = await MixAsync();
+
+        await s.Service.BidaPaySessionAsync(id, 0, 100000, false, "cash", null, "");
+        await s.Service.BidaConfirmCashRetailAsync(new
+        {
+            items = new[] { new { product_id = cola.Id, quantity = 1.0, unit_price = 15000.0, discount_amount = 0.0, tax_rate = 0.0 } },
+            total_amount = 15000.0, discount_amount = 0.0, account_id = "", customer_id = "",
+        });
+        var time = (await s.Service.BidaSessionsAsync("completed")).Single(x => x.Id == id).TimeAmount;
+        Assert.Equal(new[] { time, 30000, 15000, 0 }, (await MixAsync()).Zip(before, (a, b) => a - b));
     }
 
     [Fact]
@@ -197,6 +221,5 @@ public sealed class BidaTests(ServerFixture fx)
         Assert.Equal(["cancel_session", "add_order", "open_session"], events.Select(e => e.Action));
         Assert.All(events, e => Assert.Equal(s.User!.FullName, e.StaffName));
         Assert.Equal(45000, events[1].Amount);
-        Assert.Contains("Tiền giờ", (await s.Service.BidaGuideAsync()).GetProperty("html").GetString());
     }
 }

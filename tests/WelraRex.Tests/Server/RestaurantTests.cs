@@ -1,12 +1,11 @@
 /*
  * The restaurant vertical through ApiService against the server replacement: floor (open a table,
- * order rounds, move), kitchen display, menu (sold out keeps the image) and bills (totals, payment,
- * receipt), with the rules that can go wrong.
+ * order rounds, move), areas, kitchen display, menu (sold out keeps the image, leaves the dashboard's
+ * count) and bills (totals, payment, receipt), with the rules that can go wrong.
  */
 using WelraRex.Core.Api;
 using WelraRex.Core.Models;
 using WelraRex.Core.Services;
-using WelraRex.Server;
 
 namespace WelraRex.Tests.Server;
 
@@ -67,6 +66,23 @@ public sealed class RestaurantTests(ServerFixture fx)
     }
 
     [Fact]
+    public async Task Area_names_its_tables_and_its_delete_leaves_them_without_one()
+    {
+        var api = (await fx.OwnerAsync("restaurant")).Service;
+        var name = U("Sân vườn");
+        await api.RCreateAreaAsync(name, "Ngoài trời", 1);
+        var area = (await api.RAreasAsync()).Single(a => a.Name == name);
+        await api.RUpdateAreaAsync(area.Id, name + " B", "", 2);
+        var tableName = U("Bàn");
+        await api.RCreateTableAsync(tableName, area.Id, 4);
+        Assert.Equal(name + " B", (await api.RTablesAsync()).Single(t => t.Name == tableName).AreaName);
+
+        await api.RDeleteAreaAsync(area.Id);
+        Assert.DoesNotContain(await api.RAreasAsync(), a => a.Id == area.Id);
+        Assert.Null((await api.RTablesAsync()).Single(t => t.Name == tableName).AreaId);
+    }
+
+    [Fact]
     public async Task Kitchen_moves_an_item_forward_only_until_served()
     {
         var api = (await fx.OwnerAsync("restaurant")).Service;
@@ -91,12 +107,14 @@ public sealed class RestaurantTests(ServerFixture fx)
     {
         var api = (await fx.OwnerAsync("restaurant")).Service;
         var (table, dish) = await SetUpAsync(api, image: "/uploads/pho.jpg");
+        var onSale = (await api.DashboardAsync("day")).Metrics.Products;
         // The page's "Báo hết" body: every field but image_url.
         await api.RUpdateMenuItemAsync(dish.Id, new { category_id = dish.CategoryId, name = dish.Name, description = "", price = dish.Price,
             unit = dish.Unit, prep_time_minutes = dish.PrepTime, vat_rate = dish.VatRate, is_available = false });
         var m = (await api.RMenuItemsAsync(dish.CategoryId)).Single();
         Assert.Equal((false, "/uploads/pho.jpg", "tô"), (m.IsAvailable, m.ImageUrl, m.Unit));
         Assert.Equal(1, (await api.RMenuCategoriesAsync()).Single(c => c.Id == dish.CategoryId).ItemCount);
+        Assert.Equal(onSale - 1, (await api.DashboardAsync("day")).Metrics.Products);
 
         var s = await OpenAsync(api, table);
         var e = await Assert.ThrowsAsync<ApiException>(() => api.RCreateOrderAsync(s.Id, Round(dish, 1)));
@@ -106,8 +124,7 @@ public sealed class RestaurantTests(ServerFixture fx)
     [Fact]
     public async Task Bill_with_vat_service_and_discount_is_paid_and_frees_the_table()
     {
-        var session = await fx.OwnerAsync("restaurant");
-        var api = session.Service;
+        var api = (await fx.OwnerAsync("restaurant")).Service;
         var (table, dish) = await SetUpAsync(api, price: 100_000);
         var s = await OpenAsync(api, table);
         await api.RCreateOrderAsync(s.Id, Round(dish, 2));
@@ -120,17 +137,19 @@ public sealed class RestaurantTests(ServerFixture fx)
             (bill.Subtotal, bill.VatAmount, bill.ServiceCharge, bill.Discount, bill.Total, bill.PaymentStatus));
 
         await Assert.ThrowsAsync<ApiException>(() => api.RPayBillAsync(bill.Id, "cash", 200_000));
+        var dash = (await api.DashboardAsync("day")).Metrics;
+        var cash = (await api.ReferenceAsync()).Accounts.Single(a => a.IsDefault).CurrentBalance;
         await api.RPayBillAsync(bill.Id, "cash", 250_000);
         Assert.Equal("paid", (await api.RBillAsync(bill.Id))!.Bill.PaymentStatus);
         Assert.DoesNotContain(await api.RSessionsAsync(), x => x.Id == s.Id);
         Assert.Equal("empty", (await api.RTablesAsync()).Single(t => t.Id == table.Id).Status);
-        var data = Store.DataOf(session.Business!.Id);
-        Assert.Contains(data.Revenues, r => r.DocNo == bill.BillNumber && r.Total == 216_000 && r.Tax == 16_000);
-        Assert.Contains(data.Moves, m => m.Amount == 216_000 && m.Note.Contains(bill.BillNumber));
+        var m = (await api.DashboardAsync("day")).Metrics;
+        Assert.Equal((200_000d, 16_000d), (m.Revenue - dash.Revenue, m.OutputTax - dash.OutputTax));
+        Assert.Equal(cash + 216_000, (await api.ReferenceAsync()).Accounts.Single(a => a.IsDefault).CurrentBalance);
 
         var html = await api.RReceiptAsync(bill.Id);
         Assert.Contains(bill.BillNumber, html);
-        Assert.Contains("216.000 đ", html);
+        Assert.Contains("216.000đ", html);
         Assert.EndsWith("</body></html>", html);
     }
 }
