@@ -87,7 +87,7 @@ public static class ReportEndpoints
             var (from, to) = Range(period, date);
             // Netted per kind, so a reversed expense or a refunded sale cancels its own movement.
             var byKind = c.Data.Moves.Where(m => m.At >= from && m.At < to).GroupBy(m => m.Kind).Select(g => g.Sum(m => m.Amount)).ToList();
-            double income = byKind.Where(x => x > 0).Sum(), expense = -byKind.Where(x => x < 0).Sum();
+            double income = byKind.Where(x => x > 0).Sum(), expense = byKind.Where(x => x < 0).Sum(x => -x);
             return Api.Ok(new
             {
                 period = Label(period, from, to), total_income = income, total_expense = expense, net_cashflow = income - expense,

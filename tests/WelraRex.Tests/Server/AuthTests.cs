@@ -5,7 +5,6 @@
  */
 using WelraRex.Core.Api;
 using WelraRex.Core.Services;
-using WelraRex.Server;
 
 namespace WelraRex.Tests.Server;
 
@@ -90,8 +89,7 @@ public sealed class AuthTests(ServerFixture fx)
     public async Task Expired_access_token_is_refreshed_and_a_failed_refresh_ends_the_session()
     {
         var s = await fx.OwnerAsync("general");
-        var old = s.Api.AccessToken;
-        Expire(old);
+        var old = s.Api.AccessToken = "het-han";
         await s.Service.ListStaffAsync();
         Assert.NotEqual(old, s.Api.AccessToken);
         Assert.Equal(s.Api.AccessToken, s.Settings.AccessToken);
@@ -99,7 +97,7 @@ public sealed class AuthTests(ServerFixture fx)
         var expired = false;
         s.SessionExpired += () => expired = true;
         await s.Service.LogoutAsync(s.Api.RefreshToken);
-        Expire(s.Api.AccessToken);
+        s.Api.AccessToken = "het-han";
         var e = await Assert.ThrowsAsync<ApiException>(() => s.Service.ListStaffAsync());
         Assert.Equal(401, e.StatusCode);
         Assert.True(expired);
@@ -121,12 +119,5 @@ public sealed class AuthTests(ServerFixture fx)
 
         check.Sha256 = new string('0', 64);
         await Assert.ThrowsAsync<InvalidOperationException>(() => updates.DownloadAsync(check, new Progress<double>()));
-    }
-
-    private static void Expire(string token)
-    {
-        Store.Gate.Wait();
-        try { Store.AccessTokens[token] = (Store.AccessTokens[token].UserId, DateTimeOffset.UtcNow.AddMinutes(-1)); }
-        finally { Store.Gate.Release(); }
     }
 }
