@@ -1,7 +1,7 @@
 /*
  * ApiClient against a loopback HttpListener on a free port that answers every request with one
- * fixed status and body: the envelope's data, the error code and message, a 401 whose refresh
- * also fails, and a body that is not JSON.
+ * fixed status and body: the error code and message, and a body that is not JSON. The envelope's
+ * data and a 401 whose refresh fails are reached through the server tests.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -48,13 +48,6 @@ public sealed class ApiClientTests : IDisposable
 
     private void Answer(int status, string body) => (_status, _body) = (status, body);
 
-    [Fact]
-    public async Task Success_returns_the_data()
-    {
-        Answer(200, """{"success":true,"data":{"name":"Cà phê"}}""");
-        Assert.Equal("Cà phê", (await _api.GetAsync<Item>("/api/v1/items"))!.Name);
-    }
-
     [Theory]
     [InlineData("VALIDATION_ERROR", "Tên không được trống.", "Tên không được trống.")]
     [InlineData("NOT_FOUND", "missing", "Không tìm thấy dữ liệu yêu cầu.")]
@@ -63,18 +56,6 @@ public sealed class ApiClientTests : IDisposable
         Answer(400, $$$"""{"success":false,"error":{"code":"{{{code}}}","message":"{{{message}}}"}}""");
         var ex = await Assert.ThrowsAsync<ApiException>(() => _api.PostAsync<Item>("/api/v1/items", new { name = "" }));
         Assert.Equal((code, shown, 400), (ex.Code, ex.Message, ex.StatusCode));
-    }
-
-    [Fact]
-    public async Task Unauthorized_with_failing_refresh_expires_the_session()
-    {
-        Answer(401, """{"success":false,"error":{"code":"UNAUTHORIZED","message":"expired"}}""");
-        _api.AccessToken = "old";
-        _api.RefreshToken = "stale";
-        var expired = 0;
-        _api.SessionExpired += () => expired++;
-        var ex = await Assert.ThrowsAsync<ApiException>(() => _api.GetAsync<Item>("/api/v1/items"));
-        Assert.Equal(("UNAUTHORIZED", 1, ""), (ex.Code, expired, _api.RefreshToken));
     }
 
     [Fact]
