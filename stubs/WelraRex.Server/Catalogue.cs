@@ -149,14 +149,13 @@ public static class CatalogueEndpoints
         api.MapPost("/customers", (Ctx c, JsonElement b) =>
         {
             var x = new CustomerItem { Id = Api.NewId(), ReceivableBalance = b.Num("opening_balance") };
-            (x.Code, x.Name, x.Phone, x.Email, x.Address, x.TaxCode, x.Note, x.CreditLimit) = Partner(c.Data.Customers.Select(o => o.Code), b);
+            FillPartner(x, c.Data.Customers, b);
             c.Data.Customers.Add(x);
             return Api.Ok(new { id = x.Id });
         });
         api.MapPut("/customers/{id}", (Ctx c, string id, JsonElement b) =>
         {
-            var x = c.Data.Customer(id)!;
-            (x.Code, x.Name, x.Phone, x.Email, x.Address, x.TaxCode, x.Note, x.CreditLimit) = Partner(c.Data.Customers.Where(o => o != x).Select(o => o.Code), b);
+            FillPartner(c.Data.Customer(id)!, c.Data.Customers, b);
             return Api.Ok();
         });
         api.MapDelete("/customers/{id}", (Ctx c, string id) =>
@@ -170,14 +169,13 @@ public static class CatalogueEndpoints
         api.MapPost("/suppliers", (Ctx c, JsonElement b) =>
         {
             var x = new SupplierItem { Id = Api.NewId(), PayableBalance = b.Num("opening_balance") };
-            (x.Code, x.Name, x.Phone, x.Email, x.Address, x.TaxCode, x.Note, x.CreditLimit) = Partner(c.Data.Suppliers.Select(o => o.Code), b);
+            FillPartner(x, c.Data.Suppliers, b);
             c.Data.Suppliers.Add(x);
             return Api.Ok(new { id = x.Id });
         });
         api.MapPut("/suppliers/{id}", (Ctx c, string id, JsonElement b) =>
         {
-            var x = c.Data.Supplier(id)!;
-            (x.Code, x.Name, x.Phone, x.Email, x.Address, x.TaxCode, x.Note, x.CreditLimit) = Partner(c.Data.Suppliers.Where(o => o != x).Select(o => o.Code), b);
+            FillPartner(c.Data.Supplier(id)!, c.Data.Suppliers, b);
             return Api.Ok();
         });
         api.MapDelete("/suppliers/{id}", (Ctx c, string id) =>
@@ -270,14 +268,14 @@ public static class CatalogueEndpoints
     }
 
     /// <summary>The partner form's fields; the code must not be used by another partner of the same kind.</summary>
-    private static (string, string, string, string, string, string, string, double) Partner(IEnumerable<string> otherCodes, JsonElement b)
+    private static void FillPartner(PartnerItem x, IEnumerable<PartnerItem> kind, JsonElement b)
     {
         var name = b.Str("name").Trim();
         if (name.Length == 0) throw Api.Invalid("Vui lòng nhập tên.");
         var code = b.Str("code").Trim();
-        if (code.Length > 0 && otherCodes.Any(o => Same(o, code))) throw Api.Conflict($"Mã “{code}” đã được dùng.");
-        return (code, name, b.Str("phone").Trim(), b.Str("email").Trim(), b.Str("address").Trim(), b.Str("tax_code").Trim(),
-            b.Str("note").Trim(), Math.Max(0, b.Num("credit_limit")));
+        if (code.Length > 0 && kind.Any(o => o != x && Same(o.Code, code))) throw Api.Conflict($"Mã “{code}” đã được dùng.");
+        (x.Code, x.Name, x.Phone, x.Email, x.Address, x.TaxCode, x.Note, x.CreditLimit) = (code, name, b.Str("phone").Trim(),
+            b.Str("email").Trim(), b.Str("address").Trim(), b.Str("tax_code").Trim(), b.Str("note").Trim(), Math.Max(0, b.Num("credit_limit")));
     }
 
     /// <summary>Exactly one default warehouse: ticking one moves the mark, unticking the default keeps it.</summary>

@@ -86,7 +86,7 @@ public sealed class AuthTests(ServerFixture fx)
     }
 
     [Fact]
-    public async Task Expired_access_token_is_refreshed_and_a_failed_refresh_ends_the_session()
+    public async Task Refused_access_token_is_refreshed_and_a_failed_refresh_ends_the_session()
     {
         var s = await fx.OwnerAsync("general");
         var old = s.Api.AccessToken = "het-han";
