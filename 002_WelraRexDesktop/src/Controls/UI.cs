@@ -541,14 +541,15 @@ public static class UI
         CellTemplate = new FuncDataTemplate<T>((item, _) =>
         {
             // A null row yields an empty TextBlock and build is never called, so build can assume
-            // a non-null item. The trailing true lets the grid recycle built cells.
+            // a non-null item. Built cells are not recycled: their values and buttons belong to
+            // one item, so a row reused for another item gets its cells built again.
             if (item is null) return new TextBlock();
             var content = build(item);
             // The 10-unit horizontal margin is set after build returns, so it replaces any margin
             // the built control set.
             content.Margin = new Thickness(10, 0);
             return content;
-        }, true),
+        }, false),
         Width = star
             ? new DataGridLength(width <= 0 ? 1 : width, DataGridLengthUnitType.Star)
             : width > 0 ? new DataGridLength(width) : DataGridLength.Auto

@@ -248,9 +248,9 @@ public sealed class SalesPosPage : PageBase
         var methodCombo = UI.Combo(new[] { "Tiền mặt", "Chuyển khoản", "Thẻ" }, Fmt.MethodLabel(_method), double.NaN,
             v => _method = Fmt.MethodCode(v));
         methodCombo.HorizontalAlignment = HorizontalAlignment.Stretch; methodCombo.Width = double.NaN;
-        // The box starts at 0; the RenderTotals call made through RenderCart fills it with the
-        // total.
-        _paidBox = UI.MoneyBox(0, double.NaN);
+        // The box starts at the kept amount, so a rebuild ("Làm mới") keeps a typed one; while
+        // untouched, the RenderTotals call made through RenderCart fills it with the total.
+        _paidBox = UI.MoneyBox(_paid, double.NaN);
         _paidBox.HorizontalAlignment = HorizontalAlignment.Stretch;
         // Editing marks the amount as user-entered and re-parses it, so later RenderTotals calls
         // keep it until a cart edit clears the flag. RenderTotals' own write of the total (the
