@@ -285,7 +285,7 @@ public static class TradeEndpoints
             var (check, wid) = Draft(c, id);
             // Stock becomes the counted quantity, whatever moved since the count began.
             foreach (var i in check.Items.Where(i => c.Data.Products.Any(p => p.Id == i.ProductId)))
-                c.Data.MoveStock(i.ProductId, wid, i.ActualQty - c.Data.StockIn(i.ProductId, wid));
+                c.Data.MoveStock(i.ProductId, wid, (i.ActualQty ?? i.SystemQty) - c.Data.StockIn(i.ProductId, wid));
             check.Status = "confirmed";
             return Api.Ok();
         });

@@ -1,7 +1,8 @@
 /*
  * ApiClient against a loopback HttpListener on a free port that answers every request with one
- * fixed status and body: the error code and message, and a body that is not JSON. The envelope's
- * data and a 401 whose refresh fails are reached through the server tests.
+ * fixed status and body, or through a route of the test: the error code and message, a body that
+ * is not JSON, and a shared refresh that its first caller gives up on. The envelope's data and a
+ * 401 whose refresh fails are reached through the server tests.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -15,6 +16,7 @@ public sealed class ApiClientTests : IDisposable
     private readonly ApiClient _api = new();
     private int _status = 200;
     private string _body = "";
+    private Func<string, Task<(int, string)>>? _route;
 
     public sealed record Item(string Name);
 
@@ -32,8 +34,9 @@ public sealed class ApiClientTests : IDisposable
             while (_listener.IsListening)
             {
                 var ctx = await _listener.GetContextAsync();
-                ctx.Response.StatusCode = _status;
-                var bytes = System.Text.Encoding.UTF8.GetBytes(_body);
+                var (status, body) = _route is null ? (_status, _body) : await _route(ctx.Request.Url!.AbsolutePath);
+                ctx.Response.StatusCode = status;
+                var bytes = System.Text.Encoding.UTF8.GetBytes(body);
                 await ctx.Response.OutputStream.WriteAsync(bytes);
                 ctx.Response.Close();
             }
@@ -64,5 +67,31 @@ public sealed class ApiClientTests : IDisposable
         Answer(502, "<html>Bad Gateway</html>");
         var ex = await Assert.ThrowsAsync<ApiException>(() => _api.GetAsync<Item>("/api/v1/items"));
         Assert.Equal(("BAD_RESPONSE", 502), (ex.Code, ex.StatusCode));
+    }
+
+    [Fact]
+    public async Task Refresh_goes_on_when_the_caller_that_started_it_gives_up()
+    {
+        var refreshStarted = new TaskCompletionSource();
+        var answerRefresh = new TaskCompletionSource();
+        _route = async path =>
+        {
+            if (path != "/api/v1/auth/refresh") return (401, "");
+            refreshStarted.SetResult();
+            await answerRefresh.Task;
+            return (200, """{"success":true,"data":{"tokens":{"access_token":"a2","refresh_token":"r2"}}}""");
+        };
+        (_api.AccessToken, _api.RefreshToken) = ("a1", "r1");
+        var expired = false;
+        _api.SessionExpired += () => expired = true;
+        using var cts = new CancellationTokenSource();
+
+        var call = _api.GetAsync<Item>("/api/v1/items", cts.Token);
+        await refreshStarted.Task;
+        cts.Cancel();
+        answerRefresh.SetResult();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => call);
+
+        Assert.Equal(("a2", "r2", false), (_api.AccessToken, _api.RefreshToken, expired));
     }
 }

@@ -315,17 +315,18 @@ namespace WelraRex.Core.Api
             try
             {
                 // The first caller starts the refresh; callers that arrive while it runs get the
-                // same task, so only one POST goes out.
-                _inflightRefresh ??= DoRefreshAsync(ct);
+                // same task, so only one POST goes out. It is shared, so no one caller's token
+                // cancels it.
+                _inflightRefresh ??= DoRefreshAsync(CancellationToken.None);
                 task = _inflightRefresh;
             }
             finally { _refreshLock.Release(); }
 
             // Awaited outside the lock so other callers can join meanwhile; afterwards the slot is
-            // cleared so a later 401 starts a new refresh.
+            // cleared, unless a newer refresh already holds it, so a later 401 starts a new refresh.
             bool ok = await task.ConfigureAwait(false);
-            await _refreshLock.WaitAsync(ct).ConfigureAwait(false);
-            try { _inflightRefresh = null; }
+            await _refreshLock.WaitAsync().ConfigureAwait(false);
+            try { if (_inflightRefresh == task) _inflightRefresh = null; }
             finally { _refreshLock.Release(); }
             return ok;
         }

@@ -133,6 +133,11 @@ public sealed class SessionService
             User ??= new UserInfo { FullName = Settings.SavedEmail, Email = Settings.SavedEmail };
             return true;
         }
+        catch (ApiException ex) when (ex.Code is "NETWORK" or "TIMEOUT" || ex.StatusCode >= 500)
+        {
+            // Mạng hoặc máy chủ đang lỗi chứ phiên chưa bị từ chối: giữ token đã lưu để lần sau khôi phục.
+            return false;
+        }
         catch
         {
             SignOutLocal();

@@ -26,9 +26,12 @@ public sealed partial class UpdateService
         var self = Environment.ProcessPath ?? "";
 
         // Tiến trình này sắp tự thoát, nên việc chạy cài đặt lặng (/S) + mở lại app giao cho một script nền.
+        // Script ghi bằng UTF-8 (không BOM), nên chuyển bảng mã console sang 65001 trước khi cmd đọc
+        // tới các đường dẫn có dấu.
         var script = Path.Combine(Path.GetDirectoryName(installer)!, "cai-dat.cmd");
         var body = new System.Text.StringBuilder();
         body.AppendLine("@echo off");
+        body.AppendLine("chcp 65001 >nul");
         body.AppendLine("timeout /t 4 /nobreak >nul");
         body.AppendLine($"start \"\" /wait \"{installer}\" /S");
         if (!string.IsNullOrEmpty(self)) body.AppendLine($"start \"\" \"{self}\"");

@@ -63,9 +63,9 @@ namespace WelraRex.Desktop.Controls
                     BorderThickness = new Thickness(0, 0, 0, 1),
                 });
             }
-            // With 150 leaves, Flatten stops at 121 rows, 60 are shown, and the note reports the
-            // remaining 61 rather than the true total.
-            if (rows.Count > maxRows) list.Children.Add(UI.Faint($"… và {rows.Count - maxRows} dòng nữa"));
+            // With 150 leaves, Flatten stops at 121 rows and 60 are shown, so the note can only say
+            // that at least 61 remain.
+            if (rows.Count > maxRows) list.Children.Add(UI.Faint($"… và {(rows.Count > 120 ? "ít nhất " : "")}{rows.Count - maxRows} dòng nữa"));
             return UI.Card(UI.Col(10, UI.Heading(heading), list), 16);
         }
 

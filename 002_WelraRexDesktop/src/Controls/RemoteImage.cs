@@ -32,7 +32,7 @@ namespace WelraRex.Desktop.Controls
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
 
         // Chỉ chạm mạng một lần mỗi ảnh trong suốt phiên thay vì mỗi lúc dựng lại danh mục;
-        // quá 400 ảnh thì xóa sạch cache.
+        // quá 400 ảnh thì bỏ hết khỏi cache (không huỷ ảnh đang hiển thị).
         private static readonly ConcurrentDictionary<string, Bitmap> Cache = new ConcurrentDictionary<string, Bitmap>();
         /// <summary>
         /// The initial count and the maximum are both four, limiting concurrent downloads across
@@ -137,9 +137,9 @@ namespace WelraRex.Desktop.Controls
                 var bytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
                 using var stream = new System.IO.MemoryStream(bytes);
                 var bitmap = new Bitmap(stream);
-                // Once the cache holds more than 400 entries it is emptied, disposing the stored
-                // bitmaps, before the new one is added.
-                if (Cache.Count > 400) Clear();
+                // Once the cache holds more than 400 entries it is emptied before the new one is
+                // added. The bitmaps are not disposed: tiles still on screen may show them.
+                if (Cache.Count > 400) Cache.Clear();
                 Cache[url] = bitmap;
                 return bitmap;
             }

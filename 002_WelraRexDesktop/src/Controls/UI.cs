@@ -413,7 +413,8 @@ public static class UI
             MaxDropDownHeight = 320,
             HorizontalAlignment = HorizontalAlignment.Stretch,
 
-            // Mỗi dòng gợi ý: tên đậm, các mã/SĐT nhạt bên dưới.
+            // Mỗi dòng gợi ý: tên đậm, các mã/SĐT nhạt bên dưới. Không tái dùng dòng đã dựng cho
+            // mục khác, vì chữ trong dòng là của một mục.
             ItemSelector = (_, item) => item is T t ? label(t) : "",
             ItemFilter = (search, item) =>
                 item is not T t ? false
@@ -425,7 +426,7 @@ public static class UI
                     Text(label(t), 12.5, FontWeight.SemiBold),
                     string.Join(" · ",
                         keys(t).Skip(1).Where(s => !string.IsNullOrWhiteSpace(s))) is { Length: > 0 } code
-                        ? Faint(code) : new TextBlock { IsVisible = false }), true),
+                        ? Faint(code) : new TextBlock { IsVisible = false }), false),
         };
 
         // The initial selection is set before the handler is attached, so it does not fire

@@ -45,8 +45,10 @@ public static class UpdateDialog
 
         var shouldQuit = false;
         // The download receives this token, and the postpone button cancels it, so the same button
-        // stops a running download and closes the window.
+        // stops a running download and closes the window. Closing the window by any other way
+        // cancels it too.
         var cts = new CancellationTokenSource();
+        win.Closed += (_, _) => cts.Cancel();
 
         var versionIcon = new Border
         {

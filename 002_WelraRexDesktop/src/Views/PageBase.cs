@@ -112,8 +112,9 @@ public abstract class PageBase : UserControl
             StartAutoRefresh();
         }
         catch (OperationCanceledException) { }
-        catch (ApiException ex) { Content = ErrorBox(ex.Message, () => _ = LoadAsync()); }
-        catch (Exception ex) { Content = ErrorBox("Lỗi không xác định: " + ex.Message, () => _ = LoadAsync()); }
+        // A load that was superseded or left while it failed shows no error over the newer content.
+        catch (ApiException ex) { if (!ct.IsCancellationRequested) Content = ErrorBox(ex.Message, () => _ = LoadAsync()); }
+        catch (Exception ex) { if (!ct.IsCancellationRequested) Content = ErrorBox("Lỗi không xác định: " + ex.Message, () => _ = LoadAsync()); }
     }
 
     /// <summary>Nạp (hoặc nạp lại trong lúc đang hiển thị). Gán vào các trường để Build dùng.</summary>
@@ -314,8 +315,8 @@ public abstract class PageBase : UserControl
             var binV = (bin.Text ?? "").Trim();
             var accV = (accNo.Text ?? "").Trim();
             // An empty BIN is accepted, meaning no bank account. Any non-empty BIN must be exactly
-            // 6 characters long, so "97043" is rejected.
-            if (binV.Length > 0 && binV.Length != 6)
+            // 6 digits, so "97043" and "97043A" are rejected.
+            if (binV.Length > 0 && (binV.Length != 6 || !binV.All(char.IsAsciiDigit)))
             { _ = Dialog.ErrorAsync(Owner, "Mã BIN ngân hàng phải đúng 6 chữ số. Ví dụ Vietcombank là 970436."); return; }
             // A BIN without an account number is rejected. An account number without a BIN passes
             // this check.
@@ -455,10 +456,13 @@ public abstract class PageBase : UserControl
                     var on = toggle.IsChecked == true;
                     // Skips the call when the box already matches the loaded state. After a
                     // toggle, RunAsync reloads and the whole card is rebuilt from fresh data,
-                    // which also updates the Bật/Tắt label.
+                    // which also updates the Bật/Tắt label. A refused toggle puts the box back.
                     if (on == p.IsActive) return;
-                    _ = RunAsync(() => Api.TogglePromotionAsync(p.Id, on),
-                        on ? $"Đã bật “{p.Name}”." : $"Đã tắt “{p.Name}”.");
+                    _ = RunAsync(async () =>
+                    {
+                        try { await Api.TogglePromotionAsync(p.Id, on); }
+                        catch { toggle.IsChecked = p.IsActive; throw; }
+                    }, on ? $"Đã bật “{p.Name}”." : $"Đã tắt “{p.Name}”.");
                 };
 
                 // An empty Panel stands in for the badge so Row always gets two children.

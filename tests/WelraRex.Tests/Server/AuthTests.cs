@@ -49,6 +49,16 @@ public sealed class AuthTests(ServerFixture fx)
     }
 
     [Fact]
+    public async Task Saved_session_is_kept_when_the_server_cannot_be_reached_at_start()
+    {
+        await fx.OwnerAsync("bida");
+        var saved = AppSettings.Load();
+        saved.ServerUrl = "http://127.0.0.1:1";
+        Assert.False(await new SessionService(saved).TryRestoreAsync());
+        Assert.NotEqual("", AppSettings.Load().RefreshToken);
+    }
+
+    [Fact]
     public async Task Sign_out_clears_the_saved_tokens_and_the_server_drops_the_refresh_token()
     {
         var s = await fx.OwnerAsync("general");

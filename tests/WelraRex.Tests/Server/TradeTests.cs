@@ -147,7 +147,7 @@ public sealed class TradeTests(ServerFixture fx)
 
         var check = (await s.Service.CreateStockCheckAsync(wh.Id, "Cuối tháng"))!;
         var item = (await s.Service.StockCheckAsync(check.Id))!.Items.Single(i => i.ProductId == p.Id);
-        Assert.Equal((10.0, 10.0), (item.SystemQty, item.ActualQty));
+        Assert.Equal((10.0, (double?)10.0), (item.SystemQty, item.ActualQty));
         await s.Service.UpdateStockCheckItemAsync(check.Id, p.Id, 7);
         await s.Service.ConfirmStockCheckAsync(check.Id);
 

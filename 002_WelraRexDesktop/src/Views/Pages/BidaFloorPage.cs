@@ -536,9 +536,9 @@ public sealed class BidaFloorPage : PageBase
 
     async Task TransferAsync(BidaSession s)
     {
-        // Candidate tables are filtered only on IsOccupied across all of _floor, so both billiard
-        // and order tables are offered.
-        var free = _floor.Where(f => !f.IsOccupied).ToList();
+        // Candidate tables are the free ones across all of _floor, so both billiard and order
+        // tables are offered; tables under maintenance are not.
+        var free = _floor.Where(f => !f.IsOccupied && !f.IsMaintenance).ToList();
         if (free.Count == 0) { await Dialog.ErrorAsync(Owner, "Không còn bàn trống để chuyển."); return; }
         var names = free.Select(f => f.Name).ToList();
         // The combo lists names, and the first free table is preselected so the form always starts
@@ -549,10 +549,9 @@ public sealed class BidaFloorPage : PageBase
                 UI.Field("Chuyển sang bàn", combo)),
             "Chuyển bàn", 460, async () =>
             {
-                var n = combo.SelectedItem as string;
-                // The chosen name is mapped back to a table; if two free tables share a name, the
-                // first match wins.
-                var target = free.FirstOrDefault(f => f.Name == n);
+                // The chosen entry is mapped back to a table by its position, so two free tables
+                // that share a name stay apart.
+                var target = free.ElementAtOrDefault(combo.SelectedIndex);
                 if (target == null) return "Chọn bàn đích.";
                 try { await Api.BidaTransferSessionAsync(s.Id, target.Id); return null; }
                 catch (ApiException ex) { return ex.Message; }

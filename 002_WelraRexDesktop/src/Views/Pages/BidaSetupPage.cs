@@ -230,10 +230,11 @@ public sealed class BidaSetupPage : PageBase
                     double r = UI.ParseMoney(rate.Text);
                     if (r <= 0) return "Giá mỗi giờ phải lớn hơn 0.";
                     // The weekend box selects mask 96, which DayMaskLabel shows as weekend.
-                    // Otherwise the mask is 127, shown as the whole week.
+                    // Otherwise the all-days box gives 127, the whole week, and unticked it gives
+                    // 31, Monday to Friday.
                     int mask = (weekendOnly.IsChecked ?? false)
                         ? 96
-                        : 127;
+                        : (alwaysBox.IsChecked ?? false) ? 127 : 31;
                     try
                     {
                         await Api.BidaCreatePriceSlotAsync(t.Id, n, (int)fromT.TotalMinutes, (int)toT.TotalMinutes, r, mask);

@@ -36,7 +36,8 @@ public sealed class DashboardPage : PageBase
     public DashboardPage(SessionService s) : base(s) { }
     protected override string PageTitle => "Tổng quan";
     protected override string PageSubtitle =>
-        $"{MenuRegistry.VerticalDisplayName(Session.BusinessType)} · {Session.Business?.Name} · số liệu tháng này";
+        $"{MenuRegistry.VerticalDisplayName(Session.BusinessType)} · {Session.Business?.Name} · số liệu " +
+        _period switch { "day" => "hôm nay", "week" => "tuần này", "year" => "năm nay", _ => "tháng này" };
     protected override Control[] HeaderActions() => new Control[]
     {
         UI.Combo(new[] { "Ngày", "Tuần", "Tháng", "Năm" }, PeriodLabel(_period), 120, v =>

@@ -187,13 +187,13 @@ public sealed class HrSchedulePage : PageBase
             if (emp.SelectedItem is not Employee e) return "Chọn nhân viên.";
             if (shift.SelectedItem is not WorkShift sh) return "Chọn ca làm.";
             var d = (date.Text ?? "").Trim();
-            // TryParse only checks that the text parses under the current culture. The trimmed
-            // string d, not the parsed value, is what gets sent.
-            if (!DateTime.TryParse(d, out _)) return "Ngày không hợp lệ, nhập theo dạng yyyy-mm-dd.";
+            // TryParse reads the text under the current culture; the parsed day is what gets
+            // sent, as yyyy-MM-dd.
+            if (!DateTime.TryParse(d, out var day)) return "Ngày không hợp lệ, nhập theo dạng yyyy-mm-dd.";
             try
             {
-                // Sends the employee id, the shift id and the date text.
-                await Api.UpsertAssignmentAsync(e.Id, sh.Id, d);
+                // Sends the employee id, the shift id and the date.
+                await Api.UpsertAssignmentAsync(e.Id, sh.Id, day.ToString("yyyy-MM-dd"));
                 return null;
             }
             catch (ApiException x) { return x.Message; }

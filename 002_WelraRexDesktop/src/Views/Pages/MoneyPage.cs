@@ -444,8 +444,8 @@ public sealed class MoneyPage : PageBase
     }
 
     /// <summary>
-    /// Handles both create and edit. The text and amount fields start from the expense, but the
-    /// account and method always start on the default account and cash.
+    /// Handles both create and edit. The fields start from the expense, its account and method
+    /// included; a new one starts on the default account and cash.
     /// </summary>
     private async Task EditExpenseAsync(ExpenseRow? e)
     {
@@ -455,8 +455,9 @@ public sealed class MoneyPage : PageBase
         TextBox subtotal = UI.MoneyBox(e?.Subtotal ?? 0, 180);
         TextBox tax = UI.MoneyBox(e?.TaxAmount ?? 0, 180);
         TextBox paid = UI.MoneyBox(e?.Paid ?? 0, 180);
-        ComboBox acc = UI.Combo(_ref.Accounts, _ref.Accounts.FirstOrDefault(a => a.IsDefault) ?? _ref.Accounts.FirstOrDefault(), 240);
-        ComboBox method = UI.Combo(new[] { "Tiền mặt", "Chuyển khoản" }, "Tiền mặt", 200);
+        ComboBox acc = UI.Combo(_ref.Accounts, _ref.Accounts.FirstOrDefault(a => a.Id == e?.AccountId)
+            ?? _ref.Accounts.FirstOrDefault(a => a.IsDefault) ?? _ref.Accounts.FirstOrDefault(), 240);
+        ComboBox method = UI.Combo(new[] { "Tiền mặt", "Chuyển khoản" }, e?.Method == "bank_transfer" ? "Chuyển khoản" : "Tiền mặt", 200);
         TextBox note = UI.Input("Ghi chú", e?.Note ?? "");
 
         StackPanel body = UI.Col(12,

@@ -76,7 +76,8 @@ namespace WelraRex.Desktop.Views.Pages
     public sealed class PharmacyControlledPage : PageBase
     {
         /// <summary>
-        /// Holds the whole register response; reset to default when the request fails.
+        /// Holds the whole register response; reset to default when the request fails, and the
+        /// error is then shown.
         /// </summary>
         private JsonElement _data;
         private string _from, _to;
@@ -94,9 +95,9 @@ namespace WelraRex.Desktop.Views.Pages
 
         protected override async Task FetchAsync(CancellationToken ct)
         {
-            // A failed request clears _data rather than keeping the previous range's register on
-            // screen.
-            try { _data = await Api.PControlledRegisterAsync(_from, _to, ct); } catch { _data = default; }
+            // A failed request clears _data rather than keeping the previous range's register, and
+            // its error goes on to the page, so a failure is not read as a period without activity.
+            try { _data = await Api.PControlledRegisterAsync(_from, _to, ct); } catch { _data = default; throw; }
         }
 
         protected override Control Build()
@@ -124,7 +125,7 @@ namespace WelraRex.Desktop.Views.Pages
     public sealed class PharmacySyncPage : PageBase
     {
         /// <summary>
-        /// Raw queue response; set to default when the request throws.
+        /// Raw queue response; set to default when the request throws, and the error is shown.
         /// </summary>
         private JsonElement _data;
         public PharmacySyncPage(SessionService s) : base(s) { }
@@ -138,7 +139,7 @@ namespace WelraRex.Desktop.Views.Pages
 
         protected override async Task FetchAsync(CancellationToken ct)
         {
-            try { _data = await Api.PSyncQueueAsync(ct); } catch { _data = default; }
+            try { _data = await Api.PSyncQueueAsync(ct); } catch { _data = default; throw; }
         }
 
         protected override Control Build()

@@ -353,12 +353,13 @@ public sealed class PharmacyPosPage : PageBase
     void RenderCart()
     {
         _cartPanel.Children.Clear();
-        // An empty cart shows a placeholder and zero total, then returns before any promotion
-        // work.
+        // An empty cart shows a placeholder and zero total and hides the promotion summary, then
+        // returns before any promotion work.
         if (_cart.Count == 0)
         {
             _cartPanel.Children.Add(Empty("Chưa chọn thuốc", "Bấm vào thuốc bên trái để thêm vào đơn.", "pill"));
             _totalText.Text = "0 đ";
+            _promoText.IsVisible = false;
             return;
         }
 
@@ -440,8 +441,8 @@ public sealed class PharmacyPosPage : PageBase
         var promo = Promo();
         var subtotal = _cart.Sum(l => l.LineTotal);
         var total = Math.Max(0, subtotal - promo.TotalDiscount);
-        // Any prescription drug in the cart makes the prescription section appear and labels it
-        // required.
+        // Any prescription drug in the cart makes the prescription section appear; it is labelled
+        // required when the setting also asks for the patient's details, as the check below does.
         var hasRx = _cart.Any(l => l.Drug.IsRx);
 
         // Patient name and phone are prefilled from the selected customer when there is one.
@@ -452,7 +453,7 @@ public sealed class PharmacyPosPage : PageBase
         // The section is also shown for all-OTC carts when the setting asks for prescription info,
         // labelled optional.
         var note = (hasRx || _ref.Settings.RequirePrescriptionInfo ? Col(10,
-            Heading("Thông tin đơn kê" + (hasRx ? " (bắt buộc)" : " (tuỳ chọn)")),
+            Heading("Thông tin đơn kê" + (hasRx && _ref.Settings.RequirePrescriptionInfo ? " (bắt buộc)" : " (tuỳ chọn)")),
             FormRow(Field("Số đơn", rxNo), Field("Bệnh nhân", patient)),
             FormRow(Field("Điện thoại", patientPhone), Field("Chẩn đoán", diagnosis)),
             FormRow(Field("Bác sĩ", doctor), Field("Cơ sở khám", clinic))) : (Control)new Panel());

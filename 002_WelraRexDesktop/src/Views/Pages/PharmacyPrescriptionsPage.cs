@@ -32,7 +32,7 @@ public sealed class PharmacyPrescriptionsPage : PageBase
     protected override async Task FetchAsync(CancellationToken ct)
     {
         try { _data = await Api.PPrescriptionsAsync(ct); }
-        catch { _data = default; }
+        catch { _data = default; throw; }
     }
 
     protected override Control Build()

@@ -148,9 +148,11 @@ public sealed class PharmacyPurchasePage : PageBase
             foreach (BatchLine l in valid)
             {
                 if (string.IsNullOrWhiteSpace(l.BatchNo)) return $"Dòng “{l.Drug.Name}” chưa có số lô.";
-                // TryParse accepts any format the current culture can read, yet the API receives
-                // the raw ExpiryDate text, not the parsed date.
+                // TryParse accepts any format the current culture can read; the parsed date is what
+                // the API receives, as yyyy-MM-dd, and so is a readable manufacturing date.
                 if (!DateTime.TryParse(l.ExpiryDate, out DateTime exp)) return $"Dòng “{l.Drug.Name}” có hạn dùng không hợp lệ (yyyy-mm-dd).";
+                l.ExpiryDate = exp.ToString("yyyy-MM-dd");
+                if (DateTime.TryParse(l.MfgDate, out DateTime mfg)) l.MfgDate = mfg.ToString("yyyy-MM-dd");
                 // An expiry equal to today is rejected, so the earliest allowed date is tomorrow.
                 if (exp.Date <= DateTime.Today) return $"Dòng “{l.Drug.Name}” có hạn dùng đã qua — không nhập được.";
             }
@@ -158,7 +160,7 @@ public sealed class PharmacyPurchasePage : PageBase
             if (wh is null) return "Chọn kho nhập.";
             // Example: choosing the third list entry gives index 2, which selects
             // _ref.Suppliers[1]; index 0 means no supplier.
-            int supIndex = suppliers.IndexOf(supplierCombo.SelectedItem as string ?? suppliers[0]);
+            int supIndex = supplierCombo.SelectedIndex;
             SupplierItem? sup = supIndex <= 0 ? null : _ref.Suppliers.ElementAtOrDefault(supIndex - 1);
             try
             {

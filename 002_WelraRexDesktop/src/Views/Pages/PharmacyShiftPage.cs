@@ -1,8 +1,8 @@
 /*
  * Shows one day's shift closing report, rendered as a generic JSON card. The date in _date is
- * passed to PShiftReportAsync. Any failure resets _report to default, and Build treats that the
- * same as a day with no data, showing an empty message below the date filter. The Xem button
- * stores the typed date and requests a refresh.
+ * passed to PShiftReportAsync. Any failure resets _report to default and its error is shown; a day
+ * with no data shows an empty message below the date filter. The Xem button stores the typed date
+ * and requests a refresh.
  */
 using System;
 using System.Text.Json;
@@ -32,10 +32,10 @@ public sealed class PharmacyShiftPage : PageBase
 
     protected override async Task FetchAsync(CancellationToken ct)
     {
-        // The catch-all means a failed request and a day without a report both end up as the empty
-        // state.
+        // A failed request clears the report and its error goes on to the page, so it is not
+        // taken for a day without a report.
         try { _report = await Api.PShiftReportAsync(_date, ct); }
-        catch { _report = default; }
+        catch { _report = default; throw; }
     }
 
     protected override Control Build()

@@ -64,11 +64,12 @@ public class ProductsPage : PageBase
     protected override Control Build()
     {
         var search = UI.SearchBox("Tìm theo tên hoặc SKU…", v => { _search = v; Rebuild(); }, 280);
+        search.Text = _search;
         var cats = new List<string> { "Tất cả danh mục" };
         cats.AddRange(Ref.Categories.Select(c => c.Name));
         // Picking the first entry, or a null value, clears the category filter by storing an empty
-        // string.
-        var catBox = UI.Combo(cats, cats[0], 200, v => { _category = v == cats[0] ? "" : v ?? ""; Rebuild(); });
+        // string. A rebuilt page shows the filter it keeps.
+        var catBox = UI.Combo(cats, _category == "" ? cats[0] : _category, 200, v => { _category = v == cats[0] ? "" : v ?? ""; Rebuild(); });
         var statusBox = UI.Combo<string>(new[] { "Tất cả", "Còn hàng", "Sắp hết", "Hết hàng" },
             _stockFilter, 150, v => { _stockFilter = v ?? "Tất cả"; Rebuild(); });
 

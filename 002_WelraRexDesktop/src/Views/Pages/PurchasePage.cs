@@ -216,9 +216,9 @@ namespace WelraRex.Desktop.Views.Pages
                     var lineList = lines.Where(l => l.Product != null && l.Quantity > 0).ToList();
                     if (lineList.Count == 0) return "Phiếu nhập phải có ít nhất một dòng hàng với số lượng lớn hơn 0.";
                     if (!(whCombo.SelectedItem is WelraRex.Core.Models.WarehouseItem wh)) return "Vui lòng chọn kho nhập.";
-                    // A selection that is not found gives -1, and the placeholder gives 0; both
-                    // mean no supplier. Otherwise the index minus one finds the supplier.
-                    var sIdx = suppliers.IndexOf(supplierCombo.SelectedItem as string ?? suppliers[0]);
+                    // No selection gives -1, and the placeholder gives 0; both mean no supplier.
+                    // Otherwise the index minus one finds the supplier, even when names repeat.
+                    var sIdx = supplierCombo.SelectedIndex;
                     var sup = sIdx <= 0 ? null : _ref.Suppliers.ElementAtOrDefault(sIdx - 1);
                     var paid = UI.ParseMoney(paidBox.Text);
                     var total = lineList.Sum(l => l.LineTotal);

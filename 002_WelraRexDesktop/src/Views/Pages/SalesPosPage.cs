@@ -326,14 +326,26 @@ public sealed class SalesPosPage : PageBase
     private Control CartRow(CartLine line)
     {
         var qtyBox = new TextBox { Text = Fmt.Qty(line.Quantity), Width = 62, TextAlignment = Avalonia.Media.TextAlignment.Center, MinHeight = 30 };
+        var total = UI.Text(Fmt.Money(line.LineTotal), 13, Avalonia.Media.FontWeight.Bold);
+        total.HorizontalAlignment = HorizontalAlignment.Right;
+        // The warning appears when the quantity exceeds the stock copied into the line, for
+        // example stock 2 and quantity 3. It is only a hint, and checkout does not check it.
+        var stock = UI.Faint("");
+        // The row's line total and stock hint follow each change of quantity or price.
+        void ShowLine()
+        {
+            total.Text = Fmt.Money(line.LineTotal);
+            stock.Text = line.StockOnHand < line.Quantity ? $"⚠ Tồn kho chỉ còn {Fmt.Qty(line.StockOnHand)}" : $"Tồn {Fmt.Qty(line.StockOnHand)} {line.Unit}".Trim();
+        }
+        ShowLine();
         // Quantity is read only when the box loses focus. Zero, negative or unparsable input falls
-        // back to 1, so "0" is rewritten as 1. Only the totals and the product cards are
-        // refreshed; the row itself is not rebuilt.
-        qtyBox.LostFocus += (_, _) => { var q = UI.ParseMoney(qtyBox.Text); line.Quantity = q > 0 ? q : 1; qtyBox.Text = Fmt.Qty(line.Quantity); _paidTouched = false; RenderTotals(); RenderProducts(); };
+        // back to 1, so "0" is rewritten as 1. The row's own figures, the totals and the product
+        // cards are refreshed; the row itself is not rebuilt.
+        qtyBox.LostFocus += (_, _) => { var q = UI.ParseMoney(qtyBox.Text); line.Quantity = q > 0 ? q : 1; qtyBox.Text = Fmt.Qty(line.Quantity); _paidTouched = false; ShowLine(); RenderTotals(); RenderProducts(); };
 
         // Minus stops at 1; a line leaves the cart only through the remove button.
-        var minus = SmallButton("−", () => { line.Quantity = Math.Max(1, line.Quantity - 1); qtyBox.Text = Fmt.Qty(line.Quantity); _paidTouched = false; RenderTotals(); RenderProducts(); });
-        var plus = SmallButton("+", () => { line.Quantity += 1; qtyBox.Text = Fmt.Qty(line.Quantity); _paidTouched = false; RenderTotals(); RenderProducts(); });
+        var minus = SmallButton("−", () => { line.Quantity = Math.Max(1, line.Quantity - 1); qtyBox.Text = Fmt.Qty(line.Quantity); _paidTouched = false; ShowLine(); RenderTotals(); RenderProducts(); });
+        var plus = SmallButton("+", () => { line.Quantity += 1; qtyBox.Text = Fmt.Qty(line.Quantity); _paidTouched = false; ShowLine(); RenderTotals(); RenderProducts(); });
         // Removing a line rebuilds the whole cart list, because a row disappears.
         var remove = UI.IconButton("close", () => { _cart.Remove(line); _paidTouched = false; RenderCart(); RenderProducts(); }, "Bỏ mặt hàng khỏi giỏ", UI.Danger);
 
@@ -341,16 +353,10 @@ public sealed class SalesPosPage : PageBase
         priceBox.MinHeight = 30;
         // The typed price replaces the line's unit price on focus loss and clears the manual paid
         // flag, so the paid default follows the new total.
-        priceBox.LostFocus += (_, _) => { line.UnitPrice = UI.ParseMoney(priceBox.Text); _paidTouched = false; RenderTotals(); };
-
-        var total = UI.Text(Fmt.Money(line.LineTotal), 13, Avalonia.Media.FontWeight.Bold);
-        total.HorizontalAlignment = HorizontalAlignment.Right;
+        priceBox.LostFocus += (_, _) => { line.UnitPrice = UI.ParseMoney(priceBox.Text); _paidTouched = false; ShowLine(); RenderTotals(); };
 
         var top = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-        // The warning appears when the quantity exceeds the stock copied into the line, for
-        // example stock 2 and quantity 3. It is only a hint, and checkout does not check it.
-        var nameBlock = UI.Col(1, UI.Text(line.Name, 12.5, Avalonia.Media.FontWeight.SemiBold),
-            UI.Faint(line.StockOnHand < line.Quantity ? $"⚠ Tồn kho chỉ còn {Fmt.Qty(line.StockOnHand)}" : $"Tồn {Fmt.Qty(line.StockOnHand)} {line.Unit}".Trim()));
+        var nameBlock = UI.Col(1, UI.Text(line.Name, 12.5, Avalonia.Media.FontWeight.SemiBold), stock);
         Grid.SetColumn(nameBlock, 0); Grid.SetColumn(remove, 1);
         top.Children.Add(nameBlock); top.Children.Add(remove);
 

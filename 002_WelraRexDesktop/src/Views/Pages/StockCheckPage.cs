@@ -100,10 +100,9 @@ public sealed class StockCheckPage : PageBase
             foreach (var item in sc.Items)
             {
                 var diffText = Text("", 12.5, FontWeight.Bold);
-                // A zero or negative ActualQty falls back to SystemQty. For example, SystemQty 12
-                // with ActualQty 0 shows 12 and a difference of 0. The box is read-only once the
-                // count is no longer a draft.
-                var actualBox = MoneyBox(item.ActualQty > 0 ? item.ActualQty : item.SystemQty, 100);
+                // An item not counted yet (no ActualQty) falls back to SystemQty; a counted zero
+                // stays zero. The box is read-only once the count is no longer a draft.
+                var actualBox = MoneyBox(item.ActualQty ?? item.SystemQty, 100);
                 actualBox.IsEnabled = draft;
                 // The difference text updates before the save call, so if the API rejects the
                 // value the row still shows what was typed and only an error dialog reports it.
@@ -122,7 +121,7 @@ public sealed class StockCheckPage : PageBase
                     diffText.Text = (diff > 0 ? "+" : "") + Fmt.Qty(diff);
                     diffText.Foreground = diff > 0 ? Success : diff < 0 ? Danger : InkFaint;
                 }
-                Update(item.ActualQty > 0 ? item.ActualQty : item.SystemQty);
+                Update(item.ActualQty ?? item.SystemQty);
                 // These column widths must match the header grid below so that values line up
                 // under their headings.
                 var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,90,110,80") };

@@ -193,9 +193,9 @@ public sealed class WarehouseReturnsPage : PageBase
                 return "Phiếu trả phải có ít nhất một dòng hàng.";
             if (whCombo.SelectedItem is not WarehouseItem wh)
                 return "Chọn kho xuất trả.";
-            // The chosen name is mapped back by position: index 2 gives Suppliers[1], and index 0
-            // or -1 gives no supplier.
-            int supplierIdx = suppliers.IndexOf(supplierCombo.SelectedItem as string ?? suppliers[0]);
+            // The chosen entry is mapped back by its position, so suppliers that share a name stay
+            // apart: index 2 gives Suppliers[1], and index 0 or -1 gives no supplier.
+            int supplierIdx = supplierCombo.SelectedIndex;
             SupplierItem? supplier = supplierIdx <= 0 ? null : _ref.Suppliers.ElementAtOrDefault(supplierIdx - 1);
             try
             {
