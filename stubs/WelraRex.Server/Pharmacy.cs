@@ -333,7 +333,7 @@ public static class PharmacyEndpoints
                 return_amount = returns.Sum(s => s.Row.Total),
                 net_revenue = sales.Sum(s => s.Row.Total) - returns.Sum(s => s.Row.Total),
                 cash_in = cashMoves.Where(m => m.Amount > 0).Sum(m => m.Amount),
-                cash_out = -cashMoves.Where(m => m.Amount < 0).Sum(m => m.Amount),
+                cash_out = cashMoves.Where(m => m.Amount < 0).Sum(m => -m.Amount),
                 // The cash accounts' balance at the end of that day: today's balance less what moved after it.
                 closing_cash = d.Accounts.Where(a => cashIds.Contains(a.Id)).Sum(a => a.CurrentBalance)
                     - d.Moves.Where(m => cashIds.Contains(m.AccountId) && m.At >= end).Sum(m => m.Amount),
@@ -363,7 +363,7 @@ public static class PharmacyEndpoints
                     var opening = logs.Where(l => l.ProductId == x.Id && start is { } s && l.At < new DateTimeOffset(s)).Sum(l => l.Delta);
                     var mine = inRange.Where(l => l.ProductId == x.Id).ToList();
                     var qin = mine.Where(l => l.Delta > 0).Sum(l => l.Delta);
-                    var qout = -mine.Where(l => l.Delta < 0).Sum(l => l.Delta);
+                    var qout = mine.Where(l => l.Delta < 0).Sum(l => -l.Delta);
                     return new
                     {
                         drug = x.Name, unit = x.Units.FirstOrDefault(u => u.IsBase)?.UnitName ?? "", opening,

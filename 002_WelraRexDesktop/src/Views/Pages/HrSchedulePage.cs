@@ -187,9 +187,9 @@ public sealed class HrSchedulePage : PageBase
             if (emp.SelectedItem is not Employee e) return "Chọn nhân viên.";
             if (shift.SelectedItem is not WorkShift sh) return "Chọn ca làm.";
             var d = (date.Text ?? "").Trim();
-            // TryParse reads the text under the current culture; the parsed day is what gets
-            // sent, as yyyy-MM-dd.
-            if (!DateTime.TryParse(d, out var day)) return "Ngày không hợp lệ, nhập theo dạng yyyy-mm-dd.";
+            // TryParse reads the text day first, as the app shows dates (Fmt.Vi), or as
+            // yyyy-mm-dd; the parsed day is what gets sent, as yyyy-MM-dd.
+            if (!DateTime.TryParse(d, Fmt.Vi, out var day)) return "Ngày không hợp lệ, nhập theo dạng yyyy-mm-dd.";
             try
             {
                 // Sends the employee id, the shift id and the date.

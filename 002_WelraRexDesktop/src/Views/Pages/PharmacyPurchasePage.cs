@@ -148,11 +148,12 @@ public sealed class PharmacyPurchasePage : PageBase
             foreach (BatchLine l in valid)
             {
                 if (string.IsNullOrWhiteSpace(l.BatchNo)) return $"Dòng “{l.Drug.Name}” chưa có số lô.";
-                // TryParse accepts any format the current culture can read; the parsed date is what
-                // the API receives, as yyyy-MM-dd, and so is a readable manufacturing date.
-                if (!DateTime.TryParse(l.ExpiryDate, out DateTime exp)) return $"Dòng “{l.Drug.Name}” có hạn dùng không hợp lệ (yyyy-mm-dd).";
+                // TryParse reads the date day first, as the app shows dates (Fmt.Vi), or as
+                // yyyy-mm-dd; the parsed date is what the API receives, as yyyy-MM-dd, and so is a
+                // readable manufacturing date.
+                if (!DateTime.TryParse(l.ExpiryDate, Fmt.Vi, out DateTime exp)) return $"Dòng “{l.Drug.Name}” có hạn dùng không hợp lệ (yyyy-mm-dd).";
                 l.ExpiryDate = exp.ToString("yyyy-MM-dd");
-                if (DateTime.TryParse(l.MfgDate, out DateTime mfg)) l.MfgDate = mfg.ToString("yyyy-MM-dd");
+                if (DateTime.TryParse(l.MfgDate, Fmt.Vi, out DateTime mfg)) l.MfgDate = mfg.ToString("yyyy-MM-dd");
                 // An expiry equal to today is rejected, so the earliest allowed date is tomorrow.
                 if (exp.Date <= DateTime.Today) return $"Dòng “{l.Drug.Name}” có hạn dùng đã qua — không nhập được.";
             }

@@ -335,7 +335,9 @@ public sealed class SalesPosPage : PageBase
         void ShowLine()
         {
             total.Text = Fmt.Money(line.LineTotal);
-            stock.Text = line.StockOnHand < line.Quantity ? $"⚠ Tồn kho chỉ còn {Fmt.Qty(line.StockOnHand)}" : $"Tồn {Fmt.Qty(line.StockOnHand)} {line.Unit}".Trim();
+            stock.Text = line.StockOnHand < line.Quantity
+                ? $"⚠ Tồn kho chỉ còn {Fmt.Qty(line.StockOnHand)}"
+                : $"Tồn {Fmt.Qty(line.StockOnHand)} {line.Unit}".Trim();
         }
         ShowLine();
         // Quantity is read only when the box loses focus. Zero, negative or unparsable input falls
