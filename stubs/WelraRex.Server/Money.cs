@@ -144,7 +144,7 @@ public static class MoneyEndpoints
         e.CategoryName = b.Str("category_name").Trim();
         e.Note = b.Str("note").Trim();
         (e.AccountId, e.Method) = (b.Str("account_id"), b.Str("method", "cash"));
-        d.ExpenseAccounts[e.Id] = acc is null ? "" : d.MoveMoney(acc.Id, -paid, "expense", title, b.Str("method", "cash")).Id;
+        d.ExpenseAccounts[e.Id] = acc is null ? "" : d.MoveMoney(acc.Id, -paid, "expense", title, e.Method).Id;
     }
 }
 
