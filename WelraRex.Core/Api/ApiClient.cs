@@ -219,7 +219,7 @@ namespace WelraRex.Core.Api
                     // Reached when there is no refresh token or the refresh failed; listeners
                     // learn the session has ended before the exception reaches the caller.
                     SessionExpired?.Invoke();
-                    throw new ApiException("UNAUTHORIZED", "Phiên đăng nhập đã hết hạn. Vui lòng đăng nhập lại.", 401);
+                    throw new ApiException(ApiErrorCodes.Unauthorized, "Phiên đăng nhập đã hết hạn. Vui lòng đăng nhập lại.", 401);
                 }
 
                 var raw = await res.Content.ReadAsStringAsync(ct).ConfigureAwait(false);

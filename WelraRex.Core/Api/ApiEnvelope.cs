@@ -150,6 +150,6 @@ namespace WelraRex.Core.Api
         /// True for an HTTP 401, or for an UNAUTHORIZED code at any status, such as an envelope
         /// error sent with 200.
         /// </summary>
-        public bool IsAuthExpired => StatusCode == 401 || Code == "UNAUTHORIZED";
+        public bool IsAuthExpired => StatusCode == 401 || Code == ApiErrorCodes.Unauthorized;
     }
 }

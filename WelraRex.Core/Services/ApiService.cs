@@ -401,18 +401,18 @@ public sealed class ApiService
     /// Returns the JSON payload untyped because the cash-flow report has no DTO here. The caller
     /// reads its fields by name.
     /// </summary>
-    public Task<System.Text.Json.JsonElement> CashflowAsync(string period, string date, CancellationToken ct = default)
-        => _api.GetAsync<System.Text.Json.JsonElement>($"/api/v1/reports/cashflow?period={Q(period)}&date={Q(date)}", ct);
+    public Task<JsonElement> CashflowAsync(string period, string date, CancellationToken ct = default)
+        => _api.GetAsync<JsonElement>($"/api/v1/reports/cashflow?period={Q(period)}&date={Q(date)}", ct);
     /// <summary>
     /// Untyped JSON with no filters. The whole report comes back as one element.
     /// </summary>
-    public Task<System.Text.Json.JsonElement> CustomerDebtReportAsync(CancellationToken ct = default)
-        => _api.GetAsync<System.Text.Json.JsonElement>("/api/v1/reports/customer-debts", ct);
+    public Task<JsonElement> CustomerDebtReportAsync(CancellationToken ct = default)
+        => _api.GetAsync<JsonElement>("/api/v1/reports/customer-debts", ct);
     /// <summary>
     /// Same query shape as RevenueSeriesAsync, but the result stays untyped JSON.
     /// </summary>
-    public Task<System.Text.Json.JsonElement> RevenueBreakdownAsync(string period, string date, CancellationToken ct = default)
-        => _api.GetAsync<System.Text.Json.JsonElement>($"/api/v1/reports/revenue-breakdown?period={Q(period)}&date={Q(date)}", ct);
+    public Task<JsonElement> RevenueBreakdownAsync(string period, string date, CancellationToken ct = default)
+        => _api.GetAsync<JsonElement>($"/api/v1/reports/revenue-breakdown?period={Q(period)}&date={Q(date)}", ct);
 
     // ==================== Bida — sàn, bàn, phiên ====================
     public async Task<List<BidaFloorItem>> BidaFloorAsync(CancellationToken ct = default)
@@ -546,8 +546,8 @@ public sealed class ApiService
     /// <summary>
     /// Returned as untyped JSON for the caller to read.
     /// </summary>
-    public Task<System.Text.Json.JsonElement> BidaGuideAsync(CancellationToken ct = default)
-        => _api.GetAsync<System.Text.Json.JsonElement>("/api/v1/bida/guide", ct);
+    public Task<JsonElement> BidaGuideAsync(CancellationToken ct = default)
+        => _api.GetAsync<JsonElement>("/api/v1/bida/guide", ct);
 
     // ==================== Restaurant — khu vực, bàn, menu ====================
     public async Task<List<RestaurantArea>> RAreasAsync(CancellationToken ct = default)
@@ -579,18 +579,18 @@ public sealed class ApiService
     /// an area.
     /// </summary>
     public Task<OkWrap> RCreateTableAsync(string name, string areaId, int capacity, string note = "", CancellationToken ct = default)
-        => _api.PostAsync<OkWrap>("/api/v1/restaurant/tables", new { name, area_id = Nullable(areaId), capacity, note }, ct);
+        => _api.PostAsync<OkWrap>("/api/v1/restaurant/tables", new { name, area_id = NullIfBlank(areaId), capacity, note }, ct);
     /// <summary>
     /// Uses the same null rule as create, so passing a blank areaId on update sends null for
     /// area_id.
     /// </summary>
     public Task<OkWrap> RUpdateTableAsync(string id, string name, string areaId, int capacity, string note = "", CancellationToken ct = default)
-        => _api.PutAsync<OkWrap>($"/api/v1/restaurant/tables/{id}", new { name, area_id = Nullable(areaId), capacity, note }, ct);
+        => _api.PutAsync<OkWrap>($"/api/v1/restaurant/tables/{id}", new { name, area_id = NullIfBlank(areaId), capacity, note }, ct);
     /// <summary>
     /// Turns null, "" or whitespace into null and returns any other id unchanged. For example, "  "
     /// becomes null and "a1" stays "a1".
     /// </summary>
-    private static string? Nullable(string id) => string.IsNullOrWhiteSpace(id) ? null : id;
+    private static string? NullIfBlank(string id) => string.IsNullOrWhiteSpace(id) ? null : id;
     /// <summary>
     /// Deletes the restaurant table by id.
     /// </summary>

@@ -6,7 +6,6 @@
  * untouched when their content is already present. No amount is recalculated; BillData figures are
  * printed as given.
  */
-using System.Globalization;
 using System.Text;
 
 namespace WelraRex.Core.Services;
@@ -251,7 +250,7 @@ public static class BillHtml
     /// banker's rounding, so 1,234,567.5 becomes 1.234.568đ and 2.5 becomes 2đ.
     /// </summary>
     private static string Money(double v)
-        => Math.Round(v).ToString("#,##0", CultureInfo.GetCultureInfo("vi-VN")) + "đ";
+        => Math.Round(v).ToString("#,##0", Fmt.Vi) + "đ";
 
     private static string Esc(string? s)
     {

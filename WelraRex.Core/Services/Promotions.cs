@@ -41,8 +41,8 @@ public static class Promotions
                 foreach (var line in cart) ApplyTo(result, p, line, line.ProductId, line.Name);
                 continue;
             }
-            var line0 = cart.FirstOrDefault(l => l.ProductId == p.TriggerProductId);
-            if (line0 is not null) ApplyTo(result, p, line0, p.TriggerProductId!, p.TriggerProductName ?? line0.Name);
+            var triggerLine = cart.FirstOrDefault(l => l.ProductId == p.TriggerProductId);
+            if (triggerLine is not null) ApplyTo(result, p, triggerLine, p.TriggerProductId!, p.TriggerProductName ?? triggerLine.Name);
         }
         return result;
     }

@@ -103,10 +103,9 @@ public sealed partial class UpdateService
         var safe = sb.ToString().Trim('.', '-', '_');
         if (safe.Length > 0) return safe;
 
-        var fallback = !OperatingSystem.IsWindows()
+        return !OperatingSystem.IsWindows()
             ? "WelraRex-" + version + ".AppImage"
             : "WelraRex-Setup-" + version + ".exe";
-        return fallback;
     }
 
     /// <summary>Dọn file tải về quá 2 ngày để thư mục không phình ra thêm dung lượng mỗi lần tải về.</summary>
