@@ -31,7 +31,7 @@ public sealed class BankAccountInfo
     public bool IsEmpty => string.IsNullOrWhiteSpace(BankBin) || string.IsNullOrWhiteSpace(AccountNumber);
 }
 
-/// <summary>Cấu hình lưu trên máy: máy chủ, phiên đăng nhập, đăng nhớ, giao diện.</summary>
+/// <summary>Cấu hình lưu trên máy: máy chủ, phiên đăng nhập, ghi nhớ, giao diện.</summary>
 public sealed class AppSettings
 {
     [JsonPropertyName("server_url")]
@@ -88,7 +88,7 @@ public sealed class AppSettings
 
     /// <summary>
     /// Tài khoản ngân hàng nhận tiền, tách theo TỪNG cơ sở (key = businessId).
-    /// Chuyển kho thì tự nạp lại đúng TK của cơ sở đó để tạo QR; không có TK của cơ sở đó thì ẩn QR.
+    /// Chuyển cơ sở thì tự nạp lại đúng TK của cơ sở đó để tạo QR; không có TK của cơ sở đó thì ẩn QR.
     /// </summary>
     [JsonPropertyName("bank_accounts")]
     public Dictionary<string, BankAccountInfo> BankAccounts { get; set; } = new();

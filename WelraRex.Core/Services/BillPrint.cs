@@ -189,7 +189,7 @@ public static class BillHtml
     }
 
     /// <summary>
-    /// Chèn mã QR VietQR vào hoá đơn do máy chủ trả về (xem / in hoá đơn RONG MAY).
+    /// Chèn mã QR VietQR vào hoá đơn do máy chủ trả về (xem / in hoá đơn do máy chủ dựng).
     ///
     /// Không gọi mạng: QR được dựng từ chuỗi thanh toán truyền vào, nên lên được cả khi
     /// in lại đơn cũ lẫn khi chưa có kết nối.
@@ -223,7 +223,7 @@ public static class BillHtml
         return i >= 0 ? html.Insert(i, qr.ToString()) : html + qr;
     }
 
-    /// <summary>Hoá đơn RONG MAY là một trang do máy chủ dựng, thường không có script tự in.</summary>
+    /// <summary>Hoá đơn do máy chủ dựng thường không có script tự in.</summary>
     public static string EnsureAutoPrint(string? html)
     {
         if (string.IsNullOrWhiteSpace(html)) return html!;

@@ -1,9 +1,9 @@
 namespace WelraRex.Core.Services;
 
-/// <summary>Một dòng quà tặng / giảm giá do tồn tại của một khuyến mãi.</summary>
+/// <summary>Một dòng quà tặng / giảm giá của một khuyến mãi.</summary>
 public sealed record PromoGift(string ProductId, string Name, double Quantity, string PromotionName);
 
-/// <summary>Kết quả aps dụng khuyến mãi lên giỏ hàng.</summary>
+/// <summary>Kết quả áp dụng khuyến mãi lên giỏ hàng.</summary>
 public sealed class PromoResult
 {
     public List<PromoGift> Gifts { get; } = new();

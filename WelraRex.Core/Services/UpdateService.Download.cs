@@ -3,7 +3,7 @@ using WelraRex.Core.Models;
 
 namespace WelraRex.Core.Services;
 
-// ──────────────────────────────────────────── tải & cài đặt (theo nền tảng)
+// ──────────────────────────────────────────── tải bộ cài
 
 public sealed partial class UpdateService
 {
