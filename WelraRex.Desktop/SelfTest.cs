@@ -134,9 +134,9 @@ internal static class SelfTest
             // Any failure creating the directory or writing the log is swallowed by the empty
             // catch, leaving the console output and the returned count unaffected. An existing
             // selftest.log is overwritten on each run.
-            System.IO.Directory.CreateDirectory(AppSettings.ConfigDirectory);
-            System.IO.File.WriteAllText(
-                System.IO.Path.Combine(AppSettings.ConfigDirectory, "selftest.log"), text);
+            Directory.CreateDirectory(AppSettings.ConfigDirectory);
+            File.WriteAllText(
+                Path.Combine(AppSettings.ConfigDirectory, "selftest.log"), text);
         }
         catch { }
         // Closing only at the end keeps host attached to a window while CheckToast runs.

@@ -74,7 +74,7 @@ public static class Dialog
     }
 
     // Message card with a leading tone icon for info / success / failure.
-    public static async System.Threading.Tasks.Task InfoAsync(Window owner, string title, string message, string icon = "info")
+    public static async Task InfoAsync(Window owner, string title, string message, string icon = "info")
     {
         // Any icon name other than alert or success gets the brand colours, but the name is still
         // passed to Icons.Get unchanged.
@@ -106,10 +106,10 @@ public static class Dialog
         await win.ShowDialog(owner);
     }
 
-    public static System.Threading.Tasks.Task ErrorAsync(Window owner, string message) => InfoAsync(owner, "Không thực hiện được", message, "alert");
-    public static System.Threading.Tasks.Task SuccessAsync(Window owner, string message) => InfoAsync(owner, "Thành công", message, "success");
+    public static Task ErrorAsync(Window owner, string message) => InfoAsync(owner, "Không thực hiện được", message, "alert");
+    public static Task SuccessAsync(Window owner, string message) => InfoAsync(owner, "Thành công", message, "success");
 
-    public static async System.Threading.Tasks.Task<bool> ConfirmAsync(Window owner, string title, string message, string confirmText = "Đồng ý", string variant = "primary")
+    public static async Task<bool> ConfirmAsync(Window owner, string title, string message, string confirmText = "Đồng ý", string variant = "primary")
     {
         Window? win = null;
         // Stays false unless the confirm button runs, so cancelling or closing the window from its
@@ -124,15 +124,15 @@ public static class Dialog
         return result;
     }
 
-    public static System.Threading.Tasks.Task<bool> ConfirmDeleteAsync(Window owner, string what)
+    public static Task<bool> ConfirmDeleteAsync(Window owner, string what)
         => ConfirmAsync(owner, "Xác nhận xoá", $"Bạn chắc chắn muốn xoá {what}? Thao tác này không thể hoàn tác.", "Xoá", "danger");
 
     // Form dialog: caller supplies a panel of inputs. Returns true if user pressed Save.
-    public static async System.Threading.Tasks.Task<bool> FormAsync(Window owner, string title, Control form, string submitText = "Lưu", double width = 520, System.Func<System.Threading.Tasks.Task<string?>>? validate = null)
+    public static async Task<bool> FormAsync(Window owner, string title, Control form, string submitText = "Lưu", double width = 520, Func<Task<string?>>? validate = null)
     {
         Window? win = null;
         var accepted = false;
-        var error = new TextBlock { Foreground = UI.Danger, FontSize = 12, TextWrapping = Avalonia.Media.TextWrapping.Wrap, IsVisible = false, Margin = new Thickness(0, 0, 0, 4) };
+        var error = new TextBlock { Foreground = UI.Danger, FontSize = 12, TextWrapping = TextWrapping.Wrap, IsVisible = false, Margin = new Thickness(0, 0, 0, 4) };
 
         StretchFormFields(form);
 
@@ -208,12 +208,12 @@ public static class Dialog
     }
 
     // Generic panel: shows arbitrary content and a single submit action.
-    public static async System.Threading.Tasks.Task<bool> PanelAsync(Window owner, string title, Control content, System.Func<System.Threading.Tasks.Task<string?>>? onSubmit = null, string submitText = "Xác nhận", double width = 720)
+    public static async Task<bool> PanelAsync(Window owner, string title, Control content, Func<Task<string?>>? onSubmit = null, string submitText = "Xác nhận", double width = 720)
         => await FormAsync(owner, title, content, submitText, width, onSubmit);
 
     // Bill preview + print. Renders the bill HTML plain (tags stripped, <td>/<th> = columns on
     // a 44-column grid) for reading, and hands the HTML to the bill printer for printing or saving.
-    public static async System.Threading.Tasks.Task ShowBillAsync(Window owner, string title, string html, string fileHint = "hoa-don")
+    public static async Task ShowBillAsync(Window owner, string title, string html, string fileHint = "hoa-don")
     {
         // Computed once and used by both the preview and the copy action; print and save always
         // receive the original html.
@@ -221,8 +221,8 @@ public static class Dialog
         var box = new TextBox
         {
             Text = text, IsReadOnly = true, AcceptsReturn = true,
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-            FontFamily = new Avalonia.Media.FontFamily("Consolas, DejaVu Sans Mono, monospace"),
+            TextWrapping = TextWrapping.Wrap,
+            FontFamily = new FontFamily("Consolas, DejaVu Sans Mono, monospace"),
             FontSize = 12, MinHeight = 360, BorderThickness = new Thickness(1),
         };
         var note = UI.Row(8, Icons.Get("printer", 16, UI.Brand),
@@ -244,7 +244,7 @@ public static class Dialog
         var copy = UI.GhostButton("Sao chép", async () =>
         {
             // If the box has no top level or clipboard, copying does nothing.
-            var cb = Avalonia.Controls.TopLevel.GetTopLevel(box)?.Clipboard;
+            var cb = TopLevel.GetTopLevel(box)?.Clipboard;
             if (cb != null) await cb.SetTextAsync(text);
         });
         var close = UI.GhostButton("Đóng", () => win!.Close());

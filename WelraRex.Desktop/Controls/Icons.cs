@@ -56,7 +56,7 @@ public static class Icons
         Canvas.SetLeft(sh, x); Canvas.SetTop(sh, y);
         // Rotation pivots on the shape's own center, while Canvas Left/Top still place the
         // unrotated box. A rotate of 0 leaves RenderTransform unset.
-        if (rotate != 0) { sh.RenderTransform = new Avalonia.Media.RotateTransform(rotate); sh.RenderTransformOrigin = Avalonia.RelativePoint.Center; }
+        if (rotate != 0) { sh.RenderTransform = new RotateTransform(rotate); sh.RenderTransformOrigin = Avalonia.RelativePoint.Center; }
         return sh;
     }
     /// <summary>Rectangle viền + quay.</summary>
@@ -65,7 +65,7 @@ public static class Icons
         // Canvas position refers to the box before it turns. For "wrench", the 6.8×6.8 square at
         // (8.6, 2.6) turns 45° about its center (12, 6).
         var sh = Rct(x, y, w, h, r, s);
-        sh.RenderTransform = new Avalonia.Media.RotateTransform(rotate);
+        sh.RenderTransform = new RotateTransform(rotate);
         sh.RenderTransformOrigin = Avalonia.RelativePoint.Center;
         return sh;
     }
@@ -86,7 +86,7 @@ public static class Icons
         // which is how "leaf" tilts its 12.8×7.6 outline by -45°.
         var sh = new Ellipse { Width = rx * 2, Height = ry * 2, Stroke = s, StrokeThickness = Stroke };
         Canvas.SetLeft(sh, cx - rx); Canvas.SetTop(sh, cy - ry);
-        if (rotate != 0) { sh.RenderTransform = new Avalonia.Media.RotateTransform(rotate); sh.RenderTransformOrigin = Avalonia.RelativePoint.Center; }
+        if (rotate != 0) { sh.RenderTransform = new RotateTransform(rotate); sh.RenderTransformOrigin = Avalonia.RelativePoint.Center; }
         return sh;
     }
     /// <summary>

@@ -130,7 +130,7 @@ namespace WelraRex.Desktop.Controls
                 var url = await _api.UploadImageAsync(path);
                 // An empty reply is turned into an exception so it reaches the general catch and
                 // is shown with the same prefix as other failures.
-                if (string.IsNullOrWhiteSpace(url)) throw new System.InvalidOperationException("Máy chủ không trả về đường dẫn ảnh.");
+                if (string.IsNullOrWhiteSpace(url)) throw new InvalidOperationException("Máy chủ không trả về đường dẫn ảnh.");
                 ImageUrl = url;
                 RenderPreview();
                 _status.Foreground = UI.Success;
@@ -143,7 +143,7 @@ namespace WelraRex.Desktop.Controls
                 _status.Foreground = UI.Danger;
                 _status.Text = ex.Message;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 _status.Foreground = UI.Danger;
                 _status.Text = "Không tải được ảnh: " + ex.Message;

@@ -113,7 +113,7 @@ namespace WelraRex.Desktop.Controls
                     var v = UI.Text(
                         item.ValueKind == JsonValueKind.Object && item.TryGetProperty(cols[i], out var cell) ? Scalar(cell) : "",
                         12);
-                    v.TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis;
+                    v.TextTrimming = TextTrimming.CharacterEllipsis;
                     Grid.SetColumn(v, i);
                     row.Children.Add(v);
                 }

@@ -135,7 +135,7 @@ namespace WelraRex.Desktop.Controls
                 // The body is read into a byte array and decoded from a MemoryStream here, on the
                 // background thread.
                 var bytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
-                using var stream = new System.IO.MemoryStream(bytes);
+                using var stream = new MemoryStream(bytes);
                 var bitmap = new Bitmap(stream);
                 // Once the cache holds more than 400 entries it is emptied before the new one is
                 // added. The bitmaps are not disposed: tiles still on screen may show them.

@@ -180,8 +180,8 @@ public static class UI
             Background = Brushes.Transparent,
             BorderThickness = new Thickness(0),
             CornerRadius = new CornerRadius(8),
-            HorizontalContentAlignment = global::Avalonia.Layout.HorizontalAlignment.Center,
-            VerticalContentAlignment = global::Avalonia.Layout.VerticalAlignment.Center,
+            HorizontalContentAlignment = HorizontalAlignment.Center,
+            VerticalContentAlignment = VerticalAlignment.Center,
             Cursor = new Cursor(StandardCursorType.Hand)
         };
         // The tooltip is attached only when the text is non-empty, so an empty string adds no tip.
@@ -455,7 +455,7 @@ public static class UI
         var last = fields.Length - 1;
         for (var i = 0; i < fields.Length; i++)
         {
-            g.ColumnDefinitions.Add(new ColumnDefinition(1, global::Avalonia.Controls.GridUnitType.Star));
+            g.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));
             var f = fields[i];
             // The field's own HorizontalAlignment and Margin are overwritten, so any values a
             // caller set before passing it in are lost.
