@@ -110,7 +110,7 @@ public static class Toast
 
         // The card starts invisible, and the DoubleTransition over Fade animates every later
         // opacity change made by Show and Remove.
-        var card = new Border
+        return new Border
         {
             Child = body,
             Background = UI.Surface,
@@ -128,7 +128,6 @@ public static class Toast
             }),
             Transitions = new Transitions { new DoubleTransition { Property = Visual.OpacityProperty, Duration = Fade } }
         };
-        return card;
     }
 
     private static void Remove(ToastHost host, Control card)
