@@ -210,7 +210,7 @@ internal static class SelfTest
                 Subtotal = 50000, Total = 50000, Paid = 50000,
                 QrPayload = qr, QrCaption = "Quét để chuyển khoản"
             },
-            "80mm");
+            BillHtml.Paper80);
         Expect(html.Contains("HD-2026-0001"), "Bill có mã hoá đơn");
         Expect(html.Contains("Cà phê sữa"), "Bill có dòng hàng hoá");
         // A data URI means the QR image travels inside the HTML, so printing needs no image fetch.

@@ -25,12 +25,12 @@ public static class Charts
 {
     /// <summary>Five restrained, colour-blind-distinguishable categorical hues.</summary>
     public static readonly IBrush[] Categorical =
-        [new SolidColorBrush(Color.Parse("#2563EB")), new SolidColorBrush(Color.Parse("#16A34A")), new SolidColorBrush(Color.Parse("#7C3AED")), new SolidColorBrush(Color.Parse("#D97706")), new SolidColorBrush(Color.Parse("#0891B2"))];
+        [UI.Brand, UI.Success, new SolidColorBrush(Color.Parse("#7C3AED")), UI.Warning, new SolidColorBrush(Color.Parse("#0891B2"))];
     /// <summary>
     /// Fallback brush for every index past the categorical palette, so the sixth slice onward all
     /// share it.
     /// </summary>
-    public static readonly IBrush Other = new SolidColorBrush(Color.Parse("#94A3B8"));
+    public static readonly IBrush Other = UI.InkFaint;
 
     /// <summary>
     /// Maps a series or slice position to a brush: indices 0 to 4 get distinct hues, and anything
