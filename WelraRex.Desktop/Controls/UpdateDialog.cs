@@ -102,8 +102,8 @@ public static class UpdateDialog
         var body = UI.Col(14, headline, chips, UI.Heading("Có gì mới"), notes, info, bar, status);
 
         // The variable is declared before it is assigned so the install handler can refer to its
-        // own button; the null-forgiving use at 102 relies on the assignment at 100 finishing
-        // before any click.
+        // own button; the null-forgiving use in the handler relies on the assignment below
+        // finishing before any click.
         Button? install = null;
         var skip = UI.GhostButton("Bỏ qua bản này", () =>
         {
