@@ -381,9 +381,9 @@ internal static class SelfTest
         // want; a false want checks that a route is hidden.
         void Case(string vertical, string route, bool want, string what)
         {
-            bool got = MenuRegistry.CanAccess(vertical, "owner", route) == want;
-            report.AppendLine((got ? "  OK    " : "  LỖI   ") + what);
-            if (!got) problems.Add(what);
+            bool ok = MenuRegistry.CanAccess(vertical, "owner", route) == want;
+            report.AppendLine((ok ? "  OK    " : "  LỖI   ") + what);
+            if (!ok) problems.Add(what);
         }
         report.AppendLine();
         report.AppendLine("Kiểm tra phân tách loại hình · tìm khách hàng · sinh mã");

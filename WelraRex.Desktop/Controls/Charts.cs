@@ -121,18 +121,18 @@ public sealed class BarChart : Control
         if (niceMin < 0) ctx.DrawLine(axis, new Point(padLeft, Y(0)), new Point(width - padRight, Y(0)));
 
         int categories = _labels.Count;
-        double group = plotW / categories;
+        double slot = plotW / categories;
         int seriesCount = _series.Count;
         // Bars share 62% of each category slot, with 2-pixel gaps between them. With a 100-wide
         // slot and two series, each bar is 31 - 1 = 30 wide, and never under 3.
-        double barW = Math.Max(3, group * 0.62 / seriesCount - (2 * (seriesCount - 1)) / (double)seriesCount);
+        double barW = Math.Max(3, slot * 0.62 / seriesCount - (2 * (seriesCount - 1)) / (double)seriesCount);
         for (int i = 0; i < categories; i++)
         {
-            double x = padLeft + i * group;
+            double x = padLeft + i * slot;
             double groupW = barW * seriesCount + 2 * (seriesCount - 1);
             // Centres the bar group in its slot; in that example the group is 62 wide and starts
             // 19 in.
-            double startX = x + (group - groupW) / 2;
+            double startX = x + (slot - groupW) / 2;
 
             for (int s = 0; s < seriesCount; s++)
             {
@@ -164,7 +164,7 @@ public sealed class BarChart : Control
             {
                 var label = Charts.Label(_labels[i], 10.5, UI.InkMuted);
                 // The name is centred on its slot and may overhang it when wider.
-                double lx = x + (group - label.Width) / 2;
+                double lx = x + (slot - label.Width) / 2;
                 ctx.DrawText(label, new Point(lx, padTop + plotH + 8));
             }
         }
