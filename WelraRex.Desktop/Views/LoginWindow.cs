@@ -74,9 +74,9 @@ public sealed class LoginWindow : Window
         _password = new TextBox { PasswordChar = '●', Watermark = "Mật khẩu", MinHeight = 42, FontSize = 13.5, CornerRadius = new CornerRadius(9), Padding = new Thickness(12, 9) };
         // Enter in the password box submits. The returned task is discarded because SubmitAsync
         // handles its own exceptions and busy state.
-        _password.KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Enter) _ = SubmitAsync(); };
+        _password.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = SubmitAsync(); };
         // Enter in the username box moves focus to the password box instead of submitting.
-        _username.KeyDown += (_, e) => { if (e.Key == Avalonia.Input.Key.Enter) _password.Focus(); };
+        _username.KeyDown += (_, e) => { if (e.Key == Key.Enter) _password.Focus(); };
         _remember = new CheckBox { Content = "Ghi nhớ đăng nhập trên máy này", IsChecked = _session.Settings.RememberLogin };
 
         // Both radio buttons share the group "mode", so only one can be checked. Owner is the
@@ -84,7 +84,7 @@ public sealed class LoginWindow : Window
         _modeOwner = new RadioButton { Content = "Chủ cơ sở / Quản lý", GroupName = "mode", IsChecked = true };
         _modeStaff = new RadioButton { Content = "Tài khoản nhân viên", GroupName = "mode" };
 
-        _errorText = new TextBlock { Foreground = Danger, FontSize = 12.5, TextWrapping = Avalonia.Media.TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+        _errorText = new TextBlock { Foreground = Danger, FontSize = 12.5, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
         _errorBox = new Border { Background = DangerSoft, CornerRadius = new CornerRadius(9), Padding = new Thickness(12, 10), IsVisible = false,
             Child = Row(9, Icons.Get("alert", 18, Danger), _errorText) };
         _busy = new ProgressBar { IsIndeterminate = true, IsVisible = false, Height = 3, Margin = new Thickness(0, 2) };
@@ -160,7 +160,7 @@ public sealed class LoginWindow : Window
             var texts = Col(2, new Control[]
             {
                 new TextBlock { Text = title, FontSize = 13, FontWeight = FontWeight.Bold, Foreground = Brushes.White },
-                new TextBlock { Text = desc, FontSize = 11.5, Foreground = new SolidColorBrush(Color.Parse("#BFDBFE"), 1), TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+                new TextBlock { Text = desc, FontSize = 11.5, Foreground = new SolidColorBrush(Color.Parse("#BFDBFE"), 1), TextWrapping = TextWrapping.Wrap },
             });
             texts.VerticalAlignment = VerticalAlignment.Center;
             // The icon column sizes to the icon, and the text column takes the rest of the width
@@ -184,7 +184,7 @@ public sealed class LoginWindow : Window
         {
             logo,
             new TextBlock { Text = "Vận Hành 360", FontSize = 25, FontWeight = FontWeight.Black, Foreground = Brushes.White, Margin = new Thickness(0, 18, 0, 4) },
-            new TextBlock { Text = "Phần mềm quản lý vận hành đa loại hình", FontSize = 12.5, Foreground = new SolidColorBrush(Color.Parse("#BFDBFE"), 1), Margin = new Thickness(0, 0, 0, 26), TextWrapping = Avalonia.Media.TextWrapping.Wrap },
+            new TextBlock { Text = "Phần mềm quản lý vận hành đa loại hình", FontSize = 12.5, Foreground = new SolidColorBrush(Color.Parse("#BFDBFE"), 1), Margin = new Thickness(0, 0, 0, 26), TextWrapping = TextWrapping.Wrap },
             Bullet("store", "Bán lẻ / Dịch vụ", "Bán hàng, kho, công nợ, báo cáo VAT"),
             Bullet("chef", "Nhà hàng / Quán ăn", "Sơ đồ bàn, màn hình bếp, hoá đơn"),
             Bullet("billiard", "Quán Bida", "Tính giờ theo khung giá, bán kèm, thu tiền"),
@@ -192,7 +192,7 @@ public sealed class LoginWindow : Window
         });
         content.VerticalAlignment = VerticalAlignment.Center;
 
-        var foot = new TextBlock { Text = "Giao diện tự thay đổi theo loại hình kinh doanh\ncủa tài khoản khi đăng nhập.", FontSize = 11, Foreground = new SolidColorBrush(Color.Parse("#93C5FD"), 1), VerticalAlignment = VerticalAlignment.Bottom, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        var foot = new TextBlock { Text = "Giao diện tự thay đổi theo loại hình kinh doanh\ncủa tài khoản khi đăng nhập.", FontSize = 11, Foreground = new SolidColorBrush(Color.Parse("#93C5FD"), 1), VerticalAlignment = VerticalAlignment.Bottom, TextWrapping = TextWrapping.Wrap };
 
         // The star row lets the content fill the space and stay vertically centered, while the
         // Auto row keeps the footer at the bottom.
@@ -230,7 +230,7 @@ public sealed class LoginWindow : Window
         var modeRow = Row(20, _modeOwner, _modeStaff);
 
         var serverHint = new TextBlock
-        { Text = "Ví dụ: https://server.example — hoặc http://192.168.1.10:8080 nếu máy chủ đặt tại quán.", FontSize = 11, Foreground = InkFaint, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        { Text = "Ví dụ: https://server.example — hoặc http://192.168.1.10:8080 nếu máy chủ đặt tại quán.", FontSize = 11, Foreground = InkFaint, TextWrapping = TextWrapping.Wrap };
         // Children appear in this order. The error box and progress bar sit just above the submit
         // button and stay hidden until they are needed.
         var form = Col(13,

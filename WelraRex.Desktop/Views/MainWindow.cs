@@ -596,7 +596,7 @@ public sealed class MainWindow : Window
         {
             // Under the classic desktop lifetime the whole app shuts down; otherwise only this
             // window closes.
-            if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime life)
+            if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime life)
                 life.Shutdown();
             else
                 Close();

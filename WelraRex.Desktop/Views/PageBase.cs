@@ -56,7 +56,7 @@ public abstract class PageBase : UserControl
     /// top level is not a Window. Every error dialog here goes through Owner, so those paths need
     /// the page to be in a window.
     /// </summary>
-    protected Avalonia.Controls.Window Owner => (Avalonia.Controls.Window)(TopLevel.GetTopLevel(this)
+    protected Window Owner => (Window)(TopLevel.GetTopLevel(this)
         ?? throw new InvalidOperationException("Trang chưa gắn vào cửa sổ"));
     /// <summary>Vùng nội dung; Render nạp vào đây, còn khung bên ngoài (tiêu đề) không đổi</summary>
     protected ContentControl Host { get; private set; } = new ContentControl();
@@ -299,7 +299,7 @@ public abstract class PageBase : UserControl
                     Width = 132, Height = 132, Background = Brushes.White,
                     BorderBrush = Line, BorderThickness = new Avalonia.Thickness(1), CornerRadius = new Avalonia.CornerRadius(8),
                     Padding = new Avalonia.Thickness(6), HorizontalAlignment = HorizontalAlignment.Left,
-                    Child = new Image { Source = bmp, Stretch = Avalonia.Media.Stretch.Uniform }
+                    Child = new Image { Source = bmp, Stretch = Stretch.Uniform }
                 },
                 Faint(b.IsEmpty
                     ? "Chưa khai báo ngân hàng — bill in mã tra cứu hoá đơn."
@@ -650,12 +650,12 @@ public abstract class PageBase : UserControl
             BorderBrush = Line, BorderThickness = new Avalonia.Thickness(1), CornerRadius = new Avalonia.CornerRadius(10),
             Padding = new Avalonia.Thickness(6),
             HorizontalAlignment = HorizontalAlignment.Center,
-            Child = new Image { Source = bmp, Stretch = Avalonia.Media.Stretch.Uniform }
+            Child = new Image { Source = bmp, Stretch = Stretch.Uniform }
         };
         // The holder is appended with a separator only when one was entered.
         var holderPart = string.IsNullOrWhiteSpace(bank.AccountHolder) ? "" : " · " + bank.AccountHolder;
         var account = Wrap($"{bank.BankName} {bank.AccountNumber}{holderPart}", 11.5, InkMuted);
-        account.TextAlignment = Avalonia.Media.TextAlignment.Center;
+        account.TextAlignment = TextAlignment.Center;
         // The caption shows the same amount that was encoded into the payload.
         var caption = Text($"Quét mã để chuyển khoản {Fmt.Money(amount)}", 12.5, FontWeight.SemiBold, Brand);
         caption.HorizontalAlignment = HorizontalAlignment.Center;

@@ -52,7 +52,7 @@ public sealed class DashboardPage : PageBase
 
     private static string PeriodLabel(string p) => p switch { "day" => "Ngày", "week" => "Tuần", "year" => "Năm", _ => "Tháng" };
 
-    protected override async Task FetchAsync(System.Threading.CancellationToken ct)
+    protected override async Task FetchAsync(CancellationToken ct)
     {
         // This call is not wrapped in try, so a failed summary request propagates out of
         // FetchAsync, unlike the two optional calls below.

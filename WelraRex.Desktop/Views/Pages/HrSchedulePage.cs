@@ -27,9 +27,9 @@ public sealed class HrSchedulePage : PageBase
     /// Lists as last fetched: employees and shifts feed the assignment pickers, and assignments
     /// feed the day list.
     /// </summary>
-    private System.Collections.Generic.List<Employee> _employees = new();
-    private System.Collections.Generic.List<WorkShift> _shifts = new();
-    private System.Collections.Generic.List<ShiftAssignment> _assignments = new();
+    private List<Employee> _employees = new();
+    private List<WorkShift> _shifts = new();
+    private List<ShiftAssignment> _assignments = new();
     /// <summary>
     /// Month and year of the schedule shown, starting at today's; FetchAsync passes both to
     /// ScheduleAsync.

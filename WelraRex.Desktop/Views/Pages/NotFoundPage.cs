@@ -17,6 +17,6 @@ public sealed class NotFoundPage : PageBase
     /// <summary>
     /// Returns an already completed task because there is no data to load.
     /// </summary>
-    protected override System.Threading.Tasks.Task FetchAsync(System.Threading.CancellationToken ct) => System.Threading.Tasks.Task.CompletedTask;
+    protected override Task FetchAsync(CancellationToken ct) => Task.CompletedTask;
     protected override Control Build() => UI.Empty("Màn hình này chưa có trong phiên bản desktop", "Bạn có thể dùng bản web tại /app cho tới khi tính năng được bổ sung.", "alert");
 }
