@@ -426,7 +426,7 @@ public sealed class MainWindow : Window
             // so it cannot be picked again.
             var current = item.Id == _session.Business?.Id;
             var icon = new Border { Width = 40, Height = 40, CornerRadius = new CornerRadius(11), Background = UI.BrandSoft, Child = Icons.Get(Icons.ForVertical(MenuRegistry.NormalizeVertical(item.BusinessType)), 22, UI.Brand), VerticalAlignment = VerticalAlignment.Center };
-            var titles = UI.Col(4, UI.Row(8, UI.Text(item.Name, 13.5, FontWeight.Bold), current ? (Control)UI.Badge("Đang dùng", UI.SuccessSoft, UI.Success) : new Panel()), UI.Muted(MenuRegistry.VerticalDisplayName(item.BusinessType) + " · " + MenuRegistry.RoleDisplayName(item.Role)));
+            var titles = UI.Col(4, UI.Row(8, UI.Text(item.Name, 13.5, FontWeight.Bold), current ? UI.Badge("Đang dùng", UI.SuccessSoft, UI.Success) : new Panel()), UI.Muted(MenuRegistry.VerticalDisplayName(item.BusinessType) + " · " + MenuRegistry.RoleDisplayName(item.Role)));
             titles.VerticalAlignment = VerticalAlignment.Center;
             titles.Margin = new Thickness(12, 0, 0, 0);
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
@@ -536,8 +536,7 @@ public sealed class MainWindow : Window
         // again.
         var hide = UI.IconButton("close", () => _updateBanner.IsVisible = false, "Ẩn thông báo", UI.InkMuted, 15);
         var row = UI.Row(10, Icons.Get("box-down", 18, UI.Brand), text, UI.Spacer(), view, hide);
-        var banner = new Border { IsVisible = false, Background = UI.BrandSoft, BorderBrush = UI.Line, BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(20, 9), Child = row };
-        return banner;
+        return new Border { IsVisible = false, Background = UI.BrandSoft, BorderBrush = UI.Line, BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(20, 9), Child = row };
     }
 
     /// <param name="manual">Triggered by the user: always reports a result,
