@@ -262,7 +262,7 @@ public abstract class PageBase : UserControl
         var papers = new[] { "80mm (phổ biến)", "58mm (máy mini)" };
         // Any stored paper size other than "58mm" preselects the 80mm label, and saving then
         // writes "80mm".
-        var paper = Combo(papers, st.PaperSize == "58mm" ? papers[1] : papers[0], 220);
+        var paper = Combo(papers, st.PaperSize == BillHtml.Paper58 ? papers[1] : papers[0], 220);
         var autoPrint = new CheckBox { Content = "Tự mở trang in ngay sau khi thu tiền", IsChecked = st.AutoPrintAfterPayment };
 
         var bin = Input("Mã BIN 6 số, ví dụ 970436", bank.BankBin, 200);
@@ -324,7 +324,7 @@ public abstract class PageBase : UserControl
             { _ = Dialog.ErrorAsync(Owner, "Đã nhập mã BIN thì phải nhập số tài khoản nhận tiền."); return; }
             // The selected label is mapped back to the stored value by comparing it with the
             // second label.
-            st.PaperSize = paper.SelectedItem as string == papers[1] ? "58mm" : "80mm";
+            st.PaperSize = paper.SelectedItem as string == papers[1] ? BillHtml.Paper58 : BillHtml.Paper80;
             st.AutoPrintAfterPayment = autoPrint.IsChecked == true;
             st.SetBankFor(businessId, new BankAccountInfo
             {
