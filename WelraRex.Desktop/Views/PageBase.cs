@@ -413,15 +413,15 @@ public abstract class PageBase : UserControl
             Divider(),
             updateSection);
 
-        var floorFields = new List<Control>();
+        var refreshFields = new List<Control>();
         // Each refresh field appears only if the session can access the matching screen; with
         // neither, no form row is added.
         if (Session.CanAccess("r-floor") || Session.CanAccess("b-floor"))
-            floorFields.Add(Field("Tự làm mới sơ đồ bàn (giây)", floorRefresh));
+            refreshFields.Add(Field("Tự làm mới sơ đồ bàn (giây)", floorRefresh));
         if (Session.CanAccess("r-kds"))
-            floorFields.Add(Field("Tự làm mới màn hình bếp (giây)", kdsRefresh));
-        if (floorFields.Count > 0)
-            body.Children.Insert(3, FormRow(floorFields.ToArray()));
+            refreshFields.Add(Field("Tự làm mới màn hình bếp (giây)", kdsRefresh));
+        if (refreshFields.Count > 0)
+            body.Children.Insert(3, FormRow(refreshFields.ToArray()));
 
         return Card(body, 16);
     }
