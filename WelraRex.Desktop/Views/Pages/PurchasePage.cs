@@ -46,7 +46,7 @@ namespace WelraRex.Desktop.Views.Pages
         private ReferenceData _ref = new ReferenceData();
         private List<PurchaseRow> _purchases = new List<PurchaseRow>();
 
-        public PurchasePage(WelraRex.Core.Services.SessionService session) : base(session) { }
+        public PurchasePage(SessionService session) : base(session) { }
 
         protected override string PageTitle => "Nhập hàng";
         protected override string PageSubtitle => "Phiếu nhập kho, thanh toán và công nợ nhà cung cấp";
@@ -58,7 +58,7 @@ namespace WelraRex.Desktop.Views.Pages
         /// Replaces both fields with fresh data that Build then renders; reference data must be
         /// loaded before the form opens, because its combos are filled from it.
         /// </summary>
-        protected override async System.Threading.Tasks.Task FetchAsync(System.Threading.CancellationToken ct)
+        protected override async Task FetchAsync(CancellationToken ct)
         {
             _ref = await Api.ReferenceAsync(ct);
             _purchases = await Api.ListPurchasesAsync(150, ct);
@@ -95,7 +95,7 @@ namespace WelraRex.Desktop.Views.Pages
             return UI.Scroll(UI.Col(16, tiles, table));
         }
 
-        private async System.Threading.Tasks.Task CreatePurchaseAsync()
+        private async Task CreatePurchaseAsync()
         {
             // At least one warehouse is required; this check also lets the warehouse combo below
             // fall back to index 0 without going out of range.
@@ -130,7 +130,7 @@ namespace WelraRex.Desktop.Views.Pages
                 var total = lines.Sum(l => l.LineTotal);
                 totalText.Text = Fmt.Money(total);
                 var paid = UI.ParseMoney(paidBox.Text);
-                var debt = System.Math.Max(0, total - paid);
+                var debt = Math.Max(0, total - paid);
                 debtText.Text = debt > 0 ? "Ghi nợ " + Fmt.Money(debt) + " cho nhà cung cấp." : "Thanh toán đủ, không phát sinh công nợ.";
                 debtText.Foreground = debt > 0 ? UI.Warning : UI.Success;
             }
@@ -152,7 +152,7 @@ namespace WelraRex.Desktop.Views.Pages
                     // Edits are saved only when the box loses focus, and saving re-renders every
                     // row. Quantity is clamped at 0, and zero-quantity lines are dropped when
                     // saving.
-                    qty.LostFocus += (_, _) => { line.Quantity = System.Math.Max(0, UI.ParseMoney(qty.Text)); RenderLines(); };
+                    qty.LostFocus += (_, _) => { line.Quantity = Math.Max(0, UI.ParseMoney(qty.Text)); RenderLines(); };
                     var cost = UI.MoneyBox(line.UnitCost, 120);
                     cost.LostFocus += (_, _) => { line.UnitCost = UI.ParseMoney(cost.Text); RenderLines(); };
                     var tax = UI.MoneyBox(line.TaxRate, 70);
@@ -215,7 +215,7 @@ namespace WelraRex.Desktop.Views.Pages
                     // The checks below use only lines with a product and a positive quantity.
                     var lineList = lines.Where(l => l.Product != null && l.Quantity > 0).ToList();
                     if (lineList.Count == 0) return "Phiếu nhập phải có ít nhất một dòng hàng với số lượng lớn hơn 0.";
-                    if (!(whCombo.SelectedItem is WelraRex.Core.Models.WarehouseItem wh)) return "Vui lòng chọn kho nhập.";
+                    if (!(whCombo.SelectedItem is WarehouseItem wh)) return "Vui lòng chọn kho nhập.";
                     // No selection gives -1, and the placeholder gives 0; both mean no supplier.
                     // Otherwise the index minus one finds the supplier, even when names repeat.
                     var sIdx = supplierCombo.SelectedIndex;
