@@ -265,17 +265,16 @@ public class ProductsPage : PageBase
         var list = UI.Col(6);
         foreach (var c in Ref.Categories)
         {
-            var item = c;
             // Two columns: the name fills the row and the delete link takes its natural width on
             // the right.
             var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-            var name = UI.Text(item.Name, 13, FontWeight.SemiBold);
+            var name = UI.Text(c.Name, 13, FontWeight.SemiBold);
             var del = UI.Button("Xoá", async () =>
             {
                 // Deleting runs at once from inside the open dialog, separate from the add button;
                 // the row list was built before the dialog opened and is not rebuilt here.
-                if (!await Dialog.ConfirmDeleteAsync(Owner, $"danh mục “{item.Name}”")) return;
-                await RunAsync(() => Api.DeleteCategoryAsync(item.Id), "Đã xoá danh mục.", true);
+                if (!await Dialog.ConfirmDeleteAsync(Owner, $"danh mục “{c.Name}”")) return;
+                await RunAsync(() => Api.DeleteCategoryAsync(c.Id), "Đã xoá danh mục.", true);
             }, "link", true);
             Grid.SetColumn(name, 0); Grid.SetColumn(del, 1);
             row.Children.Add(name); row.Children.Add(del);
