@@ -139,10 +139,10 @@ namespace WelraRex.Desktop.Views.Pages
             // and the grand total always match the current line values.
             void RenderLines()
             {
-                linesPanel.Children!.Clear();
+                linesPanel.Children.Clear();
                 if (lines.Count == 0)
                 {
-                    linesPanel.Children!.Add(UI.Muted("Chưa có dòng hàng nào. Chọn sản phẩm và bấm “Thêm dòng”."));
+                    linesPanel.Children.Add(UI.Muted("Chưa có dòng hàng nào. Chọn sản phẩm và bấm “Thêm dòng”."));
                     Recompute();
                     return;
                 }
@@ -165,7 +165,7 @@ namespace WelraRex.Desktop.Views.Pages
                     lineTotal.HorizontalAlignment = HorizontalAlignment.Right;
                     var box = UI.Col(6, nameT, UI.Row(6, UI.Muted("SL"), qty, UI.Muted("× Giá"), cost, UI.Muted("VAT%"), tax,
                         UI.Spacer(), lineTotal, remove));
-                    linesPanel.Children!.Add(new Avalonia.Controls.Border
+                    linesPanel.Children.Add(new Avalonia.Controls.Border
                     {
                         Child = box, Padding = new Avalonia.Thickness(0, 8),
                         BorderBrush = UI.LineSoft, BorderThickness = new Avalonia.Thickness(0, 0, 0, 1)

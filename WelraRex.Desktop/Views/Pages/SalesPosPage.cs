@@ -287,7 +287,7 @@ public sealed class SalesPosPage : PageBase
             BorderBrush = UI.Line, BorderThickness = new Avalonia.Thickness(0, 1, 0, 0), Background = UI.Canvas,
             Child = UI.Col(10,
                 UI.FormRow(UI.Field("Kho xuất hàng", warehouseCombo), UI.Field("Tài khoản nhận tiền", accountCombo)),
-                UI.FormRow(UI.Field("Hình thức thanh toán", methodCombo), UI.Field("Khách trả", _paidBox!)),
+                UI.FormRow(UI.Field("Hình thức thanh toán", methodCombo), UI.Field("Khách trả", _paidBox)),
                 promoButton, _promoText,
                 UI.Divider(),
                 TotalLine("TỔNG THANH TOÁN", _totalText),
