@@ -267,7 +267,7 @@ public sealed class BidaFloorPage : PageBase
         var rateRow = isOrder
             ? (Control)UI.Text("Không tính tiền giờ", 11.5, FontWeight.SemiBold, UI.InkMuted)
             : UI.Row(5,
-                t.HasSlotRate ? (Control)Icons.Get("clock", 13, c) : new Panel { Width = 0 }, // Đồng hồ nhỏ cạnh giá báo giá có thể thay đổi theo khung giờ.
+                t.HasSlotRate ? Icons.Get("clock", 13, c) : new Panel { Width = 0 }, // Đồng hồ nhỏ cạnh giá báo giá có thể thay đổi theo khung giờ.
                 UI.Text(Fmt.Money(t.EffectiveRate) + " / giờ", 13, FontWeight.Bold, c)
             );
         // Order tables show a fixed caption in place of the table type label, which is upper-cased

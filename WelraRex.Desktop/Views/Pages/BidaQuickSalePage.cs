@@ -186,9 +186,8 @@ public sealed class BidaQuickSalePage : PageBase
         // With no matches, the grid shows only an empty-state placeholder.
         if (products.Count == 0) { _grid.Children.Add(Empty("Không tìm thấy sản phẩm", null, "search")); return; }
 
-        foreach (var p in products)
+        foreach (var item in products)
         {
-            var item = p;
             // A product already in the cart is drawn as a selected card.
             var inCart = _cart.FirstOrDefault(c => c.ProductId == item.Id);
             const double cellPadding = 5;
@@ -234,9 +233,8 @@ public sealed class BidaQuickSalePage : PageBase
             return;
         }
 
-        foreach (var line in _cart.ToList())
+        foreach (var l in _cart.ToList())
         {
-            var l = line;
             var qty = Text("× " + Fmt.Qty(l.Quantity), 12.5, FontWeight.Bold);
             // Quantity never drops below 1; at quantity 1 the minus button leaves it at 1, and
             // only the close button removes a line.

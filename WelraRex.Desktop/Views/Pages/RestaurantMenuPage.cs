@@ -79,7 +79,7 @@ public sealed class RestaurantMenuPage : PageBase
             UI.Card(UI.FormRow(UI.Field("Tìm kiếm", searchBox), UI.Field("Danh mục", catBox)), 14),
             _categories.Count > 0
                 ? UI.Card(UI.Col(10, UI.Heading("Danh mục"), tagRow), 16)
-                : (Control)new Panel(),
+                : new Panel(),
             summary,
             Host));
     }
