@@ -27,7 +27,7 @@ public sealed class BidaGuidePage : PageBase
     protected override string PageSubtitle => "Cách phần mềm tính doanh thu, giá vốn, lợi nhuận và công nợ quán bida";
     protected override Control[] HeaderActions() => new Control[] { RefreshButton() };
 
-    protected override async System.Threading.Tasks.Task FetchAsync(System.Threading.CancellationToken ct)
+    protected override async Task FetchAsync(CancellationToken ct)
     {
         // Any failure leaves _text empty, so the page falls back to the built-in summary rather
         // than showing an error. This includes a cancelled request and a response that is not a
@@ -70,7 +70,7 @@ public sealed class BidaGuidePage : PageBase
         var box = new TextBox
         {
             Text = _text, IsReadOnly = true, AcceptsReturn = true,
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+            TextWrapping = TextWrapping.Wrap,
             BorderThickness = new Avalonia.Thickness(0), Background = Brushes.Transparent,
             FontSize = 13, MinHeight = 500
         };

@@ -25,7 +25,7 @@ public sealed class BidaSetupPage : PageBase
     /// Cached result of the last fetch. Build and the default display order in EditTableAsync both
     /// read it, and FetchAsync replaces it whole rather than merging.
     /// </summary>
-    private System.Collections.Generic.List<BidaTable> _tables = new();
+    private List<BidaTable> _tables = new();
 
     public BidaSetupPage(SessionService s) : base(s) { }
 
@@ -152,11 +152,11 @@ public sealed class BidaSetupPage : PageBase
 
     private async Task PriceSlotsAsync(BidaTable t)
     {
-        System.Collections.Generic.List<BidaPriceSlot> slots;
+        List<BidaPriceSlot> slots;
         // Slots are fetched before the dialog opens. Any failure, not just an ApiException, shows
         // an error and the dialog is never opened.
         try { slots = await Api.BidaPriceSlotsAsync(t.Id); }
-        catch (System.Exception ex) { await Dialog.ErrorAsync(Owner!, ex.Message); return; }
+        catch (Exception ex) { await Dialog.ErrorAsync(Owner!, ex.Message); return; }
 
         StackPanel list = UI.Col(0);
         if (slots.Count == 0)
@@ -225,8 +225,8 @@ public sealed class BidaSetupPage : PageBase
                     // Times are trimmed, parsed as TimeSpan and sent as whole minutes, so the
                     // default 18:00 to 23:00 becomes 1080 and 1380. Start may be later than end,
                     // as in the overnight example 22:00 to 02:00, which becomes 1320 and 120.
-                    if (!System.TimeSpan.TryParse((start.Text ?? "").Trim(), out System.TimeSpan fromT)) return "Giờ bắt đầu không hợp lệ.";
-                    if (!System.TimeSpan.TryParse((end.Text ?? "").Trim(), out System.TimeSpan toT)) return "Giờ kết thúc không hợp lệ.";
+                    if (!TimeSpan.TryParse((start.Text ?? "").Trim(), out TimeSpan fromT)) return "Giờ bắt đầu không hợp lệ.";
+                    if (!TimeSpan.TryParse((end.Text ?? "").Trim(), out TimeSpan toT)) return "Giờ kết thúc không hợp lệ.";
                     double r = UI.ParseMoney(rate.Text);
                     if (r <= 0) return "Giá mỗi giờ phải lớn hơn 0.";
                     // The weekend box selects mask 96, which DayMaskLabel shows as weekend.
