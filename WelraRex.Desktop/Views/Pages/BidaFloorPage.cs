@@ -35,11 +35,11 @@ public sealed class BidaFloorPage : PageBase
     static readonly IBrush BidaFreeSoft = new SolidColorBrush(Color.Parse("#ECFDF5"));
     static readonly IBrush BidaBusy = new SolidColorBrush(Color.Parse("#EA580C")); // cam: bàn bida đang chơi
     static readonly IBrush BidaBusySoft = new SolidColorBrush(Color.Parse("#FFF7ED"));
-    static readonly IBrush OrderFree = new SolidColorBrush(Color.Parse("#2563EB")); // xanh biển: bàn order trống
-    static readonly IBrush OrderFreeSoft = new SolidColorBrush(Color.Parse("#EFF6FF"));
+    static readonly IBrush OrderFree = UI.Brand; // xanh biển: bàn order trống
+    static readonly IBrush OrderFreeSoft = UI.BrandSoft;
     static readonly IBrush OrderBusy = new SolidColorBrush(Color.Parse("#7C3AED")); // tím: bàn order đang ngồi
     static readonly IBrush OrderBusySoft = new SolidColorBrush(Color.Parse("#F5F3FF"));
-    static readonly IBrush MaintGrey = new SolidColorBrush(Color.Parse("#94A3B8"));
+    static readonly IBrush MaintGrey = UI.InkFaint;
 
     /// <summary>
     /// Changed only through SwitchTab; Build, PageSubtitle and the stat tiles all branch on it, so
