@@ -342,12 +342,12 @@ public sealed class BidaFloorPage : PageBase
             // Carry is the amount brought over from a transferred session and is highlighted in
             // the busy-order colour.
             if (s.CarryAmount > 0) section.Children.Add(SalesHistoryPage.Row("Từ bàn trước chuyển sang", "+" + Fmt.Money(s.CarryAmount), OrderBusy));
-            var grid2 = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
+            var totalRow = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
             var leftCol = UI.Text(isOrder ? "Tổng đồ ăn uống" : "Dự tính tổng", 12, FontWeight.Bold, UI.InkMuted);
             totalText.HorizontalAlignment = HorizontalAlignment.Right;
             Grid.SetColumn(leftCol, 0); Grid.SetColumn(totalText, 1);
-            grid2.Children.Add(leftCol); grid2.Children.Add(totalText);
-            section.Children.Add(grid2);
+            totalRow.Children.Add(leftCol); totalRow.Children.Add(totalText);
+            section.Children.Add(totalRow);
             // Registered here, after the text blocks exist, so StartClock finds this card when
             // Build finishes.
             _live.Add(new LiveCard(t, elapsed, timeCost, totalText));

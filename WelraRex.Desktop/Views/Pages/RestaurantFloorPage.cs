@@ -167,9 +167,9 @@ public sealed class RestaurantFloorPage : PageBase
         {
             // Fixed spacer placed above the open button on free tables.
             body.Children.Add(new Border { Height = 16 });
-            var open1 = UI.PrimaryButton("Mở bàn", () => _ = OpenAsync(t));
-            open1.HorizontalAlignment = HorizontalAlignment.Stretch;
-            body.Children.Add(open1);
+            var openButton = UI.PrimaryButton("Mở bàn", () => _ = OpenAsync(t));
+            openButton.HorizontalAlignment = HorizontalAlignment.Stretch;
+            body.Children.Add(openButton);
         }
 
         return new Border
@@ -251,14 +251,14 @@ public sealed class RestaurantFloorPage : PageBase
         {
             // Delete is enabled only when the table's own Status is "empty" or "available"; any
             // other status disables it and adds the tooltip. This reads t.Status, not SessionOf.
-            bool hasSession = t.Status is "empty" or "available";
+            bool isFree = t.Status is "empty" or "available";
             var info = UI.Col(1,
                 UI.Row(8, UI.Text(t.Name, 12.5, FontWeight.SemiBold), UI.StatusBadge(t.Status)),
                 UI.Faint($"{t.AreaName ?? "Không phân khu"} · {t.Capacity} chỗ" +
                          (string.IsNullOrWhiteSpace(t.Note) ? "" : $" · {t.Note}")));
             var del = UI.Button("Xoá", () => _ = DeleteTableAsync(win()!, t, reload), "link", true);
-            del.IsEnabled = hasSession;
-            if (!hasSession) ToolTip.SetTip(del, "Bàn đang có khách — kết thúc phiên trước khi xoá.");
+            del.IsEnabled = isFree;
+            if (!isFree) ToolTip.SetTip(del, "Bàn đang có khách — kết thúc phiên trước khi xoá.");
             var actions = UI.Row(4,
                 UI.Button("Sửa", () => _ = EditTableAsync(win()!, t, reload), "link", true),
                 del);
@@ -391,13 +391,13 @@ public sealed class RestaurantFloorPage : PageBase
                 ? _areas.FirstOrDefault(x => x.Name == picked)?.Id
                 : null;
             int cap = (int)UI.ParseMoney(capacity.Text);
-            var extra = (note.Text ?? "").Trim();
+            var noteText = (note.Text ?? "").Trim();
             try
             {
                 if (isNew)
-                    await Api.RCreateTableAsync(name.Text!.Trim(), areaId, cap, extra);
+                    await Api.RCreateTableAsync(name.Text!.Trim(), areaId, cap, noteText);
                 else
-                    await Api.RUpdateTableAsync(t!.Id, name.Text!.Trim(), areaId, cap, extra);
+                    await Api.RUpdateTableAsync(t!.Id, name.Text!.Trim(), areaId, cap, noteText);
                 return null;
             }
             catch (ApiException ex) { return ex.Message; }
@@ -509,7 +509,7 @@ public sealed class RestaurantFloorPage : PageBase
                                          .Where(x => Fmt.Match(x.Name, q)).Take(120))
             {
                 // Items already in the round are drawn as selected.
-                var inQty = picked.Any(p => p.Item.Id == item.Id);
+                var inRound = picked.Any(p => p.Item.Id == item.Id);
                 var card = UI.Col(5,
                     RemoteImage.Thumb(item.ImageUrl, item.Name, 124, 68, 9),
                     new TextBlock { Text = item.Name, FontSize = 12, FontWeight = FontWeight.SemiBold,
@@ -525,7 +525,7 @@ public sealed class RestaurantFloorPage : PageBase
                     else picked.Add((item, 1, ""));
                     // The menu is rebuilt as well, so the selected highlight follows the list.
                     ReloadList(); ReloadMenu();
-                }, width: 142, selected: inQty, padding: 9));
+                }, width: 142, selected: inRound, padding: 9));
             }
             if (menuPanel.Children.Count == 0) menuPanel.Children.Add(UI.Muted("Không có món phù hợp."));
         }
