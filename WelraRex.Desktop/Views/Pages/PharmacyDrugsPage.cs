@@ -97,7 +97,7 @@ public sealed class PharmacyDrugsPage : PageBase
             ? UI.Empty("Không có thuốc phù hợp", "Đổi bộ lọc hoặc thêm thuốc mới.", "medbag")
             : UI.Table(rows,
                 UI.TemplateColumn<DrugListItem>("", d => RemoteImage.Thumb(d.ImageUrl, d.Name, 34, 34, 8), 52, false),
-                UI.Column("Tên thuốc", nameof(DrugListItem.Name), 2f, true),
+                UI.Column("Tên thuốc", nameof(DrugListItem.Name), 2, true),
                 UI.TemplateColumn<DrugListItem>("Hoạt chất", d => UI.Text(d.DrugInfo.GenericName, 12), 180),
                 UI.TemplateColumn<DrugListItem>("Hàm lượng", d => UI.Text(d.DrugInfo.Strength, 12), 120),
                 UI.TemplateColumn<DrugListItem>("Số ĐK", d => UI.Text(d.DrugInfo.RegistrationNo, 12), 140),

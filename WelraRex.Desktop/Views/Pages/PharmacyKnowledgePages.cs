@@ -239,7 +239,7 @@ namespace WelraRex.Desktop.Views.Pages
                 UI.Heading("Hồ sơ và liên thông"),
                 UI.Field("Mã GPP", gpp), connect,
                 UI.Faint("Endpoint và token liên thông được cấu hình trên bản web vì chứa thông tin nhạy cảm."),
-                canManage ? (Control)saveBtn : UI.Muted("Chỉ chủ cơ sở và quản lý mới sửa được thiết lập này."));
+                canManage ? saveBtn : UI.Muted("Chỉ chủ cơ sở và quản lý mới sửa được thiết lập này."));
 
             var channelCard = UI.Card(channel, 16);
 

@@ -159,7 +159,7 @@ public sealed class PharmacyPosPage : PageBase
             // already applied.
             var box = new CheckBox { IsChecked = _selectedPromoIds.Contains(rule.Id), VerticalAlignment = VerticalAlignment.Top };
             boxes.Add((box, rule));
-            var header = Row(8, Text(rule.Name, 12.5, FontWeight.SemiBold), rule.ForAllProducts ? Badge("Tất cả SP", BrandSoft, Brand) : (Control)new Panel());
+            var header = Row(8, Text(rule.Name, 12.5, FontWeight.SemiBold), rule.ForAllProducts ? Badge("Tất cả SP", BrandSoft, Brand) : new Panel());
             var info = Col(2, header, Faint(rule.Detail)); info.Margin = new Avalonia.Thickness(10, 0, 0, 0);
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
             Grid.SetColumn(box, 0); Grid.SetColumn(info, 1);
@@ -223,10 +223,8 @@ public sealed class PharmacyPosPage : PageBase
             .Take(200).ToList();
         if (list.Count == 0) { _grid.Children.Add(Empty("Không tìm thấy thuốc", "Thử tên khác hoặc quét mã vạch.", "search")); return; }
 
-        foreach (var d in list)
+        foreach (var drug in list)
         {
-            // Copied into a local that the tile's click handler captures.
-            var drug = d;
             var inCart = _cart.Any(c => c.Drug.Id == drug.Id);
             // Days left are compared with the configured threshold, so already-expired stock
             // (negative days) is flagged too. Example: threshold 90 and expiry in 30 days gives 30
@@ -239,7 +237,7 @@ public sealed class PharmacyPosPage : PageBase
             var tile = Col(5,
                     RemoteImage.Thumb(drug.ImageUrl, drug.Name, 150, 84, 9),
                     Row(5, drug.IsRx ? Badge("Kê đơn", DangerSoft, Danger) : Badge("OTC", SuccessSoft, Success),
-                        soon ? Badge("Cận date", WarningSoft, Warning) : (Control)new Panel()),
+                        soon ? Badge("Cận date", WarningSoft, Warning) : new Panel()),
                     new TextBlock { Text = drug.Name, FontSize = 12.5, FontWeight = FontWeight.Bold, TextWrapping = Avalonia.Media.TextWrapping.Wrap, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, MaxLines = 2, LineHeight = 17, Height = 34 },
                     !string.IsNullOrWhiteSpace(sub) ? Text(sub, 10.5, color: InkMuted) : new Panel { Height = 0 },
                     Text(Fmt.Money(drug.SalePrice), 13.5, FontWeight.Bold, Brand),
@@ -363,9 +361,8 @@ public sealed class PharmacyPosPage : PageBase
             return;
         }
 
-        foreach (var line in _cart.ToList())
+        foreach (var l in _cart.ToList())
         {
-            var l = line;
             // When the drug has no units, the line's own unit name is the only choice.
             var units = l.Drug.Units.Count > 0 ? l.Drug.Units.Select(u => u.UnitName).ToList() : new List<string> { l.UnitName };
             // If the line's unit is not among the drug's units, the first one is preselected.
