@@ -5,9 +5,9 @@
  * write-off button that opens a dialog, checks quantity and reason, posts the write-off, then
  * forces a reload so the tiles and table show the reduced stock.
  */
-using global::Avalonia.Controls;
-using global::Avalonia.Layout;
-using global::Avalonia.Media;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
 using WelraRex.Core.Api;
 using WelraRex.Core.Models;
 using WelraRex.Core.Services;

@@ -34,7 +34,7 @@ public sealed class PharmacyDrugsPage : PageBase
     /// </summary>
     private string _classFilter = "Tất cả";
 
-    public PharmacyDrugsPage(Core.Services.SessionService s) : base(s) { }
+    public PharmacyDrugsPage(SessionService s) : base(s) { }
     protected override string PageTitle => "Danh mục thuốc";
     protected override string PageSubtitle => "Hoạt chất, hàm lượng, số đăng ký và phân loại kê đơn";
 

@@ -59,9 +59,9 @@ namespace WelraRex.Desktop.Views.Pages
                 UI.TemplateColumn<DrugBatch>("Hạn dùng",
                     PharmacyStockTakePage.ExpiryText, 190),
                 UI.TemplateColumn<DrugBatch>("Còn lại",
-                    b => UI.Text(b.DaysToExpiry == null ? "—" : b.IsExpired ? "Đã hết hạn" : $"{b.DaysToExpiry} ngày", 12.5, global::Avalonia.Media.FontWeight.Bold, b.IsExpired ? UI.Danger : UI.Warning),
+                    b => UI.Text(b.DaysToExpiry == null ? "—" : b.IsExpired ? "Đã hết hạn" : $"{b.DaysToExpiry} ngày", 12.5, Avalonia.Media.FontWeight.Bold, b.IsExpired ? UI.Danger : UI.Warning),
                     130),
-                UI.TemplateColumn<DrugBatch>("Tồn", b => UI.Text(Fmt.Qty(b.QtyBase), 12.5, global::Avalonia.Media.FontWeight.SemiBold), 100),
+                UI.TemplateColumn<DrugBatch>("Tồn", b => UI.Text(Fmt.Qty(b.QtyBase), 12.5, Avalonia.Media.FontWeight.SemiBold), 100),
                 UI.MoneyColumn<DrugBatch>("Giá trị tồn", b => b.QtyBase * b.UnitCost, 150, UI.Danger));
             table.MinHeight = 440;
 
@@ -253,8 +253,8 @@ namespace WelraRex.Desktop.Views.Pages
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*") };
             var left = UI.Col(16, channelCard, PrintSettingsCard(), LocalOptionsCard());
             var right = UI.Col(16, promoCard, JsonView.Card("Cấu hình hiện tại trên máy chủ", _raw));
-            left.Margin = new global::Avalonia.Thickness(0, 0, 8, 0);
-            right.Margin = new global::Avalonia.Thickness(8, 0, 0, 0);
+            left.Margin = new Avalonia.Thickness(0, 0, 8, 0);
+            right.Margin = new Avalonia.Thickness(8, 0, 0, 0);
             Grid.SetColumn(left, 0); Grid.SetColumn(right, 1);
             grid.Children.Add(left); grid.Children.Add(right);
             return UI.Scroll(grid);

@@ -238,7 +238,7 @@ public sealed class PharmacyPosPage : PageBase
                     RemoteImage.Thumb(drug.ImageUrl, drug.Name, 150, 84, 9),
                     Row(5, drug.IsRx ? Badge("Kê đơn", DangerSoft, Danger) : Badge("OTC", SuccessSoft, Success),
                         soon ? Badge("Cận date", WarningSoft, Warning) : new Panel()),
-                    new TextBlock { Text = drug.Name, FontSize = 12.5, FontWeight = FontWeight.Bold, TextWrapping = Avalonia.Media.TextWrapping.Wrap, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, MaxLines = 2, LineHeight = 17, Height = 34 },
+                    new TextBlock { Text = drug.Name, FontSize = 12.5, FontWeight = FontWeight.Bold, TextWrapping = TextWrapping.Wrap, TextTrimming = TextTrimming.CharacterEllipsis, MaxLines = 2, LineHeight = 17, Height = 34 },
                     !string.IsNullOrWhiteSpace(sub) ? Text(sub, 10.5, color: InkMuted) : new Panel { Height = 0 },
                     Text(Fmt.Money(drug.SalePrice), 13.5, FontWeight.Bold, Brand),
                     Text($"Tồn {Fmt.Qty(drug.StockOnHand)} · {drug.BatchCount} lô", 10.5,
@@ -279,7 +279,7 @@ public sealed class PharmacyPosPage : PageBase
         _totalText = Text("0 đ", 24, FontWeight.Black, Brand);
         _promoText = Wrap("", 12, Success); _promoText.IsVisible = false;
         var promoBtn = PromoButton();
-        promoBtn.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch;
+        promoBtn.HorizontalAlignment = HorizontalAlignment.Stretch;
         // The selection-changed handler does nothing; the chosen customer is read from the picker
         // only at checkout.
         var customerCombo = SearchPicker(_ref.Customers, null, c => c.Name,
@@ -287,17 +287,17 @@ public sealed class PharmacyPosPage : PageBase
         // Defaults to the warehouse marked default, or the first one if none is.
         var whCombo = Combo(_ref.Warehouses,
             _ref.Warehouses.FirstOrDefault(w => w.IsDefault) ?? _ref.Warehouses.FirstOrDefault(), width: double.NaN);
-        whCombo.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch; whCombo.Width = double.NaN;
+        whCombo.HorizontalAlignment = HorizontalAlignment.Stretch; whCombo.Width = double.NaN;
         var accCombo = Combo(_ref.Accounts,
             _ref.Accounts.FirstOrDefault(a => a.IsDefault) ?? _ref.Accounts.FirstOrDefault(), width: double.NaN);
-        accCombo.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch; accCombo.Width = double.NaN;
+        accCombo.HorizontalAlignment = HorizontalAlignment.Stretch; accCombo.Width = double.NaN;
         var methodCombo = Combo(new[] { "Tiền mặt", "Chuyển khoản" }, "Tiền mặt", width: double.NaN);
-        methodCombo.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch; methodCombo.Width = double.NaN;
+        methodCombo.HorizontalAlignment = HorizontalAlignment.Stretch; methodCombo.Width = double.NaN;
 
         // The combos are passed by reference, so checkout reads whatever is selected at the moment
         // the button is pressed.
         var pay = SuccessButton("Thanh toán và xuất thuốc", () => CheckoutAsync(customerCombo, whCombo, accCombo, methodCombo));
-        pay.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch; pay.MinHeight = 46; pay.FontSize = 14;
+        pay.HorizontalAlignment = HorizontalAlignment.Stretch; pay.MinHeight = 46; pay.FontSize = 14;
 
         // The trailing Apply runs RenderCart once after _cartPanel, _totalText and _promoText have
         // been assigned, so the cart shows its current contents immediately.
