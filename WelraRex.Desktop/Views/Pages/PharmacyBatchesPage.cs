@@ -11,7 +11,7 @@ using Avalonia.Media;
 using WelraRex.Core.Api;
 using WelraRex.Core.Models;
 using WelraRex.Core.Services;
-using D = WelraRex.Desktop.Controls.UI;
+using UI = WelraRex.Desktop.Controls.UI;
 using Dialog = WelraRex.Desktop.Controls.Dialog;
 
 namespace WelraRex.Desktop.Views.Pages;
@@ -33,24 +33,24 @@ public sealed class PharmacyBatchesPage : PageBase
 
     protected override Control Build()
     {
-        var search = D.SearchBox("Tìm theo tên thuốc hoặc số lô…", v => { _search = v; Rebuild(); }, 320);
+        var search = UI.SearchBox("Tìm theo tên thuốc hoặc số lô…", v => { _search = v; Rebuild(); }, 320);
         int expired = _batches.Count(b => b.IsExpired);
         // The `is <= 90` pattern is false when DaysToExpiry is null, so batches without a computed
         // expiry are never counted as near-expiry, and expired batches are excluded first so no
         // batch is counted in both tiles.
         int near = _batches.Count(b => !b.IsExpired && b.DaysToExpiry is <= 90);
 
-        var stats = D.Row(20,
-            D.StatTile("Tổng số lô", Fmt.Number(_batches.Count)),
-            D.StatTile("Giá trị tồn", Fmt.Money(_batches.Sum(b => b.QtyBase * b.UnitCost)), null, D.Brand),
-            D.StatTile("Cận date (≤90 ngày)", Fmt.Number(near), null, D.Warning),
-            D.StatTile("Đã hết hạn", Fmt.Number(expired), null, D.Danger));
+        var stats = UI.Row(20,
+            UI.StatTile("Tổng số lô", Fmt.Number(_batches.Count)),
+            UI.StatTile("Giá trị tồn", Fmt.Money(_batches.Sum(b => b.QtyBase * b.UnitCost)), null, UI.Brand),
+            UI.StatTile("Cận date (≤90 ngày)", Fmt.Number(near), null, UI.Warning),
+            UI.StatTile("Đã hết hạn", Fmt.Number(expired), null, UI.Danger));
 
         // Host is filled here before it is returned, so the table is present on first display;
         // later search changes call Rebuild alone.
         Rebuild();
-        return D.Scroll(D.Col(16,
-            D.Card(D.Field("Tìm kiếm", search), 14),
+        return UI.Scroll(UI.Col(16,
+            UI.Card(UI.Field("Tìm kiếm", search), 14),
             stats,
             Host), 20);
     }
@@ -63,17 +63,17 @@ public sealed class PharmacyBatchesPage : PageBase
             .ToList();
 
         Host.Content = rows.Count == 0
-            ? D.Empty("Chưa có lô hàng nào", "Nhập thuốc theo lô ở mục “Nhập thuốc”.", "tag")
-            : D.Table(rows,
-                D.Column("Thuốc", "ProductName", 2, true),
-                D.Column("Số lô", "BatchNo", 140),
-                D.TemplateColumn<DrugBatch>("NSX", b => D.Text(b.MfgDate is null ? "—" : Fmt.Date(b.MfgDate.Value), 12), 110),
-                D.TemplateColumn<DrugBatch>("Hạn dùng", PharmacyStockTakePage.ExpiryText, 170),
-                D.TemplateColumn<DrugBatch>("Tồn", b => D.Text(Fmt.Qty(b.QtyBase), 12.5, FontWeight.SemiBold), 100),
-                D.TemplateColumn<DrugBatch>("Đã nhập", b => D.Text(Fmt.Qty(b.ReceivedQtyBase), 12), 110),
-                D.MoneyColumn<DrugBatch>("Giá vốn", b => b.UnitCost, 130),
-                D.MoneyColumn<DrugBatch>("Giá trị", b => b.QtyBase * b.UnitCost, 140, D.Brand),
-                D.TemplateColumn<DrugBatch>("", b => D.ButtonIf(Session.CanManage && b.QtyBase > 0, "Huỷ lô", () => DisposeAsync(b)), 110));
+            ? UI.Empty("Chưa có lô hàng nào", "Nhập thuốc theo lô ở mục “Nhập thuốc”.", "tag")
+            : UI.Table(rows,
+                UI.Column("Thuốc", "ProductName", 2, true),
+                UI.Column("Số lô", "BatchNo", 140),
+                UI.TemplateColumn<DrugBatch>("NSX", b => UI.Text(b.MfgDate is null ? "—" : Fmt.Date(b.MfgDate.Value), 12), 110),
+                UI.TemplateColumn<DrugBatch>("Hạn dùng", PharmacyStockTakePage.ExpiryText, 170),
+                UI.TemplateColumn<DrugBatch>("Tồn", b => UI.Text(Fmt.Qty(b.QtyBase), 12.5, FontWeight.SemiBold), 100),
+                UI.TemplateColumn<DrugBatch>("Đã nhập", b => UI.Text(Fmt.Qty(b.ReceivedQtyBase), 12), 110),
+                UI.MoneyColumn<DrugBatch>("Giá vốn", b => b.UnitCost, 130),
+                UI.MoneyColumn<DrugBatch>("Giá trị", b => b.QtyBase * b.UnitCost, 140, UI.Brand),
+                UI.TemplateColumn<DrugBatch>("", b => UI.ButtonIf(Session.CanManage && b.QtyBase > 0, "Huỷ lô", () => DisposeAsync(b)), 110));
 
         // The minimum height applies only when the table is shown, not the empty-state
         // placeholder.
@@ -82,22 +82,22 @@ public sealed class PharmacyBatchesPage : PageBase
 
     private async Task DisposeAsync(DrugBatch b)
     {
-        var qty = D.MoneyBox(b.QtyBase, 160);
-        var reason = D.Input("Lý do huỷ (hết hạn, hỏng, thu hồi…)");
+        var qty = UI.MoneyBox(b.QtyBase, 160);
+        var reason = UI.Input("Lý do huỷ (hết hạn, hỏng, thu hồi…)");
 
-        var ok = await Dialog.FormAsync(Owner!, "Huỷ lô " + b.BatchNo, D.Col(12,
+        var ok = await Dialog.FormAsync(Owner!, "Huỷ lô " + b.BatchNo, UI.Col(12,
             SalesHistoryPage.Row("Thuốc", b.ProductName),
             SalesHistoryPage.Row("Tồn hiện tại", Fmt.Qty(b.QtyBase)),
             SalesHistoryPage.Row("Hạn dùng", b.ExpiryDate is null ? "—" : Fmt.Date(b.ExpiryDate.Value)),
-            D.Divider(),
-            D.Field("Số lượng huỷ *", qty),
-            D.Field("Lý do *", reason),
-            D.Faint("Số lượng huỷ được ghi vào sổ và trừ khỏi tồn kho, không thể hoàn tác.")), "Huỷ lô", 500,
+            UI.Divider(),
+            UI.Field("Số lượng huỷ *", qty),
+            UI.Field("Lý do *", reason),
+            UI.Faint("Số lượng huỷ được ghi vào sổ và trừ khỏi tồn kho, không thể hoàn tác.")), "Huỷ lô", 500,
             async () =>
             {
                 // A non-null string returned here is the error message for the form; null is
                 // returned only after the write-off call completes without ApiException.
-                double n = D.ParseMoney(qty.Text);
+                double n = UI.ParseMoney(qty.Text);
                 if (n <= 0) return "Số lượng huỷ phải lớn hơn 0.";
                 // The quantity may equal the stock but not exceed it: with QtyBase 50, entering 50
                 // passes while 60 is rejected.

@@ -231,7 +231,7 @@ namespace WelraRex.Desktop.Views.Pages
             });
             saveBtn.IsEnabled = canManage;
 
-            var channel = UI.Col(12,
+            var settingsForm = UI.Col(12,
                 UI.Heading("Quy tắc vận hành"),
                 UI.Field("Số ngày coi là cận date", nearDays),
                 blockExpired, requireRx, loyalty,
@@ -241,7 +241,7 @@ namespace WelraRex.Desktop.Views.Pages
                 UI.Faint("Endpoint và token liên thông được cấu hình trên bản web vì chứa thông tin nhạy cảm."),
                 canManage ? saveBtn : UI.Muted("Chỉ chủ cơ sở và quản lý mới sửa được thiết lập này."));
 
-            var channelCard = UI.Card(channel, 16);
+            var settingsCard = UI.Card(settingsForm, 16);
 
             // Drugs are reduced to id and name pairs so the promotion editor can offer them as
             // products.
@@ -251,7 +251,7 @@ namespace WelraRex.Desktop.Views.Pages
             // The two columns have equal width. The 8-pixel inner margins on each side add up to a
             // 16-pixel gap, the same spacing the stacked cards use.
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*") };
-            var left = UI.Col(16, channelCard, PrintSettingsCard(), LocalOptionsCard());
+            var left = UI.Col(16, settingsCard, PrintSettingsCard(), LocalOptionsCard());
             var right = UI.Col(16, promoCard, JsonView.Card("Cấu hình hiện tại trên máy chủ", _raw));
             left.Margin = new Avalonia.Thickness(0, 0, 8, 0);
             right.Margin = new Avalonia.Thickness(8, 0, 0, 0);
