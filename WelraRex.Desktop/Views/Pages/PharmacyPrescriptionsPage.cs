@@ -1,7 +1,7 @@
 /*
  * Shows recorded prescriptions as raw JSON from PPrescriptionsAsync, accepting either a bare array
- * or an object that has a "prescriptions" property. A failed fetch resets _data to default, and
- * Build shows that as the empty state.
+ * or an object that has a "prescriptions" property. A failed fetch resets _data to default and
+ * passes its error on, so it is not shown as the empty state.
  */
 using System.Text.Json;
 using System.Threading;
