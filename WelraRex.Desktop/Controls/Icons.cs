@@ -205,7 +205,7 @@ public static class Icons
         e.StrokeDashArray = new Avalonia.Collections.AvaloniaList<double> { 20, 7.36842105263158 };
         e.StrokeDashOffset = 2.9473684210526314;
         // Centers the 16.4-wide ring on (12, 12): 3.8 + 16.4 / 2 = 12.
-        Canvas.SetLeft(e, 3.8000000000000007); Canvas.SetTop(e, 3.8000000000000007);
+        Canvas.SetLeft(e, 3.8); Canvas.SetTop(e, 3.8);
         return e;
     }
     /// <summary>
@@ -220,7 +220,7 @@ public static class Icons
         // with the arrow polyline at (3.2, 5.2) to (7.6, 9.6) in the "history" arm.
         e.StrokeDashOffset = 12.631578947368421;
         // Centers the 17.6-wide ring on (12, 12): 3.2 + 17.6 / 2 = 12.
-        Canvas.SetLeft(e, 3.1999999999999993); Canvas.SetTop(e, 3.1999999999999993);
+        Canvas.SetLeft(e, 3.2); Canvas.SetTop(e, 3.2);
         return e;
     }
 
