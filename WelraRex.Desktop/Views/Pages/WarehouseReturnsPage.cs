@@ -167,11 +167,11 @@ public sealed class WarehouseReturnsPage : PageBase
         {
             // An empty selection or a product that is already listed is ignored, so each product
             // id appears at most once.
-            if (picker.SelectedItem is not ProductItem p || lines.Any(l => l.Id == p.Id))
+            if (picker.SelectedItem is not ProductItem p || lines.Any(l => l.ProductId == p.Id))
                 return;
             // The cost starts at the purchase price when it is positive, or the average cost
             // otherwise, with a quantity of 1.
-            lines.Add(new PurchaseLineLite { Id = p.Id, Name = p.Name, UnitCost = p.PurchasePrice > 0 ? p.PurchasePrice : p.AverageCost, Quantity = 1 });
+            lines.Add(new PurchaseLineLite { ProductId = p.Id, Name = p.Name, UnitCost = p.PurchasePrice > 0 ? p.PurchasePrice : p.AverageCost, Quantity = 1 });
             Rebuild();
         });
         // The first draw shows the placeholder text before any line has been added.
@@ -202,7 +202,7 @@ public sealed class WarehouseReturnsPage : PageBase
                 // A null note becomes an empty string, and every line is sent with a tax_rate of
                 // 0.0.
                 await Api.CreatePurchaseReturnAsync(supplier?.Id, wh.Id, (note.Text ?? "").Trim(),
-                    valid.Select(l => new { product_id = l.Id, quantity = l.Quantity, unit_cost = l.UnitCost, tax_rate = 0.0 }).ToList());
+                    valid.Select(l => new { product_id = l.ProductId, quantity = l.Quantity, unit_cost = l.UnitCost, tax_rate = 0.0 }).ToList());
                 return null;
             }
             catch (ApiException ex) { return ex.Message; }
@@ -229,7 +229,7 @@ public sealed class WarehouseReturnsPage : PageBase
     /// </summary>
     internal sealed class PurchaseLineLite
     {
-        public string Id = "";
+        public string ProductId = "";
         public string Name = "";
         public double Quantity = 1;
         public double UnitCost;
