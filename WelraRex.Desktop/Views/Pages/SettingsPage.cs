@@ -12,7 +12,7 @@ using WelraRex.Desktop.Controls;
 
 namespace WelraRex.Desktop.Views.Pages;
 
-public sealed partial class SettingsPage : PageBase
+public sealed class SettingsPage : PageBase
 {
     private TaxSettings _tax = new();
     private List<PromotionRule> _promotions = new();
